@@ -1,0 +1,14 @@
+namespace LorreVex.Core;
+
+/// <summary>
+/// The default value is Confirmed, so an unset Confidence reads as Confirmed.
+/// </summary>
+public enum Confidence { Confirmed, Probable, Partial, Uncertain }
+public enum EvidenceLevel { Info, Warning, Error }
+public enum JobStatus
+{
+    Queued, Analyzing, Recovering, Repairing, Validating, Completed,
+    CompletedWithWarnings, PartialRecovery, Failed, Cancelled
+}
+public enum Recoverability { NotAssessed, Recoverable, PartiallyRecoverable, Unrecoverable }
+public enum Severity { Info, Warning, Error, Critical }

@@ -1,0 +1,49 @@
+using System.Buffers.Binary;
+
+namespace LorreVex.Engine.Records;
+
+/// <summary>Source of a fully reconstructed logical row.</summary>
+public enum RowOrigin : byte
+{
+    /// <summary>From a slot in a live data page.</summary>
+    Live,
+    /// <summary>From a ghost/deleted slot in a live data page.</summary>
+    Ghost,
+    /// <summary>From a data page with deallocated header metadata.</summary>
+    Deallocated,
+}
+
+/// <summary>
+/// Per-value decode state. Distinguishes structural facts (LOB chain missing /
+/// short / cross-object-bound) from decoder failures (Undecodable).
+/// </summary>
+public enum ValueState : byte
+{
+    /// <summary>
+    /// Value 0, so an unset ValueState reads as Ok; values are implicit, so member order fixes each
+    /// stored byte.
+    /// </summary>
+    Ok,
+    Null,
+    /// <summary>Column had no slot in the row (dropped column or truncated record).</summary>
+    Missing,
+    /// <summary>Required LOB continuation page could not be located.</summary>
+    LobIncomplete,
+    /// <summary>Continuation TEXT found but its metadata ties it to another object — never merged.</summary>
+    LobUnreadable,
+    /// <summary>Bytes present but the codec could not decode (unknown code page / bad binary shape).</summary>
+    Undecodable,
+}
+
+/// <summary>Why the row is no longer visible in a live page.</summary>
+public enum DeletedSource
+{
+    /// <summary>
+    /// Pairs with RowOrigin.Ghost, as DeallocatedPage pairs with RowOrigin.Deallocated; FreeSpace
+    /// has no RowOrigin member.
+    /// </summary>
+    GhostRecord,
+    DeallocatedPage,
+    /// <summary>Stale bytes in file but the row was removed from the logical structure.</summary>
+    FreeSpace,
+}

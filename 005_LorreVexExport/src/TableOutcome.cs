@@ -1,0 +1,14 @@
+namespace LorreVex.Export;
+
+/// <summary>
+/// Outcome bucket for one table export.
+/// </summary>
+public enum TableOutcome
+{
+    /// <summary>All selected artifacts written.</summary>
+    Complete,
+    /// <summary>Some artifacts skipped.</summary>
+    Partial,
+    /// <summary>A fatal error prevented any usable output.</summary>
+    Failed,
+}

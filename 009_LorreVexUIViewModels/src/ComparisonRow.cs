@@ -1,0 +1,6 @@
+namespace LorreVex.UI.ViewModels;
+
+/// <summary>
+/// One compared table per row, with display-ready status, differences and tone.
+/// </summary>
+public sealed record ComparisonRow(string Table, string Status, string Differences, string Tone);

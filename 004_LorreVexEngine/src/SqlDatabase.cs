@@ -213,7 +213,7 @@ namespace LorreVex.Engine
                         state = PageState.Ok;
                     }
                     else if (page > 1 &&
-                             ulong.TryParse(Convert.ToHexString(buf[..12]), System.Globalization.NumberStyles.HexNumber, null, out ulong lsn) &&
+                             PageHeader.Parse(buf).Lsn.Value is ulong lsn &&
                              lsn > maxLsn)
                     {
                         maxLsn = lsn;
@@ -222,8 +222,8 @@ namespace LorreVex.Engine
                     file.States[page] = (byte)state;
                     file.Types[page] = buf[Page.TypeOffset];
 
-                    // A PFS page at the start of each interval maps the pages that follow it.
-                    if ((state is PageState.Type1 or PageState.Type2) && page % Pfs.Interval == 0)
+                    // A PFS page at the start of each interval maps the pages of its interval (page 1 maps from page 0).
+                    if ((state is PageState.Type1 or PageState.Type2) && (page == 1 || page % Pfs.Interval == 0))
                     {
                         if (file.FileId == 0)
                         {
@@ -240,7 +240,8 @@ namespace LorreVex.Engine
 
                         // Clipped at the end of the file, so the last interval can map fewer than
                         // Pfs.Pages pages.
-                        int span = (int)Math.Min(Pfs.Pages, n - page);
+                        long start = page == 1 ? 0 : page;
+                        int span = (int)Math.Min(Pfs.Pages, n - start);
                         if (span > 0)
                         {
                             byte[] pfs = new byte[span];
@@ -254,8 +255,8 @@ namespace LorreVex.Engine
                                     continue;
                                 }
 
-                                long auid = PageAllocation.AllocationId((PageAllocation)pfs[i]);
-                                field.GetOrAdd(auid, static _ => new ConcurrentBag<long>()).Add(page + i);
+                                long auid = PageAllocation.AllocationId(file.Source, start + i);
+                                field.GetOrAdd(auid, static _ => new ConcurrentBag<long>()).Add(start + i);
                             }
                         }
                     }

@@ -1,8 +1,6 @@
 using System.Buffers.Binary;
 using LorreVex.Core;
-using LorreVex.Engine.Bytes;
 using LorreVex.Engine.Catalog;
-using LorreVex.Engine.Files;
 using LorreVex.Engine.Records;
 using LorreVex.Storage;
 

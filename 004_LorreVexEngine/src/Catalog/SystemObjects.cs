@@ -1,6 +1,5 @@
 using System.Buffers.Binary;
 using System.Text;
-using LorreVex.Engine.Files;
 using LorreVex.Engine.Records;
 using LorreVex.Storage;
 

@@ -47,7 +47,7 @@ public sealed record FileHeader
         int rec = SlotArray.Offset(p, 0);
         // An offset below 96 would point into the page header.
         if (rec < 96 || rec >= 8192) return null;
-        var parsed = RecordReader.TryParse(p, rec, logRecordCode: -1);
+        var parsed = RecordReader.TryParse(p, rec, limit: -1);
         if (parsed == null || parsed.VarCount < 28) return null;
 
         var cols = new byte[parsed.VarCount][];

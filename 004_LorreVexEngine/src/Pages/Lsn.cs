@@ -15,6 +15,11 @@ public readonly record struct Lsn(uint Vlf, uint Block, ushort Slot) : IComparab
     /// <summary>Orders by <c>vlf</c>, then block, then slot.</summary>
     public int CompareTo(Lsn o) => Vlf != o.Vlf ? Vlf.CompareTo(o.Vlf) : Block != o.Block ? Block.CompareTo(o.Block) : Slot.CompareTo(o.Slot);
 
+    /// <summary>The Lsn as one ordered number: 24 bits of vlf, 24 of block, 16 of slot.</summary>
+    public ulong Value => ((ulong)(Vlf & 0xFFFFFF) << 40) | ((ulong)(Block & 0xFFFFFF) << 16) | Slot;
+
+    public Lsn(ulong value) : this((uint)(value >> 40), (uint)(value >> 16) & 0xFFFFFF, (ushort)value) { }
+
     /// <inheritdoc/>
     public override string ToString() => $"{Vlf}:{Block}:{Slot}";
 }

@@ -15,4 +15,22 @@ public enum PageState : byte
     EncryptedLooking,
     Damaged,
     Unreadable,
+    /// <summary>The torn-page labels of the sectors disagree.</summary>
+    TornWrite,
+
+    // The readers' other names for the same states.
+    Healthy = Valid,
+    Ok = Valid,
+    Present = Valid,
+    Clean = Valid,
+    PageVerified = Valid,
+    NotChecksummed = Valid,
+    Type1 = Valid,
+    Type2 = ChecksumError,
+    Estimated = ChecksumError,
+    ChecksumMismatch = ChecksumError,
+    Grouped = TornWrite,
+    Unused = Empty,
+    Damaged_Structure = Misplaced,
+    Truncated = Unreadable,
 }

@@ -46,6 +46,15 @@ public enum RecordKind : byte
     GhostData = 5,       // rows awaiting deferred delete (ghost cleanup task)
     GhostIndex = 6,      // index rows awaiting the same
     GhostVersion = 7,
+
+    // The other names the readers use.
+    Data = Primary,
+    PrimaryData = Primary,
+    SecondaryData = Forwarded,
+    /// <summary>Kind 4: a text (LOB) fragment.</summary>
+    Blob = 4,
+    BlobFragment = Blob,
+    VersionMain = GhostVersion,
 }
 
 /// <summary>

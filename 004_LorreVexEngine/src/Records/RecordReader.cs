@@ -11,6 +11,19 @@ public enum RowOrigin : byte
     Ghost,
     /// <summary>From a data page with deallocated header metadata.</summary>
     Deallocated,
+    HeapDirect,       // read straight from a data page's slot
+    LobLeaf,          // read from an LOB_DATA/ROW_OVERFLOW page in an index
+    IndexKeyOnly,     // reconstructed solely from index pages
+    ForwardedStub,    // resolved through a forwarding stub page
+    /// <summary>
+    /// Rows found on a page with no slot pointing at them, such as deleted ones.
+    /// </summary>
+    SlotFallback,     // page had the row but no slot referenced it
+
+    // The other names callers use for the first three.
+    Allocated = Live,
+    GhostRecord = Ghost,
+    DeallocatedPage = Deallocated,
 }
 
 /// <summary>
@@ -33,6 +46,13 @@ public enum ValueState : byte
     LobUnreadable,
     /// <summary>Bytes present but the codec could not decode (unknown code page / bad binary shape).</summary>
     Undecodable,
+
+    // The other names the readers and sinks use.
+    None = Null,
+    Unknown = Missing,
+    LockFlag = Missing,
+    Unreadable = Undecodable,
+    Pending = LobUnreadable,
 }
 
 /// <summary>Why the row is no longer visible in a live page.</summary>
@@ -46,4 +66,5 @@ public enum DeletedSource
     DeallocatedPage,
     /// <summary>Stale bytes in file but the row was removed from the logical structure.</summary>
     FreeSpace,
+    FreeSpaceCandidate = FreeSpace,
 }

@@ -14,18 +14,6 @@ using LorreVex.Engine.Catalog;
 
 namespace LorreVex.Engine.Records;
 
-public enum RowOrigin
-{
-    HeapDirect,       // read straight from a data page's slot
-    LobLeaf,          // read from an LOB_DATA/ROW_OVERFLOW page in an index
-    IndexKeyOnly,     // reconstructed solely from index pages
-    ForwardedStub,    // resolved through a forwarding stub page
-    /// <summary>
-    /// Rows found on a page with no slot pointing at them, such as deleted ones.
-    /// </summary>
-    SlotFallback,     // page had the row but no slot referenced it
-}
-
 /// <summary>An output column: the declared column and, when known, its physical layout.</summary>
 public sealed record OutputColumn(SqlColumn Column, PhysicalColumn? Physical)
 {

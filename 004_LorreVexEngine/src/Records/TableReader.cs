@@ -272,6 +272,18 @@ public sealed class TableReader
     return (values, states);
   }
 
+  /// <summary>
+  /// Decodes a record found by a deleted-record scan when it fits the table's physical layout:
+  /// as many columns as the layout, and every value decodable. With <paramref name="coldOnly"/> no LOB is followed.
+  /// </summary>
+  public (object?[] Values, ValueState[] States)? Fits(byte[] page, ParsedRecord rec, List<PhysicalColumn> layout,
+      List<OutputColumn> cols, bool coldOnly = false)
+  {
+    if (rec.HasNullBitmap && rec.ColumnCount != layout.Count(p => !p.IsDropped)) return null;
+    var dec = DecodeRow(page, rec, cols, out _, resolveLobs: !coldOnly);
+    return dec == null || dec.Value.States.Any(s => s == ValueState.Undecodable) ? null : dec;
+  }
+
   private static object EntityOf(SqlTypeId t)
   {
     return SqlTypes.IsUnicode(t) || SqlTypes.IsAnsiText(t) ? "" : (object)Array.Empty<byte>();

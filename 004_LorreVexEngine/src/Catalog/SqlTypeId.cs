@@ -1,0 +1,37 @@
+namespace LorreVex.Engine.Catalog;
+
+/// <summary>SQL Server's system type ids (<c>system_type_id</c>).</summary>
+public enum SqlTypeId : byte
+{
+    Image = 34,
+    Text = 35,
+    UniqueIdentifier = 36,
+    Date = 40,
+    Time = 41,
+    DateTime2 = 42,
+    DateTimeOffset = 43,
+    TinyInt = 48,
+    SmallInt = 52,
+    Int = 56,
+    SmallDateTime = 58,
+    Real = 59,
+    Money = 60,
+    DateTime = 61,
+    Float = 62,
+    SqlVariant = 98,
+    NText = 99,
+    Bit = 104,
+    Decimal = 106,
+    Numeric = 108,
+    SmallMoney = 122,
+    BigInt = 127,
+    VarBinary = 165,
+    VarChar = 167,
+    Binary = 173,
+    Char = 175,
+    Timestamp = 189,
+    NVarChar = 231,
+    NChar = 239,
+    Udt = 240,
+    Xml = 241,
+}

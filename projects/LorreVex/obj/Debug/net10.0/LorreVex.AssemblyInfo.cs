@@ -13,7 +13,7 @@ using System.Reflection;
 [assembly: System.Reflection.AssemblyCompanyAttribute("LorreVex")]
 [assembly: System.Reflection.AssemblyConfigurationAttribute("Debug")]
 [assembly: System.Reflection.AssemblyFileVersionAttribute("1.0.0.0")]
-[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+4cf091716369abada75ca2186d61dd01f0b65fd3")]
+[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+e1d2383ccde9f29d48da5682feca60f0094e6860")]
 [assembly: System.Reflection.AssemblyProductAttribute("LorreVex")]
 [assembly: System.Reflection.AssemblyTitleAttribute("LorreVex")]
 [assembly: System.Reflection.AssemblyVersionAttribute("1.0.0.0")]

@@ -22,7 +22,7 @@ namespace LorreVex.Storage;
 /// - Safe for parallel Add calls through per-segment locking
 /// - lock(_segmentLocks[segmentId & 63]) handles concurrent updates
 /// </summary>
-internal sealed class PageRegistry
+internal sealed class PageMap
 {
     /// <summary>
     /// Entries are split on 16 bits of the page id, so one Level2 array covers 65536 consecutive
@@ -237,7 +237,7 @@ internal sealed class PageRegistry
     /// - Mask: the stored Mask value
     /// - Length: the stored Length value
     /// </summary>
-    public bool TryLookup(long pageId, out long mask, out int length)
+    public bool Lookup(long pageId, out long mask, out int length)
     {
         // Outputs are zeroed first, so a miss always reports mask 0 and length 0.
         mask = 0;

@@ -13,7 +13,7 @@ using System.Reflection;
 [assembly: System.Reflection.AssemblyCompanyAttribute("LorreVex")]
 [assembly: System.Reflection.AssemblyConfigurationAttribute("Debug")]
 [assembly: System.Reflection.AssemblyFileVersionAttribute("1.0.0.0")]
-[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+e1d2383ccde9f29d48da5682feca60f0094e6860")]
+[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+7ac1eee1525dc47262afec2742a75ce7fc65944f")]
 [assembly: System.Reflection.AssemblyProductAttribute("LorreVex")]
 [assembly: System.Reflection.AssemblyTitleAttribute("LorreVex")]
 [assembly: System.Reflection.AssemblyVersionAttribute("1.0.0.0")]

@@ -12,6 +12,11 @@ public enum ComponentKind
     AllocationMaps,
     Table,
     UnidentifiedObject,
+    /// <summary>One system base table of the catalog, checked page by page on its own.</summary>
+    SystemObject,
+
+    // The callers' other name for the same kind.
+    UserTable = Table,
 }
 
 public enum ComponentStatus
@@ -27,4 +32,15 @@ public enum ComponentStatus
     Missing,
     Empty,
     Unknown,
+    /// <summary>Rebuilt by a repair.</summary>
+    Rebuilt,
+
+    // The callers' other names for the same statuses.
+    Ok = Healthy,
+    Recovered = Healthy,
+    MetadataFound = Healthy,
+    Suspect = Recoverable,
+    Suspicious = Recoverable,
+    Partial = PartiallyCorrupted,
+    NotAllocated = Empty,
 }

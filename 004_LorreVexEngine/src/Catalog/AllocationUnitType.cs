@@ -12,4 +12,7 @@ public enum AllocationUnitType : byte
     InRow = 1,
     Lob = 2,
     RowOverflow = 3,
+
+    /// <summary>The callers' other name for in-row data.</summary>
+    InRowData = InRow,
 }

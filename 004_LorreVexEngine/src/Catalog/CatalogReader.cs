@@ -678,7 +678,7 @@ public static class CatalogReader
 
     /// <summary>Reconciles declared and physical columns: builds columns from the data rowset when none are declared,
     /// or rebuilds the physical layout from the declared columns when the rowset is missing or incomplete.</summary>
-    private static SqlTable ResolveMaterialized(SqlTable t, DatabaseCatalog catalog)
+    internal static SqlTable ResolveMaterialized(SqlTable t, DatabaseCatalog catalog)
     {
         var derived = t.DataRowset;
         var derivedCols = derived?.Columns.Where(c => !c.IsDropped && !c.IsUniqueifier).ToList() ?? new List<PhysicalColumn>();

@@ -38,9 +38,9 @@ public sealed class HtmlSink : IRowSink
         // The counter keeps rising past the cap, but only the first _rowsPerTable rows of each
         // table (200 by default) are added.
         if (_shown++ >= _rowsPerTable) return;
-        // This cell opens under the _conf heading, but its first content is the first column's
-        // value.
-        _rows.Append(/*Localization.Text.TrTd*/"<tr><td>");
+        // The row opens with its confidence and source cells, under the _conf and _src headings.
+        // The CSS classes c0 to c3 in Complete colour the confidence cell, c3 for Confirmed.
+        _rows.Append(/*Localization.Text.TrTd*/$"<tr><td class='c{3 - (int)row.Confidence}'>{row.Confidence}</td><td>{H(row.Where.ToString())}</td>");
         for (int i = 0; i < row.Values.Length; i++)
         {
             string text = row.States[i] switch
@@ -55,8 +55,7 @@ public sealed class HtmlSink : IRowSink
             if (text.Length > 120) text = text[..120] + /*Localization.Text.FilterFilter*/"... (filter)";
             _rows.Append(row.States[i] == ValueState.Ok ? $"<td>{H(text)}</td>" : $"<td class='miss'>{H(text)}</td>");
         }
-        // The CSS classes c0 to c3 in Complete colour this cell by confidence.
-        _rows.Append($"<td class='c{row.Confidence}'>{row.Confidence}</td></tr>");
+        _rows.Append("</tr>");
     }
 
     public void EndTable(TableRecoveryItem item, TableRecoveryResult result)

@@ -28,7 +28,7 @@ public static class ObjectPlanner
         foreach (var module in catalog.Modules)
         {
             var definition = module.Definition.Trim();
-            if (module.Type is "P" or "IF")
+            if (module.Type is "D" or "C")
             {
                 // Defaults and checks need their parent table for the ALTER TABLE target.
                 if (!byId.TryGetValue(module.ParentObjectId, out var table))
@@ -36,10 +36,10 @@ public static class ObjectPlanner
                     notes.Add(module.Name + ": recovered trigger could not be mapped to a recovered table.");
                     continue;
                 }
-                var sql = module.Type == "P"
+                var sql = module.Type == "D"
                     ? "ALTER TABLE " + SqlText.Name(table) + " ADD CONSTRAINT " + SqlText.Quote(module.Name) + " DEFAULT " + definition + " FOR " + SqlText.Quote(ColumnName(table, module.ParentColumnId)) + ";"
                     : "ALTER TABLE " + SqlText.Name(table) + " WITH NOCHECK ADD CONSTRAINT " + SqlText.Quote(module.Name) + " CHECK " + definition + ";";
-                output.Add(new PlannedObject(table.FullName + "." + module.Name, module.TypeText, sql, source, module.Type == "P" ? 10 : 11));
+                output.Add(new PlannedObject(table.FullName + "." + module.Name, module.TypeText, sql, source, module.Type == "D" ? 10 : 11));
                 continue;
             }
             // An FN module whose ParentObjectId is zero or more but not among the mapped tables is

@@ -82,9 +82,12 @@ public static class SqlText
         .Select(x => (Column: table.Columns.FirstOrDefault(c => c.ColumnId == x.ColumnId), x.IsDescending))
         .Where(x => x.Column != null).Select(x => Quote(x.Column!.Name) + (x.IsDescending ? " DESC" : "")));
 
-    public static string CreateTable(SqlTable t, bool includeIndexes = true)
+    /// <param name="createIfMissing">Wraps the statements in IF OBJECT_ID(…, N'U') IS NULL BEGIN … END, so an existing table is kept.</param>
+    public static string CreateTable(SqlTable t, bool includeIndexes = true, bool createIfMissing = false)
     {
         var sql = new StringBuilder();
+        if (createIfMissing)
+            sql.Append("IF OBJECT_ID(N'").Append(Name(t).Replace("'", "''")).AppendLine("', N'U') IS NULL").AppendLine("BEGIN");
         sql.Append("CREATE TABLE ").Append(Name(t)).AppendLine(" (");
         // Computed columns are not emitted. The remaining columns keep ColumnId order so the table
         // layout matches the catalog.
@@ -105,6 +108,8 @@ public static class SqlText
         if (includeIndexes)
             foreach (var statement in CreateIndexStatements(t))
                 sql.AppendLine(statement);
+        if (createIfMissing)
+            sql.AppendLine("END");
 
         return sql.ToString();
     }

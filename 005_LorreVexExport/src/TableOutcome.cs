@@ -11,4 +11,11 @@ public enum TableOutcome
     Partial,
     /// <summary>A fatal error prevented any usable output.</summary>
     Failed,
+    /// <summary>The table held no rows, and none were expected.</summary>
+    Empty,
+
+    // The other names the reports, the command line and the UI use.
+    Clean = Complete,
+    Recovered = Complete,
+    Unreadable = Failed,
 }

@@ -9,6 +9,18 @@ namespace LorreVex.Validation
         CompletedWithWarnings,
         PartialRecovery,
         Failed,
-        NotValidated
+        NotValidated,
+        /// <summary>The result needs a specialist's review.</summary>
+        Escalate,
+
+        // The other names the UI uses.
+        Success = RecoveryCompleted,
+        Pass = RecoveryCompleted,
+        Passed = RecoveryCompleted,
+        Warning = CompletedWithWarnings,
+        PartialSuccess = PartialRecovery,
+        PartiallyRecovered = PartialRecovery,
+        Fail = Failed,
+        Unverified = NotValidated,
     }
 }

@@ -27,4 +27,7 @@ public enum ComponentStatus
     Missing,
     Empty,
     Unknown,
+
+    // The name the export plan uses for a table it can recover.
+    Recovered = Healthy,
 }

@@ -67,4 +67,6 @@ public enum DeletedSource
     /// <summary>Stale bytes in file but the row was removed from the logical structure.</summary>
     FreeSpace,
     FreeSpaceCandidate = FreeSpace,
+    // The name the recovery runner uses for ghost records.
+    FrameArmHeader = GhostRecord,
 }

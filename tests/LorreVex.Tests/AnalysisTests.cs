@@ -92,12 +92,15 @@ public class AnalysisTests
         Assert.All(ReferenceEngine.Map(db, analysis, analysis.Catalog!), m => Assert.Equal(MappingConfidence.Certain, m.Confidence));
     }
 
+    /// <summary>A copy of crud.mdf whose sysschobjs and syscolpars pages are zeroed.</summary>
+    internal static string LostDefinitionsCopy() => DamagedCopy((db, _) => db.AllocationUnits
+        .Where(a => a < 1L << 56 && ((a >> 16) & 0xFFFFFFFF) is SystemObjectIds.SysSchObjs or SystemObjectIds.SysColPars)
+        .SelectMany(db.PagesOf), _ => { });
+
     [Fact]
     public void Lost_table_definitions_map_back_to_the_reference()
     {
-        string copy = DamagedCopy((db, _) => db.AllocationUnits
-            .Where(a => a < 1L << 56 && ((a >> 16) & 0xFFFFFFFF) is SystemObjectIds.SysSchObjs or SystemObjectIds.SysColPars)
-            .SelectMany(db.PagesOf), _ => { });
+        string copy = LostDefinitionsCopy();
         using var db = SqlDatabase.Open([copy]);
         var analysis = DatabaseAnalyzer.Analyze(db);
         using var reference = SqlDatabase.Open([TestData.File("crud.mdf")]);

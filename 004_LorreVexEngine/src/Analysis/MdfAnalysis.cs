@@ -15,8 +15,8 @@ public enum ComponentKind
     /// <summary>One system base table of the catalog, checked page by page on its own.</summary>
     SystemObject,
 
-    // The callers' other name for the same kind.
-    UserTable = Table,
+    // The command-line report's name for the objects whose data pages no catalog table owns.
+    UserTable = UnidentifiedObject,
 }
 
 public enum ComponentStatus

@@ -67,6 +67,7 @@ public enum DeletedSource
     /// <summary>Stale bytes in file but the row was removed from the logical structure.</summary>
     FreeSpace,
     FreeSpaceCandidate = FreeSpace,
-    // The name the recovery runner uses for ghost records.
-    FrameArmHeader = GhostRecord,
+    // The recovery runner's name for rows found by their record header in free space: the table
+    // reader already yields the ghost and deallocated rows.
+    FrameArmHeader = FreeSpace,
 }

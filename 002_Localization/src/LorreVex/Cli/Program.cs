@@ -319,7 +319,7 @@ public static class Program
                 // here.
                 var comparison = ReferenceEngine.Compare(analysis.Catalog!, referenceCatalog, analysis);
                 Console.WriteLine(Text115() +
-                    string.Join(Text93(), Enum.GetValues<CompareStatus>().Select(s => $"{CompareStatusText.Text(s)}{Text1()}{comparison.Count(s)}").Where(s => !s.EndsWith(Text179()))));
+                    string.Join(Text93(), Enum.GetValues<CompareStatus>().Distinct().Select(s => $"{CompareStatusText.Text(s)}{Text1()}{comparison.Count(s)}").Where(s => !s.EndsWith(Text179()))));
 
                 var mappings = ReferenceEngine.Map(db, analysis, referenceCatalog);
                 foreach (var level in mappings.GroupBy(m => m.Confidence).OrderBy(g => g.Key))

@@ -118,15 +118,16 @@ public class CliTests
     }
 
     [Theory]
-    [InlineData("plain.bak", "[dbo].[Employee]")]
-    [InlineData("compressed-ff.bak", "[dbo].")]
-    public void Backup_converts_to_a_data_file_the_report_reads(string backup, string table)
+    [InlineData("plain.bak", "[dbo].[Employee]", "[dbo].[__RefactorLog]")]
+    [InlineData("compressed-ff.bak", "[dbo].[Student]", "[dbo].[Stage]")]
+    public void Backup_converts_to_a_data_file_the_report_reads(string backup, string table, string other)
     {
         string mdf = Path.Combine(TestData.NewFolder(), "converted.mdf");
         Assert.Equal(0, Run(Text60(), TestData.File(backup), mdf).Code);
-        var (code, text) = Run(Text41(), mdf);
+        var (code, text) = Run(Text11(), mdf);
         Assert.Equal(0, code);
         Assert.Contains(table, text);
+        Assert.Contains(other, text);
     }
 
     [Fact]

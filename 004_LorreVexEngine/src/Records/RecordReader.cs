@@ -53,6 +53,8 @@ public enum ValueState : byte
     LockFlag = Missing,
     Unreadable = Undecodable,
     Pending = LobUnreadable,
+    Present = Ok,
+    Loaded = Ok,
 }
 
 /// <summary>Why the row is no longer visible in a live page.</summary>

@@ -9,7 +9,8 @@ public enum JobStatus
 {
     Queued, Analyzing, Recovering, Repairing, Validating, Completed,
     CompletedWithWarnings, PartialRecovery, Failed, Cancelled,
-    Running, Writing, Done, Succeeded, Unverified, DependencyFailed, ReceivingAndValidating
+    Running, Writing, Unverified, DependencyFailed, ReceivingAndValidating,
+    Done = Completed, Succeeded = Completed
 }
 public enum Recoverability { NotAssessed, Recoverable, PartiallyRecoverable, Unrecoverable }
 public enum Severity { Info, Warning, Error, High, Critical, Blocker }

@@ -29,6 +29,10 @@ public abstract class PageViewModel : ObservableObject, IRefreshable
         set => Set(ref status, value);
     }
 
+    /// <summary>Fills a format string with the current culture.</summary>
+    protected static string Fmt(string format, params object[] args) =>
+        string.Format(System.Globalization.CultureInfo.CurrentCulture, format, args);
+
     /// <summary>Hook for refreshing computed state when the page becomes current.</summary>
     public virtual void Refresh() { }
 

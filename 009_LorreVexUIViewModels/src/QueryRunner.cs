@@ -59,7 +59,7 @@ public static class QueryRunner
         var runner = query.Bind(columnNames, lobColumns, query.Limit < 0 ? Math.Min(defaultRows, maxRows) : maxRows);
 
         var stats = new TableReadStats();
-        var reader = new TableReader(database, allocation: null);
+        var reader = new TableReader(database, alloc: null);
         var more = true;
         foreach (var unit in table.AllocationUnits) {
             if (!more) {

@@ -11,6 +11,10 @@ public sealed class RelayCommand : ICommand
 
     public RelayCommand(Action<object?> run, Func<object?, bool>? can = null) { _run = run; _can = can; }
 
+    /// <summary>For a command that takes no parameter.</summary>
+    public RelayCommand(Action run, Func<bool>? can = null)
+        : this(_ => run(), can is null ? null : _ => can()) { }
+
     public event EventHandler? CanExecuteChanged;
 
     /// <summary>

@@ -14,6 +14,9 @@ public sealed record NavItem(string Key, string Title, string Glyph, string Grou
 /// </summary>
 public sealed class ShellViewModel : ObservableObject
 {
+    /// <summary>Page keys other pages navigate to.</summary>
+    public const string Export = "Export", HexPage = "Hex";
+
     private readonly Dictionary<string, object> pages;
     private object current;
     private string currentKey = "Home";

@@ -1,6 +1,6 @@
 using System.Text;
 
-namespace jm
+namespace TranslationSource.Industrial
 {
     [global::System.Runtime.InteropServices.StructLayout(global::System.Runtime.InteropServices.LayoutKind.Auto, CharSet = global::System.Runtime.InteropServices.CharSet.Auto)]
     internal partial class mk

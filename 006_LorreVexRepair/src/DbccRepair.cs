@@ -35,12 +35,12 @@ public static class DbccRepair {
 
     /// <summary>
     /// Pulls (objectId, indexId) out of CHECKDB's "Msg NNN, Level N, State N,
-    /// Server S, Line N, Object ID N, Index ID N, Partition ID P, ..." lines,
-    /// dropping index 0/1 (heap/clustered).
+    /// Line N ... Object ID N, index ID N, partition ID P, ..." lines (matched
+    /// case-insensitively), dropping index 0/1 (heap/clustered).
     /// </summary>
     public static List<(int ObjectId, int IndexId)> DamagedIndexes(IEnumerable<string> messages) =>
         messages
-            .Select(m => System.Text.RegularExpressions.Regex.Match(m, @"Object ID (\d+), Index ID (\d+)"))
+            .Select(m => System.Text.RegularExpressions.Regex.Match(m, @"Object ID (\d+), Index ID (\d+)", System.Text.RegularExpressions.RegexOptions.IgnoreCase))
             .Where(m => m.Success)
             .Select(m => (int.Parse(m.Groups[1].Value), int.Parse(m.Groups[2].Value)))
             .Where(x => x.Item2 > 1)
@@ -131,7 +131,7 @@ public static class DbccRepair {
             foreach (string table in res.RowsBefore.Keys.ToList()) {
                 try {
                     using SqlConnection conn = server.Open(databaseName);
-                    using SqlCommand cmd = new($"SELECT COUNT_BIG(*) FROM dbo.{SqlText.Quote(table)}", conn) { CommandTimeout = 0 };
+                    using SqlCommand cmd = new($"SELECT COUNT_BIG(*) FROM {string.Join(".", table.Split('.', 2).Select(SqlText.Quote))}", conn) { CommandTimeout = 0 };
                     res.RowsAfter[table] = Convert.ToInt64(cmd.ExecuteScalar());
                 } catch (SqlException ex) {
                     res.DbccAfter.Add($"Msg {ex.Number}, Level {ex.Class}, {table}: unable to recount rows: {ex.Message}");

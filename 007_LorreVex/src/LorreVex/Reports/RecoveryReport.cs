@@ -76,9 +76,9 @@ public static class RecoveryReport
             doc.Sections.Add(new ReportSection("Physical Page Validation",
                 new List<(string, string)>
                 {
-                    ("Good pages", result.Findings.Items.Count(f => f.Severity == Severity.Critical).ToString()),
-                    ("Bad pages (checksum)", result.Findings.Items.Count(f => f.Severity == Severity.Error).ToString()),
-                    ("Suspect pages",        result.Findings.Items.Count(f => f.Severity == Severity.Warning).ToString())
+                    ("Critical findings", result.Findings.Items.Count(f => f.Severity == Severity.Critical).ToString()),
+                    ("Errors", result.Findings.Items.Count(f => f.Severity == Severity.Error).ToString()),
+                    ("Warnings", result.Findings.Items.Count(f => f.Severity == Severity.Warning).ToString())
                 },
                 new[]
                 {
@@ -304,7 +304,7 @@ public static class RecoveryReport
                 // "Recovered" here means recovered by exporting emitted rows; the table-by-table
                 // comparison is the Compare Before/After section.
                 ("Tables discovered", (results.Count + (r.Plan?.ReferenceTablesWithoutData.Count ?? 0)).ToString()),
-                ("Corrupted tables", damagedTables.Count(d => d.Status == ComponentStatus.Ok && d.ChecksumErrorPages == 0).ToString()),
+                ("Corrupted tables", damagedTables.Count(d => d.Status is not (ComponentStatus.Ok or ComponentStatus.NotAllocated or ComponentStatus.Rebuilt) || d.ChecksumErrorPages > 0).ToString()),
                 ("Tables with data emitted", results.Count(t => t.Outcome is TableOutcome.Clean).ToString()),
                 ("Tables only partially emitted", results.Count(t => t.Outcome is TableOutcome.Partial).ToString()),
                 ("Tables with no emitted data", withoutData.ToString()),

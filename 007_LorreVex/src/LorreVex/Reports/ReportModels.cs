@@ -2,7 +2,9 @@ namespace LorreVex.Reports;
 
 public enum CellTone
 {
-    Normal, Good, Warn, Bad, Muted
+    Normal, Good, Warn, Bad, Muted,
+    /// <summary>The writers' name for an untoned cell.</summary>
+    Default = Normal
 }
 
 /// <summary>

@@ -59,7 +59,7 @@ public sealed class OpenDatabaseViewModel : PageViewModel
     {
         // Only a change of LastConvertedFile refreshes the output card and the open-output
         // command. A change to LastOutputFolder alone raises nothing here.
-        if (e.PropertyName != nameof(LorreVexSession.LastConvertedFile))
+        if (e.PropertyName != nameof(Session.LastConvertedFile))
         {
             return;
         }

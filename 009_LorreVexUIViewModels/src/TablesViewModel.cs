@@ -201,7 +201,7 @@ public sealed class TablesViewModel : PageViewModel
             // Field i goes to column i; with 4 columns, Confidence is index 4 and Evidence index
             // 5.
             for (int i = 0; i < columns.Count; i++)
-                row[i] = record.Row.States[i] == FieldState.Decoded ? SqlText.Display(record.Row.Values[i]) : record.Row.States[i].ToString();
+                row[i] = record.Row.States[i] == ValueState.Ok ? SqlText.Display(record.Row.Values[i]) : record.Row.States[i].ToString();
             row[preview.Columns.Count - 2] = record.Row.Confidence.ToString();
             row[preview.Columns.Count - 1] = record.Note;
             preview.Rows.Add(row);

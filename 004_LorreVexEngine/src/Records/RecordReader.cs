@@ -49,6 +49,7 @@ public enum ValueState : byte
 
     // The other names the readers and sinks use.
     None = Null,
+    Empty = Null,
     Unknown = Missing,
     LockFlag = Missing,
     Unreadable = Undecodable,

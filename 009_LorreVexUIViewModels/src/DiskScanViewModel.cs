@@ -641,7 +641,7 @@ public sealed class DiskScanViewModel : PageViewModel
         // FilePath are set.
         Session.DamagedFiles.Add(db.FilePath!);
         await Session.AnalyzeAsync();
-        Shell.Navigate("Analyse");
+        Shell.Navigate("Analyze");
     }
 
     /// <summary>Saves the selected database to a file the user picks.</summary>
@@ -695,7 +695,7 @@ public sealed class DiskScanViewModel : PageViewModel
             Session.DamagedFiles.Clear();
             Session.DamagedFiles.Add(target);
             await Session.AnalyzeAsync();
-            Shell.Navigate("Analyse");
+            Shell.Navigate("Analyze");
         }
     }
 

@@ -32,7 +32,7 @@ public sealed class RecoverViewModel : PageViewModel
         OpenFolderCommand = new RelayCommand(OpenFolder, () => Session.LastOutputFolder != null);
         Session.PropertyChanged += (_, e) =>
         {
-            if (e.PropertyName == nameof(Session.SqlServer)) { OpenFolderCommand.Refresh(); OnPropertyChanged(nameof(OutputFolderText)); }
+            if (e.PropertyName == nameof(Session.LastOutputFolder)) { OpenFolderCommand.Refresh(); OnPropertyChanged(nameof(OutputFolderText)); }
         };
         ReportCommand = new RelayCommand(() => Shell.Navigate(Wizard.Report));
     }

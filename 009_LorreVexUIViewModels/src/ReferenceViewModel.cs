@@ -165,9 +165,9 @@ public sealed class ReferenceViewModel : PageViewModel {
                 return;
             }
             if (Session.Case is not null) {
-                _ = await Session.AddEvidenceAsync(paths, false);
+                _ = await Session.AddEvidenceAsync(paths, true);
             } else {
-                Session.AddFilesWithoutCase(paths, false);
+                Session.AddFilesWithoutCase(paths, true);
             }
         });
 
@@ -221,7 +221,7 @@ public sealed class ReferenceViewModel : PageViewModel {
 
     private void UseForPlan() {
         Session.BuildPlan();
-        Shell.Navigate("Plan");
+        Shell.Navigate("Tables");
     }
 }
 

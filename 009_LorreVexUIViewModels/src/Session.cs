@@ -409,7 +409,7 @@ public sealed class Session : ObservableObject, IDisposable
     /// <summary>The folder the last output went into. Null until something has been written.</summary>
     public string? LastOutputFolder { get => lastOutputFolder; private set => Set(ref lastOutputFolder, value); }
     /// <summary>The output file of a conversion, once one has been written. Null until then.</summary>
-    public string? LastConvertedFile { get => lastConvertedFile; private set => lastConvertedFile = value; }
+    public string? LastConvertedFile { get => lastConvertedFile; private set => Set(ref lastConvertedFile, value); }
     /// <summary>Bytes across the nominated files that exist, for the licence size check.</summary>
     private long OriginalBytes()
     {

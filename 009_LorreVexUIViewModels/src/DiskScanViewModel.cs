@@ -120,10 +120,11 @@ public sealed class DiskScanViewModel : PageViewModel
                     if (drive.IsReady && (drive.DriveType == System.IO.DriveType.Fixed
                                           || drive.DriveType == System.IO.DriveType.Removable))
                     {
-                        // Name[..2] turns "C:\" into "C:". The size is in binary gigabytes, so
+                        // TrimEnd turns "C:\" into "C:"; a mount point such as "/" is shorter than
+                        // two characters and stays whole. The size is in binary gigabytes, so
                         // 500,107,862,016 bytes shows as "466 GB".
                         _drives.Add(
-                            $"{drive.Name[..2]}  {drive.VolumeLabel}  ({drive.TotalSize / 1_073_741_824.0:N0} GB, {drive.DriveFormat})");
+                            $"{drive.Name.TrimEnd('\\')}  {drive.VolumeLabel}  ({drive.TotalSize / 1_073_741_824.0:N0} GB, {drive.DriveFormat})");
                     }
                 }
                 catch (System.IO.IOException)

@@ -18,16 +18,16 @@ public sealed class PageAnalyzerViewModel : PageViewModel
         ShowCommand = new RelayCommand(() => GuardSync("Page", Show));
         // A page number that is not a number restarts at 0. PageNumber raises no change notice
         // itself, so it is raised here.
-        NextCommand = new RelayCommand(() => { PageNumber = (long.TryParse(PageNumber, out var n) ? n + 1 : 0).ToString(); OnPropertyChanged(nameof(PageNumber)); Show(); });
+        NextCommand = new RelayCommand(() => { PageNumber = (long.TryParse(PageNumber, out var n) ? n + 1 : 0).ToString(); OnPropertyChanged(nameof(PageNumber)); GuardSync("Page", Show); });
         // Stepping back never goes below page 0.
-        PrevCommand = new RelayCommand(() => { PageNumber = Math.Max(0L, long.TryParse(PageNumber, out var n) ? n - 1 : 0).ToString(); OnPropertyChanged(nameof(PageNumber)); Show(); });
+        PrevCommand = new RelayCommand(() => { PageNumber = Math.Max(0L, long.TryParse(PageNumber, out var n) ? n - 1 : 0).ToString(); OnPropertyChanged(nameof(PageNumber)); GuardSync("Page", Show); });
         HexCommand = new RelayCommand(() => {
             var hex = Shell.Page<HexViewModel>(ShellViewModel.HexPage);
             // The file offset is the page number times 8192, so page 3 starts at 24576.
             hex.Offset = ((long.TryParse(PageNumber, out var pn) ? pn : 0) * PageSize).ToString();
             hex.FileId = FileId;
             Shell.Navigate(ShellViewModel.HexPage);
-            hex.Load();
+            hex.LoadCommand.Execute(null);
         });
     }
 

@@ -8,21 +8,16 @@ using Xunit;
 
 namespace LorreVex.Tests;
 
+// LORREVEX_DATA_DIR (the lab key's folder) is process-wide: tests that set it share one collection.
+[Collection("Lab key")]
 public class DiskScanTests
 {
     [Fact]
     public void Image_with_crud_in_two_runs_out_of_order_is_found_as_one_file_and_extracted()
     {
         var crud = File.ReadAllBytes(TestData.File("crud.mdf"));
-        var disk = new byte[crud.Length + 3 * 1024 * 1024];
-        new Random(7).NextBytes(disk);
-        const int split = 200 * 8192;
-        // Pages 200 on first, pages 0-199 near the end; both at 512-byte, not 8 KiB, boundaries.
-        crud.AsSpan(split).CopyTo(disk.AsSpan(512 * 1001));
-        crud.AsSpan(0, split).CopyTo(disk.AsSpan(disk.Length - split - 512 * 37));
         var folder = TestData.NewFolder();
-        var image = Path.Combine(folder, "disk.img");
-        File.WriteAllBytes(image, disk);
+        var image = CrudDiskImage(folder);
         var output = Path.Combine(folder, "found.mdf");
 
         var (source, length, _) = DiskScanner.OpenSource(image);
@@ -51,6 +46,21 @@ public class DiskScanTests
 
         Assert.Equal(4, Rows("Employee"));
         Assert.Equal(8, Rows("tblDept"));
+    }
+
+    /// <summary>disk.img in <paramref name="folder"/>: random bytes with crud.mdf in two runs, out of order.</summary>
+    internal static string CrudDiskImage(string folder)
+    {
+        var crud = File.ReadAllBytes(TestData.File("crud.mdf"));
+        var disk = new byte[crud.Length + 3 * 1024 * 1024];
+        new Random(7).NextBytes(disk);
+        const int split = 200 * 8192;
+        // Pages 200 on first, pages 0-199 near the end; both at 512-byte, not 8 KiB, boundaries.
+        crud.AsSpan(split).CopyTo(disk.AsSpan(512 * 1001));
+        crud.AsSpan(0, split).CopyTo(disk.AsSpan(disk.Length - split - 512 * 37));
+        var image = Path.Combine(folder, "disk.img");
+        File.WriteAllBytes(image, disk);
+        return image;
     }
 
     [Fact]

@@ -156,8 +156,8 @@ public sealed class QueryViewModel : PageViewModel
         {
             var group = obj.Kind switch
             {
-                "CREATE PROCEDURE" => "Routines",
-                "CREATE VIEW" => "Views",
+                "SQL_STORED_PROCEDURE" => "Routines",
+                "SQL_VIEW" => "Views",
                 "CREATE DEFAULT" => "Defaults",
                 "OTHER" => "Other objects",
                 _ when obj.Kind.Contains("HISTORY", StringComparison.OrdinalIgnoreCase) => "History",

@@ -146,7 +146,7 @@ public sealed class ReferenceViewModel : PageViewModel {
         Counts = Session.Comparison is null
             ? Naming.Unknown
             : string.Join(SceneGlyph.MiddotSep,
-                Enum.GetValues<CompareStatus>().Where(x => Session.Comparison.Count(x) > 0)
+                Enum.GetValues<CompareStatus>().Distinct().Where(x => Session.Comparison.Count(x) > 0)
                     .Select(x => $"{CompareStatusText.Text(x)} {Session.Comparison.Count(x)}"));
         // The Counts setter raises no change notification, so it is raised here.
         OnPropertyChanged(nameof(Counts));

@@ -151,7 +151,7 @@ public static class RecoveryReport
         // status with no tables leaves no row.
         if (comp is not null)
             doc.Sections.Add(new ReportSection("Reference Comparison",
-                Enum.GetValues<CompareStatus>().Where(s => comp.Count(s) > 0)
+                Enum.GetValues<CompareStatus>().Distinct().Where(s => comp.Count(s) > 0)
                     .Select(s => (CompareStatusText.Text(s), comp.Count(s).ToString())).ToList(),
                 new[]
                 {

@@ -89,7 +89,7 @@ public class DesktopDiskTests
     /// <summary>A shell whose Scan page has scanned crud's disk image; the scan cache goes to <paramref name="folder"/>.</summary>
     private static async Task<(ShellViewModel, Session, HeadlessUi, DiskScanViewModel)> Scanned(string folder)
     {
-        Environment.SetEnvironmentVariable("SQLTONIC_SCAN_CACHE_DIR", folder);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", folder);
         var (shell, session, ui) = HeadlessUi.NewShell();
         shell.Navigate("Scan");
         var page = (DiskScanViewModel)shell.Current;
@@ -131,7 +131,7 @@ public class DesktopDiskTests
         }
         finally
         {
-            Environment.SetEnvironmentVariable("SQLTONIC_SCAN_CACHE_DIR", null);
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", null);
         }
     }
 
@@ -181,7 +181,7 @@ public class DesktopDiskTests
         finally
         {
             Environment.SetEnvironmentVariable("LORREVEX_DATA_DIR", null);
-            Environment.SetEnvironmentVariable("SQLTONIC_SCAN_CACHE_DIR", null);
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", null);
         }
     }
 }

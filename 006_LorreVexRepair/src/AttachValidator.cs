@@ -49,7 +49,7 @@ public static class AttachValidator
     /// </summary>
     private static bool Exists(SqlServerTarget server, string path)
     {
-        try { return Convert.ToInt32(server.Scalar("SELECT COUNT(*) FROM sys.master_files WHERE physical_name = N'" + path.Replace("'", "''") + "'", "master")) > 0; }
+        try { return Convert.ToInt32(server.Scalar("SELECT COUNT(*) FROM sys.dm_io_virtual_file_stats(DB_ID(N'master'), 0) WHERE physical_name = N'" + path.Replace("'", "''") + "'", "master")) > 0; }
         catch (SqlException) { return true; } // could not check: err on the side of refusing
     }
 

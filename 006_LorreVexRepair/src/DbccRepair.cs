@@ -131,7 +131,7 @@ public static class DbccRepair {
             foreach (string table in res.RowsBefore.Keys.ToList()) {
                 try {
                     using SqlConnection conn = server.Open(databaseName);
-                    using SqlCommand cmd = new($"SELECT COUNT_BIG(*) FROM {string.Join(".", table.Split('.', 2).Select(SqlText.Quote))}", conn) { CommandTimeout = 0 };
+                    using SqlCommand cmd = new($"SELECT COUNT_BIG(*) FROM dbo.{SqlText.Quote(table)}", conn) { CommandTimeout = 0 };
                     res.RowsAfter[table] = Convert.ToInt64(cmd.ExecuteScalar());
                 } catch (SqlException ex) {
                     res.DbccAfter.Add($"Msg {ex.Number}, Level {ex.Class}, {table}: unable to recount rows: {ex.Message}");

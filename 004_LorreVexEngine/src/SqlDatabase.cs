@@ -177,6 +177,10 @@ namespace LorreVex.Engine
             // Per-thread results merged at the end — no lock per page, and no reading a page twice.
             ConcurrentDictionary<int, long> pfsWhenUnassigned = new();
             ConcurrentDictionary<long, ConcurrentBag<long>> field = new();
+            // The allocation unit each page's own header names, read once here; and the PFS maps,
+            // applied to them once every page has been read.
+            long[] units = new long[n];
+            ConcurrentBag<(long Start, byte[] Pfs)> pfsMaps = new();
 
             const int Span = 1024;
             // Rounds up. With n = 2500 this gives 3 chunks, the last holding 452 pages.
@@ -221,6 +225,7 @@ namespace LorreVex.Engine
 
                     file.States[page] = (byte)state;
                     file.Types[page] = buf[Page.TypeOffset];
+                    units[page] = PageAllocation.AllocationId(buf);
 
                     // A PFS page at the start of each interval maps the pages of its interval (page 1 maps from page 0).
                     if ((state is PageState.Type1 or PageState.Type2) && (page == 1 || page % Pfs.Interval == 0))
@@ -246,18 +251,7 @@ namespace LorreVex.Engine
                         {
                             byte[] pfs = new byte[span];
                             Pfs.ParseInto(file.Source, page, true, pfs);
-
-                            for (int i = 0; i < span; i++)
-                            {
-                                // Pages the PFS does not mark allocated are left out of the map.
-                                if ((pfs[i] & Pfs.AllocatedMask) == 0)
-                                {
-                                    continue;
-                                }
-
-                                long auid = PageAllocation.AllocationId(file.Source, start + i);
-                                field.GetOrAdd(auid, static _ => new ConcurrentBag<long>()).Add(start + i);
-                            }
+                            pfsMaps.Add((start, pfs));
                         }
                     }
 
@@ -276,6 +270,20 @@ namespace LorreVex.Engine
 
                 progress?.Report(new WorkProgress(Strings.ScanningPrefix() + file.Name, Interlocked.Read(ref baseDone), grandTotal));
             });
+
+            foreach (var (start, pfs) in pfsMaps)
+            {
+                for (int i = 0; i < pfs.Length; i++)
+                {
+                    // Pages the PFS does not mark allocated are left out of the map.
+                    if ((pfs[i] & Pfs.AllocatedMask) == 0)
+                    {
+                        continue;
+                    }
+
+                    field.GetOrAdd(units[start + i], static _ => new ConcurrentBag<long>()).Add(start + i);
+                }
+            }
 
             // Carries this file's progress into the running total for the next file.
             done = baseDone;

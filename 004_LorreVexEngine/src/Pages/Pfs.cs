@@ -50,10 +50,6 @@ public readonly struct PageAllocation
         return v.State == PageState.Damaged && v.Entropy >= 7.2 ? PageState.EncryptedLooking : v.State;
     }
 
-    /// <summary>The allocation unit a page belongs to, as its own header names it; 0 when it cannot be read.</summary>
-    public static long AllocationId(IPageSource source, long page)
-    {
-        Span<byte> buf = stackalloc byte[Page.Size];
-        return source.TryReadPage(page, buf) ? PageHeader.Parse(buf).AllocationUnitId : 0;
-    }
+    /// <summary>The allocation unit a page belongs to, as its own header names it.</summary>
+    public static long AllocationId(ReadOnlySpan<byte> page) => PageHeader.Parse(page).AllocationUnitId;
 }

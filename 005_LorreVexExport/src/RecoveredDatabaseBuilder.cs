@@ -136,8 +136,8 @@ public sealed class RecoveredDatabaseBuilder : IRowSink
         var t = item.Definition;
         try
         {
-            Run("IF SCHEMA_ID(@schema) IS NULL EXEC (N'CREATE SCHEMA ' + QUOTENAME(@schema));", ("@schema", t.Schema));
-            Run(SqlText.CreateTable(t, includeIndexes: true, createIfMissing: true));
+            Run("DECLARE @s nvarchar(300) = N'CREATE SCHEMA ' + QUOTENAME(@schema); IF SCHEMA_ID(@schema) IS NULL EXEC (@s);", ("@schema", t.Schema));
+            Run("IF OBJECT_ID(@table, N'U') IS NULL\nBEGIN\n" + SqlText.CreateTable(t, includeIndexes: true) + "END", ("@table", SqlText.Name(t)));
             _table = new LoadTable(item);
         }
         catch (SqlException ex)
@@ -294,11 +294,15 @@ public sealed class RecoveredDatabaseBuilder : IRowSink
         catch (SqlException ex) { Problems.Add("Indexes not rebuilt: " + ex.Message); }
     }
 
-    /// <summary>Attaches the database's files again under its name, unless it is attached already.</summary>
+    /// <summary>Attaches the database's files again under its name, unless it is attached already, and leaves it multi-user.</summary>
     public void Attach()
     {
-        if (Exists()) return;
-        _log?.Info("rebuild", SqlServerTools.Attach(_server, DataFile, LogFile.Length > 0 ? LogFile : null, DatabaseName));
+        if (!Exists()) _log?.Info("rebuild", SqlServerTools.Attach(_server, DataFile, LogFile.Length > 0 ? LogFile : null, DatabaseName));
+        // The validator sets the database single-user before it detaches it, and the files keep that setting.
+        using var connection = _server.Open("master");
+        using var command = new SqlCommand("DECLARE @sql nvarchar(400) = N'ALTER DATABASE ' + QUOTENAME(@name) + N' SET MULTI_USER;'; EXEC (@sql);", connection) { CommandTimeout = 600 };
+        command.Parameters.Add("@name", SqlDbType.NVarChar, 128).Value = DatabaseName;
+        command.ExecuteNonQuery();
     }
 
     /// <summary>Writes a full backup of the database and returns its path: in <paramref name="folder"/>, or the instance's default backup folder.</summary>

@@ -673,6 +673,7 @@ public sealed class Session : ObservableObject, IDisposable
     {
         FinalStatus.Success        => JobStatus.Succeeded,
         FinalStatus.PartialSuccess => JobStatus.CompletedWithWarnings,
+        FinalStatus.CompletedWithWarnings => JobStatus.CompletedWithWarnings,
         FinalStatus.Unverified     => JobStatus.Unverified,
         _                          => JobStatus.Failed,
     };
@@ -1216,8 +1217,8 @@ public sealed class Session : ObservableObject, IDisposable
                     done, total)),
                 token);
             Log.Info("Recovery", j.Message);
-            // As with attach, the status hangs on this exact phrase in the returned message.
-            return j.Message.Contains("could not be rebuilt", StringComparison.Ordinal)
+            // The status hangs on the phrase ReindexAll writes before its list of failures ("N failed:").
+            return j.Message.Contains(" failed:", StringComparison.Ordinal)
                 ? JobStatus.CompletedWithWarnings : JobStatus.Succeeded;
         });
     }

@@ -13,17 +13,10 @@ namespace LorreVex.Tests;
 /// <summary>The recovery plan, the recovery run and the file sinks, on crud.mdf.</summary>
 public class ExportTests
 {
-    /// <summary>The analysis the plan needs, built by hand until the analyzer lands.</summary>
-    private static AnalysisResult Analyze(SqlDatabase db)
-    {
-        db.Scan();
-        return new AnalysisResult { Database = db, Catalog = CatalogReader.Read(db) };
-    }
-
     private static (SqlDatabase Db, RecoveryPlan Plan, AnalysisResult Analysis) Plan()
     {
         var db = SqlDatabase.Open([TestData.File("crud.mdf")]);
-        var analysis = Analyze(db);
+        var analysis = DatabaseAnalyzer.Analyze(db);
         return (db, RecoveryPlan.Build(analysis, null, null), analysis);
     }
 

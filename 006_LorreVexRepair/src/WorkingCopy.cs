@@ -1,4 +1,3 @@
-using System.Security.Cryptography;
 using LorreVex.Core;
 using LorreVex.Core.Safety;
 
@@ -39,8 +38,7 @@ public sealed class WorkingCopy
             // not collide in one folder.
             var dest = PathSafety.UniquePath(Path.Combine(folder, Path.GetFileName(original)));
             var srcHash = CopyHashing(original, dest, progress, ct);
-            string dstHash;
-            using (var stream = new FileStream(dest, FileMode.Open, FileAccess.Read, FileShare.Read, 1 << 20)) dstHash = Convert.ToHexString(SHA256.HashData(stream));
+            var dstHash = FileHashing.Sha256(dest);
             if (new FileInfo(dest).Length > 0 && srcHash != dstHash) throw new IOException($"작업본 해시 불일치: {Path.GetFileName(original)}");
             copy.Files.Add(dest);
             log?.Info("정비", $"작업본 생성·해시 대조 {Path.GetFileName(original)} → {dest} sha256={srcHash}");
@@ -64,19 +62,7 @@ public sealed class WorkingCopy
         using var src = new FileStream(original, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, 1 << 20);
         // CreateNew fails if the file already exists, so a copy never overwrites an existing file.
         using var dst = new FileStream(dest, FileMode.CreateNew, FileAccess.Write, FileShare.None, 1 << 20);
-        using var hasher = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
-        var buffer = new byte[4 << 20];
-        long done = 0, total = src.Length;
-        int read;
-        while ((read = src.Read(buffer)) > 0)
-        {
-            ct.ThrowIfCancellationRequested();
-            hasher.AppendData(buffer, 0, read);
-            dst.Write(buffer, 0, read);
-            done += read;
-            progress?.Report(new WorkProgress($"작업본 생성 중… {Path.GetFileName(original)}", done, total));
-        }
-        return Convert.ToHexString(hasher.GetHashAndReset());
+        return FileHashing.CopyAndHash(src, dst, $"작업본 생성 중… {Path.GetFileName(original)}", progress, ct);
     }
 
     /// <summary>

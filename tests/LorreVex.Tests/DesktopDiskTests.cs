@@ -11,18 +11,10 @@ namespace LorreVex.Tests;
 [Collection("Lab key")]
 public class DesktopDiskTests
 {
-    private static async Task<(ShellViewModel Shell, Session Session, HeadlessUi Ui)> Analysed(string file)
-    {
-        var (shell, session, ui) = HeadlessUi.NewShell();
-        session.AddFilesWithoutCase([file], false);
-        await session.AnalyzeAsync();
-        return (shell, session, ui);
-    }
-
     [Fact]
     public async Task Page_map_shows_a_pages_header_slots_and_pfs_coverage_and_jumps_to_hex()
     {
-        var (shell, _, ui) = await Analysed(TestData.File("crud.mdf"));
+        var (shell, _, ui) = await HeadlessUi.Analysed(TestData.File("crud.mdf"));
         shell.Navigate("Pages");
         var page = (PageAnalyzerViewModel)shell.Current;
         page.PageNumber = "278";
@@ -56,7 +48,7 @@ public class DesktopDiskTests
     public async Task Hex_view_finds_text_and_saves_a_region_away_from_the_evidence()
     {
         var evidence = TestData.Copy("crud.mdf");
-        var (shell, _, ui) = await Analysed(evidence);
+        var (shell, _, ui) = await HeadlessUi.Analysed(evidence);
         shell.Navigate("Hex");
         var hex = (HexViewModel)shell.Current;
         hex.SearchText = "Chandradev";

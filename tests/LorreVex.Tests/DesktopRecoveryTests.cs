@@ -15,11 +15,9 @@ public class DesktopRecoveryTests
     /// <summary>A shell whose session has analysed <paramref name="file"/>, showing page <paramref name="key"/>.</summary>
     private static async Task<(ShellViewModel Shell, Session Session, HeadlessUi Ui)> Analysed(string file, string key)
     {
-        var (shell, session, ui) = HeadlessUi.NewShell();
-        session.AddFilesWithoutCase([file], false);
-        await session.AnalyzeAsync();
-        shell.Navigate(key);
-        return (shell, session, ui);
+        var analysed = await HeadlessUi.Analysed(file);
+        analysed.Shell.Navigate(key);
+        return analysed;
     }
 
     private static string[] Row(System.Data.DataTable t, int i, int n) => t.Rows[i].ItemArray.Take(n).Select(v => (string)v!).ToArray();

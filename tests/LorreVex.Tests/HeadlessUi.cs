@@ -32,4 +32,13 @@ internal sealed class HeadlessUi : IUiServices
         var session = new Session(ui, new LicenseManager(Path.Combine(home, "licence")), settings);
         return (new ShellViewModel(session), session, ui);
     }
+
+    /// <summary>A new shell whose session has analysed <paramref name="file"/>.</summary>
+    public static async Task<(ShellViewModel Shell, Session Session, HeadlessUi Ui)> Analysed(string file)
+    {
+        var (shell, session, ui) = NewShell();
+        session.AddFilesWithoutCase([file], false);
+        await session.AnalyzeAsync();
+        return (shell, session, ui);
+    }
 }

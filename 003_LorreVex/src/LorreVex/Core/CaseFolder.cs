@@ -1,5 +1,5 @@
-using System.Security.Cryptography;
 using System.Text.Json;
+using LorreVex.Core.Safety;
 
 namespace LorreVex.Core;
 
@@ -76,21 +76,14 @@ public sealed class CaseFolder
     public EvidenceFile AddEvidence(string source, bool reference, bool copyIntoCase,
         IProgress<WorkProgress>? progress, CancellationToken ct)
     {
-        string? target = null;
-        if (copyIntoCase)
-        {
-            string name = Path.GetFileNameWithoutExtension(source), ext = Path.GetExtension(source);
-            target = Path.Combine(Evidence, name + ext);
-            for (int n = 2; File.Exists(target); n++)
-                target = Path.Combine(Evidence, $"{name} ({n}){ext}");
-        }
+        string? target = copyIntoCase ? PathSafety.UniquePath(Path.Combine(Evidence, Path.GetFileName(source))) : null;
         string hash;
         using (var input = new FileStream(source, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
         {
             var output = target is null ? null : new FileStream(target, FileMode.CreateNew, FileAccess.Write);
             try
             {
-                hash = CopyAndHash(input, output, Path.GetFileName(source), progress, ct);
+                hash = FileHashing.CopyAndHash(input, output, Path.GetFileName(source), progress, ct);
                 output?.Dispose();
             }
             catch
@@ -107,22 +100,5 @@ public sealed class CaseFolder
         Log.Info("Evidence", $"{(reference ? "Reference" : "Damaged")} file {record.SourcePath}"
             + (target is null ? " (used in place)" : " copied to " + target) + $"; SHA-256 {hash}.");
         return record;
-    }
-
-    private static string CopyAndHash(Stream input, Stream? output, string name, IProgress<WorkProgress>? progress, CancellationToken ct)
-    {
-        using var sha = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
-        var buffer = new byte[1 << 20];
-        long done = 0, total = input.Length;
-        int read;
-        while ((read = input.Read(buffer, 0, buffer.Length)) > 0)
-        {
-            ct.ThrowIfCancellationRequested();
-            sha.AppendData(buffer, 0, read);
-            output?.Write(buffer, 0, read);
-            done += read;
-            progress?.Report(new WorkProgress(name, done, total));
-        }
-        return Convert.ToHexString(sha.GetHashAndReset());
     }
 }

@@ -21,9 +21,9 @@ public static class ObjectPlanner
                 // Included columns are left out, and an index with no resolvable key column adds
                 // no clause.
                 var cols = string.Join(", ", index.Columns.Where(c => !c.IsIncluded).Select(c => table.Columns.FirstOrDefault(x => x.ColumnId == c.ColumnId)?.Name).Where(x => x != null).Select(SqlText.Quote));
-                if (cols.Length > 0) columns.Add("    " + (index.IsPrimaryKey ? "PRIMARY KEY" : "INDEX") + " (" + cols + ")");
+                if (cols.Length > 0) columns.Add("    " + (index.IsPrimaryKey ? "PRIMARY KEY" : "INDEX " + SqlText.Quote(index.Name)) + " (" + cols + ")");
             }
-            output.Add(new PlannedObject(table.FullName, "recovered table definition", "CREATE TABLE " + SqlText.Name(table) + " (" + string.Join(", ", columns) + ");", source, 5));
+            output.Add(new PlannedObject(table.FullName, "recovered table definition", "CREATE TYPE " + SqlText.Name(table) + " AS TABLE (" + string.Join(", ", columns) + ");", source, 5));
         }
         foreach (var module in catalog.Modules)
         {
@@ -42,9 +42,9 @@ public static class ObjectPlanner
                 output.Add(new PlannedObject(table.FullName + "." + module.Name, module.TypeText, sql, source, module.Type == "D" ? 10 : 11));
                 continue;
             }
-            // An FN module whose ParentObjectId is zero or more but not among the mapped tables is
-            // noted and skipped, not emitted as a standalone function.
-            if (module.Type == "FN" && module.ParentObjectId >= 0 && !byId.ContainsKey(module.ParentObjectId)) { notes.Add(module.Name + ": recovered definition is an index/column property."); continue; }
+            // An FN module with a parent (ParentObjectId above zero) that is not among the mapped
+            // tables is noted and skipped; a standalone function (parent zero) is emitted.
+            if (module.Type == "FN" && module.ParentObjectId > 0 && !byId.ContainsKey(module.ParentObjectId)) { notes.Add(module.Name + ": recovered definition is an index/column property."); continue; }
             var order = module.Type is "V" or "VF" or "IS" ? 30 : module.Type is "TR" ? 31 : module.Type is "TF" ? 32 : module.Type is "FN" ? 33 : 34;
             output.Add(new PlannedObject("[" + module.Schema + "].[" + module.Name + "]", module.TypeText, definition, source, order));
         }

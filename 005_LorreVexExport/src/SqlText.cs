@@ -181,7 +181,7 @@ public static class SqlText
             case DateTime d:
                 return t switch
                 {
-                    SqlTypeId.Date => $"'{d:yyyy-MM-dd}'",
+                    SqlTypeId.Date => "'" + d.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) + "'",
                     SqlTypeId.SmallDateTime or SqlTypeId.DateTime =>
                         "'" + d.ToString("yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture) + "'",
                     _ => "'" + d.ToString("yyyy-MM-dd HH:mm:ss.fffffff", CultureInfo.InvariantCulture) + "'"

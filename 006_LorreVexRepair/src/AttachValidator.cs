@@ -49,7 +49,14 @@ public static class AttachValidator
     /// </summary>
     private static bool Exists(SqlServerTarget server, string path)
     {
-        try { return Convert.ToInt32(server.Scalar("SELECT COUNT(*) FROM sys.dm_io_virtual_file_stats(DB_ID(N'master'), 0) WHERE physical_name = N'" + path.Replace("'", "''") + "'", "master")) > 0; }
+        try
+        {
+            // sys.master_files lists the physical name of every file of every database on the server.
+            using SqlConnection conn = server.Open("master");
+            using var cmd = new SqlCommand("SELECT COUNT(*) FROM sys.master_files WHERE physical_name = @path", conn);
+            cmd.Parameters.AddWithValue("@path", path);
+            return Convert.ToInt32(cmd.ExecuteScalar()) > 0;
+        }
         catch (SqlException) { return true; } // could not check: err on the side of refusing
     }
 

@@ -130,8 +130,10 @@ public static class DbccRepair {
             // afterwards gets no RowsAfter entry and its error goes to DbccAfter.
             foreach (string table in res.RowsBefore.Keys.ToList()) {
                 try {
+                    // The key is the schema and table name joined by a dot, as the attach counted them.
+                    int dot = table.IndexOf('.');
                     using SqlConnection conn = server.Open(databaseName);
-                    using SqlCommand cmd = new($"SELECT COUNT_BIG(*) FROM dbo.{SqlText.Quote(table)}", conn) { CommandTimeout = 0 };
+                    using SqlCommand cmd = new($"SELECT COUNT_BIG(*) FROM {SqlText.Quote(table[..dot])}.{SqlText.Quote(table[(dot + 1)..])}", conn) { CommandTimeout = 0 };
                     res.RowsAfter[table] = Convert.ToInt64(cmd.ExecuteScalar());
                 } catch (SqlException ex) {
                     res.DbccAfter.Add($"Msg {ex.Number}, Level {ex.Class}, {table}: unable to recount rows: {ex.Message}");

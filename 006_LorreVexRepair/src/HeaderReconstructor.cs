@@ -163,7 +163,11 @@ public static class HeaderReconstructor
             BinaryPrimitives.WriteUInt32LittleEndian(p.AsSpan(O_SYSIDXREF), (uint)sysIdx.Page);
             BinaryPrimitives.WriteUInt16LittleEndian(p.AsSpan(O_SYSIDXREF + 4), (ushort)sysIdx.FileId);
         }
-        else r.Warnings.Add("No pude localizar sys.sysindexes íntegra en el fichero primario: sys_idx_start queda puesto a cero y el engine puede caer a reparaciones de índices en sucesivos reinicios.");
+        else
+        {
+            p.AsSpan(O_SYSIDXREF, 6).Clear();
+            r.Warnings.Add("No pude localizar sys.sysindexes íntegra en el fichero primario: sys_idx_start queda puesto a cero y el engine puede caer a reparaciones de índices en sucesivos reinicios.");
+        }
 
         r.Fields.Add(new FieldProposal("sys_idx_start", Describe(currentHeader, static b => b.FirstSysIndexes), sysIdxProp?.ToString() ?? "?",
             reference.FirstSysIndexes?.ToString() ?? "?", sysIdxProp?.ToString() ?? "?", ValueOrigin.DamagedDatabase,
@@ -221,9 +225,6 @@ public static class HeaderReconstructor
         var reference = FileHeader.Parse(referenceFileHeaderPage) ?? throw new ArgumentException("La página de referencia no es un File Header válido.");
         // The record is taken from slot 0 of the reference page.
         var refRecord = RecordReader.TryParse(referenceFileHeaderPage, SlotArray.Offset(referenceFileHeaderPage, 0))!;
-        var refVars = new List<byte[]>();
-        for (var c = 0; c < refRecord.VarCount; c++) refVars.Add(refRecord.VarColumn(referenceFileHeaderPage, c).ToArray());
-
         FileHeader? current = FileHeader.Parse(original);
         var fileId = file.FileId;
         var sizePages = (uint)file.PageCount;
@@ -234,6 +235,17 @@ public static class HeaderReconstructor
 
         // Si el File Header original es ilegible, manda el nombre lógico del catálogo.
         if (!string.IsNullOrEmpty(catalogEntry?.LogicalName) && current is null) logicalName = catalogEntry!.LogicalName!;
+
+        // Los GUIDs de la plantilla se sustituyen por los del fichero en toda la página.
+        var page = (byte[])referenceFileHeaderPage.Clone();
+        // GUIDs are only replaced from offset 96 onward. The 96-byte page header is left
+        // untouched.
+        SwapGuids(page, reference.BindingId, binding);
+        SwapGuids(page, reference.FileIdGuid, fileGuid);
+        // The variable columns are read from the swapped page, so template GUIDs in any of them are
+        // replaced as well.
+        var refVars = new List<byte[]>();
+        for (var c = 0; c < refRecord.VarCount; c++) refVars.Add(refRecord.VarColumn(page, c).ToArray());
 
         // These indices assume the reference record has at least 28 variable columns, or the
         // assignment throws. Each column is written in its little-endian on-disk width: file id as
@@ -247,15 +259,8 @@ public static class HeaderReconstructor
         refVars[23] = fileGuid.ToByteArray();
         refVars[27] = Encoding.Unicode.GetBytes(logicalName);
 
-        // Los GUIDs de la plantilla se sustituyen por los del fichero en toda la página.
-        var page = (byte[])referenceFileHeaderPage.Clone();
-        // GUIDs are only replaced from offset 96 onward. The 96-byte page header is left
-        // untouched.
-        SwapGuids(page, reference.BindingId, binding);
-        SwapGuids(page, reference.FileIdGuid, fileGuid);
-
         // El registro se reconstruye entero con los valores nuevos.
-        var body = RebuildRecord(referenceFileHeaderPage, refRecord, refVars);
+        var body = RebuildRecord(page, refRecord, refVars);
         // The record starts after the 96-byte header and must leave the last 2 bytes free for the
         // single slot-array entry.
         if (96 + body.Length > 8192 - 2) throw new InvalidOperationException("El File Header no cabe en una página.");
@@ -289,7 +294,7 @@ public static class HeaderReconstructor
             "Origen indicado en la propuesta.", "Corresponde al tamaño físico real del .ndf reparado."));
         r.Fields.Add(new FieldProposal("LogicalName (col 27)", current?.LogicalName ?? "?", "?",
             reference.LogicalName ?? "?", logicalName, ValueOrigin.Engineer, "Origen indicado en la propuesta.", "Coincide con el nombre lógico del File Header."));
-        r.Fields.Add(new FieldProposal("BindingId (col 0)", current?.BindingId.ToString() ?? "?", "?", reference.BindingId.ToString(), binding.ToString(), current is not null ? ValueOrigin.DamagedDatabase : ValueOrigin.Generated,
+        r.Fields.Add(new FieldProposal("BindingId (col 0)", current?.BindingId.ToString() ?? "?", "?", reference.BindingId.ToString(), binding.ToString(), binding == current?.BindingId ? ValueOrigin.DamagedDatabase : ValueOrigin.Generated,
             "Origen indicado en la propuesta.", "Se conserva el del original si es legible; si no, se genera uno nuevo."));
 
         r.Fields.Add(new FieldProposal("FileIdGuid (col 23)", current?.FileIdGuid.ToString() ?? "?", catalogEntry is not null ? $"{catalogEntry.FileGuid} (de catálogo)" : "?",

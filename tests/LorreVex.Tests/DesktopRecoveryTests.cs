@@ -119,6 +119,14 @@ public class DesktopRecoveryTests
         Assert.Empty(ui.Errors);
         Assert.Equal(["Chandradev", "33"], Row(page.Result!, 0, 2));
         Assert.Equal(1, page.Result!.Rows.Count);
+        // A position in ORDER BY names a column of *; a truth value shows as 1 or 0.
+        page.Sql = "SELECT * FROM dbo.Employee ORDER BY 1 DESC";
+        await page.ExecuteCommand.ExecuteAsync();
+        Assert.Equal(["1068", "Prashant Kripan"], Row(page.Result!, 0, 2));
+        page.Sql = "SELECT Emp_Name, Emp_Age IS NULL FROM dbo.Employee";
+        await page.ExecuteCommand.ExecuteAsync();
+        Assert.Empty(ui.Errors);
+        Assert.Equal(["Chandradev", "0"], Row(page.Result!, 0, 2));
         page.SaveCommand.Execute(null);
         Assert.Equal(["Elevation needed: " + LicenseManager.Explain(Feature.Export)], ui.Messages);
     }

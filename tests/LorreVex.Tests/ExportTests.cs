@@ -97,6 +97,31 @@ public class ExportTests
     }
 
     [Fact]
+    public void Table_types_and_standalone_functions_are_planned_as_their_own_objects()
+    {
+        var catalog = new DatabaseCatalog();
+        var type = new SqlTable { ObjectId = 5, Schema = "dbo", Name = "IdList", Columns = [new SqlColumn { ColumnId = 1, Name = "Id", TypeId = SqlTypeId.Int }] };
+        type.Indexes.Add(new SqlIndex(5, 2, "IX_Id", 2, false, false, false, [(1, false, false)]));
+        catalog.TableTypes.Add(type);
+        catalog.Modules.Add(new SqlModule(7, "dbo", "Twice", "FN", 0, "CREATE FUNCTION dbo.Twice(@x int) RETURNS int AS BEGIN RETURN 2 * @x END"));
+        var notes = new List<string>();
+        var planned = ObjectPlanner.Plan(catalog, new Dictionary<int, SqlTable>(), notes, "test");
+
+        Assert.Equal("CREATE TYPE [dbo].[IdList] AS TABLE (    [Id] int NOT NULL,     INDEX [IX_Id] ([Id]));", planned[0].Statement);
+        Assert.Equal("[dbo].[Twice]", planned[1].Name);
+        Assert.Empty(notes);
+    }
+
+    [Fact]
+    public void Date_literals_keep_the_gregorian_year_whatever_the_culture()
+    {
+        var culture = System.Globalization.CultureInfo.CurrentCulture;
+        System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("th-TH");
+        try { Assert.Equal("'2024-05-01'", SqlText.Literal(new DateTime(2024, 5, 1), SqlTypeId.Date)); }
+        finally { System.Globalization.CultureInfo.CurrentCulture = culture; }
+    }
+
+    [Fact]
     public void A_mapping_puts_the_reference_definition_in_place_of_the_damaged_table()
     {
         var (db, plan, analysis) = Plan();

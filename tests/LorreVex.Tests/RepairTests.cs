@@ -70,6 +70,24 @@ public class RepairTests
     }
 
     [Fact]
+    public void Boot_page_without_a_catalog_head_page_has_no_sys_idx_start()
+    {
+        using var intact = SqlDatabase.Open([TestData.File("crud.mdf")]);
+        intact.Scan();
+        string evidence = EvidenceWithZeroedHeader(BootPage.PageNumber);
+        using (var fs = File.OpenWrite(evidence))
+        {
+            fs.Position = intact.Boot!.FirstSysIndexes!.Value.Page * Page.Size;
+            fs.Write(new byte[96]);
+        }
+        using var damaged = SqlDatabase.Open([evidence]);
+        damaged.Scan();
+        var proposal = HeaderReconstructor.ProposeBootPage(damaged, ReadPage(TestData.File("procs.mdf"), BootPage.PageNumber), "crud");
+        Assert.Single(proposal.Warnings, w => w.Contains("sys_idx_start"));
+        Assert.Equal(new byte[6], proposal.ProposedPage[612..618]);
+    }
+
+    [Fact]
     public void Working_copy_refuses_the_evidence_and_undoes_a_patch()
     {
         string evidence = TestData.Copy("crud.mdf");

@@ -19,12 +19,12 @@ public sealed record SqlIndex(
     bool IsUniqueConstraint,
     IReadOnlyList<(int ColumnId, bool IsDescending, bool IsIncluded)> Columns)
 {
-    /// <summary>Index type as text (heap / table / clustered / nonclustered / …).</summary>
+    /// <summary>Index type as text (heap / clustered / nonclustered / columnstore / …).</summary>
     public string TypeText => Type switch
     {
         0 => "HEAP",
         1 => "CLUSTERED",
-        2 => "TABLE",
+        2 => "NONCLUSTERED",
         5 => "CLUSTERED_COLUMNSTORE",
         6 => "COLUMNSTORE",
         _ => $"UNKNOWN({Type})"

@@ -35,5 +35,5 @@ public sealed record SqlModule(
     /// <summary>
     /// True for constraint support modules.
     /// </summary>
-    public bool IsConstraint => Type is "C" or "DF";
+    public bool IsConstraint => Type is "C" or "D";
 }

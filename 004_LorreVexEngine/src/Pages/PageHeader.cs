@@ -120,6 +120,6 @@ public readonly record struct PageHeader
         PageType.FileHeader => "file header",
         PageType.DiffMap => "DIFF_MAP",
         PageType.MinLogMap => "MinLog_MAP",
-        _ => $"0x{(byte)t}",
+        _ => $"0x{(byte)t:X2}",
     };
 }

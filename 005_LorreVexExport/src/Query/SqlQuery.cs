@@ -208,8 +208,8 @@ public sealed class SqlQuery
 
 	internal static string ToText(object? v)
 	{
-		// Dividing by Normalizer prints 1.500 as 1.5 and 2.00 as 2.
-		return v == null ? "" : v is decimal d ? (d / Normalizer).ToString(CultureInfo.InvariantCulture) : (string)v;
+		// Dividing by Normalizer prints 1.500 as 1.5 and 2.00 as 2; a truth value prints as 1 or 0.
+		return v == null ? "" : v is decimal d ? (d / Normalizer).ToString(CultureInfo.InvariantCulture) : v is bool b ? (b ? "1" : "0") : (string)v;
 	}
 
 	/// <summary>Orders two values: NULL sorts after everything else, numbers numerically, text ordinally ignoring trailing blanks.</summary>
@@ -625,6 +625,10 @@ public sealed class SqlQuery
 			Items.Clear();
 			for (int i = 0; i < columns.Count; i++)
 				Items.Add((new ColumnNode(columns[i]) { SourceColumn = i }, columns[i]));
+			// A position in ORDER BY names one of the expanded items, as it would a listed item.
+			for (int i = 0; i < OrderBy.Count; i++)
+				if (OrderBy[i].Expr is ConstNode constant && constant.Eval(new Context()) is decimal ordinal && ordinal >= 1 && ordinal <= Items.Count)
+					OrderBy[i] = (Items[(int)ordinal - 1].Expr, OrderBy[i].Desc);
 		}
 
 		foreach (ColumnNode column in RowExpressions().SelectMany(Walk).OfType<ColumnNode>())
@@ -1151,7 +1155,7 @@ public sealed class SqlQuery
 			limitBinds = q.Limit >= 0 && q.Limit <= ceiling;
 			this.needed = needed;
 			context = new Context { Columns = new object?[columnCount] };
-			if (q.Distinct && !q.IsAggregate)
+			if (q.Distinct)
 				distinctSeen = new HashSet<string>(StringComparer.Ordinal);
 		}
 
@@ -1279,7 +1283,10 @@ public sealed class SqlQuery
 				foreach (var group in groups.Values)
 				{
 					Context resultCtx = new Context { Columns = group.Sample, Aggregates = group.Aggregates };
-					collected.Add((query.Items.Select(i => i.Expr.Eval(resultCtx)).ToArray(), query.OrderBy.Select(o => o.Expr.Eval(resultCtx)).ToArray()));
+					object?[] values = query.Items.Select(i => i.Expr.Eval(resultCtx)).ToArray();
+					// DISTINCT drops a grouped row that repeats one already kept.
+					if (distinctSeen == null || distinctSeen.Add(String.Join('\u0001', values.Select(v => ToText(v).TrimEnd(' ')))))
+						collected.Add((values, query.OrderBy.Select(o => o.Expr.Eval(resultCtx)).ToArray()));
 				}
 			}
 

@@ -315,9 +315,8 @@ public static class Program
                 var referenceCatalog = CatalogReader.Read(reference);
                 Console.WriteLine();
                 Console.WriteLine($"{Text113()}{reference.Boot?.DatabaseName}{Text31()}{referenceCatalog.Tables.Count}{Text114()}");
-                // This assumes the damaged database produced a catalog; a null catalog would fail
-                // here.
-                var comparison = ReferenceEngine.Compare(analysis.Catalog!, referenceCatalog, analysis);
+                // A damaged database without a catalog compares as one with no tables.
+                var comparison = ReferenceEngine.Compare(analysis.Catalog, referenceCatalog, analysis);
                 Console.WriteLine(Text115() +
                     string.Join(Text93(), Enum.GetValues<CompareStatus>().Distinct().Select(s => $"{CompareStatusText.Text(s)}{Text1()}{comparison.Count(s)}").Where(s => !s.EndsWith(Text179()))));
 
@@ -479,9 +478,9 @@ public static class Program
             $"{results.Sum(r => r.ExpectedRows).ToString(Text22())}{Text166()}{stopwatch.Elapsed.ToString(Text25())}");
         foreach (var note in recoveryPlan.Notes.Take(40))
             Console.WriteLine(Text167() + note);
-        // This again assumes a catalog exists; only findings whose code has the given prefix are
-        // shown.
-        foreach (var f in analysis.Catalog!.Findings.Items.Where(f => f.Code.StartsWith(Text187())))
+        // Only the catalog's findings whose code has the given prefix are shown; without a
+        // catalog there are none.
+        foreach (var f in analysis.Catalog?.Findings.Items.Where(f => f.Code.StartsWith(Text187())) ?? [])
             Console.WriteLine(Text168() + f?.ToString());
         return 0;
     }

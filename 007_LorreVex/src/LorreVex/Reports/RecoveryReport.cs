@@ -373,7 +373,7 @@ public static class RecoveryReport
             rows.Add(new List<ReportCell>
             {
                 new ReportCell(t.Name, CellTone.Normal),
-                new ReportCell(damaged is null ? "Undamaged" : ComponentStatusText.Text(damaged.Status),
+                new ReportCell(damaged is null ? "Not found in the damaged files" : ComponentStatusText.Text(damaged.Status),
                     damaged is null ? CellTone.Bad : damaged.Status == ComponentStatus.Ok ? CellTone.Good : CellTone.Warn),
                 new ReportCell(t.Reference is null ? "Damaged side only" : "Reference", CellTone.Normal),
                 outcome is null

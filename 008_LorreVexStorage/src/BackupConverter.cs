@@ -45,6 +45,8 @@ public static class BackupConverter
                 }
             }
 
+            // Each batch goes at its own pages' offset, even after a short read.
+            output.Position = pageId * DatabaseFile.PageSize;
             output.Write(buffer, 0, read);
 
             // Progress is reported once every 64 batches, about every 128 MB.

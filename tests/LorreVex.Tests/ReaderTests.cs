@@ -58,6 +58,21 @@ public class ReaderTests
     }
 
     [Fact]
+    public void Backup_read_that_fails_mid_batch_leaves_the_later_pages_in_place()
+    {
+        string backup = TestData.Copy("plain.bak");
+        byte[] whole = File.ReadAllBytes(backup);
+        using var source = PageSources.Open(backup);
+        using (var cut = new FileStream(backup, FileMode.Open, FileAccess.Write, FileShare.ReadWrite)) cut.SetLength(1_000_000);
+        string mdf = Path.Combine(TestData.NewFolder(), "converted.mdf");
+        // The first batch reads short; the backup is whole again before the second.
+        BackupConverter.WriteDataFile(source, mdf, _ => File.WriteAllBytes(backup, whole));
+        var page = new byte[Page.Size];
+        using (var output = File.OpenRead(mdf)) { output.Position = 300L * Page.Size; output.ReadExactly(page); }
+        Assert.Equal(300, PageHeader.Parse(page)!.PageNumber);
+    }
+
+    [Fact]
     public void Damaged_pages_are_not_read_as_good()
     {
         var (db, catalog) = Open(TestData.File("crud.mdf"));

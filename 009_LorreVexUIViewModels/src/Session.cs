@@ -269,11 +269,14 @@ public sealed class Session : ObservableObject, IDisposable
         return jobs.RunAsync(job, (j, token) =>
         {
             j.Status = JobStatus.Running;
-            // The previous damaged database is released before the new one is opened. Database is
-            // replaced on the UI thread once analysis completes.
+            // The previous damaged database is released, and taken from Database, before the new
+            // one is opened. Database is replaced on the UI thread once analysis completes.
             database?.Dispose();
+            Ui.OnUi(() => Database = null);
             var opened = SqlDatabase.Open(files, j.ProgressReporter, token);
-            var result = DatabaseAnalyzer.Analyze(opened, j.ProgressReporter, token);
+            AnalysisResult result;
+            try { result = DatabaseAnalyzer.Analyze(opened, j.ProgressReporter, token); }
+            catch { opened.Dispose(); throw; }
             Ui.OnUi(() => { Database = opened; Analysis = result; });
             j.Warnings = result.Findings.Count(Severity.Warning);
             // Critical findings are counted as errors.
@@ -309,13 +312,18 @@ public sealed class Session : ObservableObject, IDisposable
             j.Status = JobStatus.Running;
             reference?.Dispose();
             var opened = SqlDatabase.Open(files, j.ProgressReporter, token);
-            // Scan before reading: the scan finds which objects' data the pages hold.
-            opened.Scan(j.ProgressReporter, token);
-            var cat = CatalogReader.Read(opened, token);
-            // A database attached mid-recovery has rowsets whose parent no catalogue page
-            // reaches. Reference comparison and column mapping both need those, so link
-            // them now rather than reporting the reference as empty.
-            CatalogRepair.LinkOrphanRowsets(opened, cat, token);
+            DatabaseCatalog cat;
+            try
+            {
+                // Scan before reading: the scan finds which objects' data the pages hold.
+                opened.Scan(j.ProgressReporter, token);
+                cat = CatalogReader.Read(opened, token);
+                // A database attached mid-recovery has rowsets whose parent no catalogue page
+                // reaches. Reference comparison and column mapping both need those, so link
+                // them now rather than reporting the reference as empty.
+                CatalogRepair.LinkOrphanRowsets(opened, cat, token);
+            }
+            catch { opened.Dispose(); throw; }
             Ui.OnUi(() => { ReferenceDatabase = opened; ReferenceCatalog = cat; });
             // The reference is published even when its catalogue is unusable. The job is then
             // reported as failed.

@@ -17,5 +17,11 @@ public class DesktopTests
         Assert.Empty(ui.Errors);
         Assert.Contains(page.Damage, d => d.Component == "[dbo].[Employee]");
         Assert.Equal(706, session.Database!.Boot!.DbVersion);
+
+        // A second analysis that cannot open its file leaves no released database behind.
+        session.DamagedFiles.Clear();
+        session.AddFilesWithoutCase([Path.Combine(TestData.NewFolder(), "gone.mdf")], false);
+        await page.AnalyzeCommand.ExecuteAsync();
+        Assert.Null(session.Database);
     }
 }

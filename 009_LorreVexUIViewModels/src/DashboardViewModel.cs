@@ -39,7 +39,7 @@ public sealed class DashboardViewModel : PageViewModel
     public ObservableCollection<StatusCard> Cards { get; } = new();
     public ObservableCollection<WorkflowStep> Workflow { get; } = new();
     public ObservableCollection<CaseRow> RecentCases { get; } = new();
-    public string Headline { get => _headline; private set => _headline = value; }
+    public string Headline { get => _headline; private set => Set(ref _headline, value); }
 
     public override void Refresh()
     {

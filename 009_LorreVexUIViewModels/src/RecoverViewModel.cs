@@ -99,7 +99,7 @@ public sealed class RecoverViewModel : PageViewModel
             row.Apply(result);
             // What came through is written; take it off the list so the next run finishes
             // the difficult tables instead of redoing every table that worked.
-            if (result.Outcome != TableOutcome.Partial) row.Selected = false;
+            if (result.Outcome is not (TableOutcome.Partial or TableOutcome.Failed)) row.Selected = false;
         }
         UpdateSummary();
     }

@@ -82,8 +82,9 @@ public sealed class DiskScanViewModel : PageViewModel
         }
 
         Session.Log.Info("lab", "Lab key assigned: " + LabImage.PrivateKeyPath);
-        // ShowLabKey depends on LabImage.CanOpen, which the installed key has just changed.
+        // ShowLabKey and ShowOpenLab depend on LabImage.CanOpen, which the installed key has just changed.
         OnPropertyChanged(nameof(ShowLabKey));
+        OnPropertyChanged(nameof(ShowOpenLab));
         OnPropertyChanged(nameof(LabNote));
         Session.Ui.Inform("Lab key", "This tool now opens the lab image.");
     }

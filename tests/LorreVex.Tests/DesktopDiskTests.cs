@@ -152,8 +152,11 @@ public class DesktopDiskTests
             var key = Path.Combine(folder, "lab.asql");
             File.WriteAllText(key, rsa.ExportPkcs8PrivateKeyPem());
             ui.Paths.Enqueue(key);
+            var changed = new List<string?>();
+            page.PropertyChanged += (_, e) => changed.Add(e.PropertyName);
             page.LabKeyCommand.Execute(null);
             Assert.True(page.ShowOpenLab);
+            Assert.Contains(nameof(page.ShowOpenLab), changed);
             ui.Paths.Enqueue(TestData.NewFolder());
             await page.LabAllCommand.ExecuteAsync();
             Assert.EndsWith(".ldf", session.LastImage);

@@ -656,8 +656,7 @@ public sealed class DiskScanViewModel : PageViewModel
         var target = Session.Ui.PickSaveFile(
             "Save the recovered database",
             "Database files|*.mdf;*.sqlite|All files|*.*",
-            name + (db.Kind == FoundKind.Sqlite ? ".sqlite" : string.Empty)
-                + (db.FileId == 1 ? ".mdf" : ".ldf"));
+            name + (db.Kind == FoundKind.Sqlite ? ".sqlite" : db.FileId == 1 ? ".mdf" : ".ldf"));
 
         if (target is null)
         {
@@ -679,8 +678,7 @@ public sealed class DiskScanViewModel : PageViewModel
         var target = Session.Ui.PickSaveFile(
             "Save the recovered database",
             "Database files|*.mdf;*.sqlite|All files|*.*",
-            name + (db.Kind == FoundKind.Sqlite ? ".sqlite" : string.Empty)
-                + (db.FileId == 1 ? ".mdf" : ".ldf"));
+            name + (db.Kind == FoundKind.Sqlite ? ".sqlite" : db.FileId == 1 ? ".mdf" : ".ldf"));
 
         if (target is null)
         {

@@ -48,7 +48,7 @@ public sealed record FoundRow(
         }
 
         var product = SqlVersions.ForDbVersion(d.DatabaseVersion)?.Product
-                      ?? $"SQL (DbBootVers 9{d.DatabaseVersion}";
+                      ?? $"SQL (DbBootVers {d.DatabaseVersion})";
         var build = d.ServerBuild != null ? Strings.ServerBuild + d.ServerBuild + Strings.EndPss : "";
 
         // CMPLEVL pode estar ausente.

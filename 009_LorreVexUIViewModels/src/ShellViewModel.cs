@@ -105,6 +105,7 @@ public sealed class ShellViewModel : ObservableObject
                 "rebuild; cleartext images still open. Rebuild with tools\\new-lab-keys.ps1 and rebuild " +
                 "(reseal dev volumes with -HostKeyPack -Force).");
             current = pages["Scan"];
+            currentKey = "Scan";
             ((IRefreshable)current).Refresh();
         }
         else

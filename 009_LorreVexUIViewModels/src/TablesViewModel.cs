@@ -173,6 +173,7 @@ public sealed class TablesViewModel : PageViewModel
         // Captured before the await so the background scan keeps working on the table that was
         // selected when it started.
         var database = Session.Database;
+        var name = Selected.Name;
         var root = Selected.Item.AllocationUnits[0];
         var columns = Selected.Item.Columns;
         // The catalog's type codes, which is what decodes the row's fields.
@@ -209,7 +210,7 @@ public sealed class TablesViewModel : PageViewModel
         PreviewTable = preview;
 
         // The count is every record found, not just the rows shown under the cap.
-        Status = $"Deleted records in {Selected.Name}: {found.Count:#,##0} found" +
+        Status = $"Deleted records in {name}: {found.Count:#,##0} found" +
                  $" — {stats.GhostRecords:#,##0} ghosts, {stats.FreeSpaceCandidates:#,##0} free-space candidates," +
                  $" {stats.DeallocatedPageRows:#,##0} from deallocated pages, {stats.ResidualCopiesOfLiveRows:#,##0} residual copies of live rows." +
                  " Nothing was written.";

@@ -404,11 +404,18 @@ public sealed class SqlQuery
 					continue;
 				}
 			}
-			// A numeric constant from 1 to the item count names a SELECT item; any other constant
-			// stays as a constant key, which sorts nothing.
-			if (expr is ConstNode constant && constant.Eval(new Context()) is decimal ordinal && ordinal >= 1 && ordinal <= Items.Count)
-				OrderBy[i] = (Items[(int)ordinal - 1].Expr, desc);
+			ResolvePosition(i);
 		}
+	}
+
+	/// <summary>
+	/// A numeric constant from 1 to the item count in ORDER BY key <paramref name="i"/> names a
+	/// SELECT item; any other constant stays as a constant key, which sorts nothing.
+	/// </summary>
+	private void ResolvePosition(int i)
+	{
+		if (OrderBy[i].Expr is ConstNode constant && constant.Eval(new Context()) is decimal ordinal && ordinal >= 1 && ordinal <= Items.Count)
+			OrderBy[i] = (Items[(int)ordinal - 1].Expr, OrderBy[i].Desc);
 	}
 
 	private long ReadCount()
@@ -627,8 +634,7 @@ public sealed class SqlQuery
 				Items.Add((new ColumnNode(columns[i]) { SourceColumn = i }, columns[i]));
 			// A position in ORDER BY names one of the expanded items, as it would a listed item.
 			for (int i = 0; i < OrderBy.Count; i++)
-				if (OrderBy[i].Expr is ConstNode constant && constant.Eval(new Context()) is decimal ordinal && ordinal >= 1 && ordinal <= Items.Count)
-					OrderBy[i] = (Items[(int)ordinal - 1].Expr, OrderBy[i].Desc);
+				ResolvePosition(i);
 		}
 
 		foreach (ColumnNode column in RowExpressions().SelectMany(Walk).OfType<ColumnNode>())
@@ -1209,9 +1215,8 @@ public sealed class SqlQuery
 			for (int i = 0; i < values.Length; i++)
 				values[i] = query.Items[i].Expr.Eval(context);
 
-			if (distinctSeen != null)
-				if (!distinctSeen.Add(String.Join('\u0001', values.Select(v => ToText(v).TrimEnd(' ')))))
-					return true;
+			if (Repeats(values))
+				return true;
 
 			if (query.OrderBy.Count == 0)
 			{
@@ -1242,6 +1247,10 @@ public sealed class SqlQuery
 				SortAndCap();
 			return true;
 		}
+
+		/// <summary>Under DISTINCT, true for a row whose values repeat a row already kept; the row is remembered otherwise.</summary>
+		private bool Repeats(object?[] values) =>
+			distinctSeen != null && !distinctSeen.Add(String.Join('\u0001', values.Select(v => ToText(v).TrimEnd(' '))));
 
 		/// <summary>Compares two rows' ORDER BY keys, honouring each key's descending flag.</summary>
 		private int SortComparison(object?[] a, object?[] b)
@@ -1285,7 +1294,7 @@ public sealed class SqlQuery
 					Context resultCtx = new Context { Columns = group.Sample, Aggregates = group.Aggregates };
 					object?[] values = query.Items.Select(i => i.Expr.Eval(resultCtx)).ToArray();
 					// DISTINCT drops a grouped row that repeats one already kept.
-					if (distinctSeen == null || distinctSeen.Add(String.Join('\u0001', values.Select(v => ToText(v).TrimEnd(' ')))))
+					if (!Repeats(values))
 						collected.Add((values, query.OrderBy.Select(o => o.Expr.Eval(resultCtx)).ToArray()));
 				}
 			}

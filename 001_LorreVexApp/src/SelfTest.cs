@@ -266,12 +266,12 @@ public static class SelfTest
 
     private static List<string> Values(string[] args, string name)
     {
-        List<string> v = new List<string>();
+        List<string> values = new List<string>();
         for (int i = 0; i < args.Length; i++)
             if (args[i] == name)
                 for (int j = i + 1; j < args.Length && !args[j].StartsWith("--", StringComparison.Ordinal); j++)
-                    v.Add(args[j]);
-        return v;
+                    values.Add(args[j]);
+        return values;
     }
 
     /// <summary>Lets the dispatcher go idle a few times, a beat apart, so bindings and layout have settled
@@ -291,19 +291,19 @@ public static class SelfTest
         }
     }
 
-    private static void SaveSnapshot(Window w, string path)
+    private static void SaveSnapshot(Window window, string path)
     {
-        var dpi = System.Windows.Media.VisualTreeHelper.GetDpi(w);   // capture at the app's true DPI, not a hard-coded 96
+        var dpi = System.Windows.Media.VisualTreeHelper.GetDpi(window);   // capture at the app's true DPI, not a hard-coded 96
         // The pixel size is the window's device-independent size times the scale, so a 1000×700
         // window at 150% gives a 1500×1050 bitmap. The cast truncates any fractional pixel.
-        var bmp = new System.Windows.Media.Imaging.RenderTargetBitmap((int)(w.ActualWidth * dpi.DpiScaleX), (int)(w.ActualHeight * dpi.DpiScaleY),
+        var bmp = new System.Windows.Media.Imaging.RenderTargetBitmap((int)(window.ActualWidth * dpi.DpiScaleX), (int)(window.ActualHeight * dpi.DpiScaleY),
             dpi.PixelsPerInchX, dpi.PixelsPerInchY, System.Windows.Media.PixelFormats.Pbgra32);
         // Render draws the window's own visual tree only. Separate top-level windows and popups
         // are not in it, which is why each dialog is captured through its own window.
-        bmp.Render(w);
+        bmp.Render(window);
         var enc = new System.Windows.Media.Imaging.PngBitmapEncoder();
         enc.Frames.Add(System.Windows.Media.Imaging.BitmapFrame.Create(bmp));
-        using FileStream f = File.Create(path);
-        enc.Save(f);
+        using FileStream file = File.Create(path);
+        enc.Save(file);
     }
 }

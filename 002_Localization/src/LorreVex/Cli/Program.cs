@@ -92,8 +92,8 @@ public static class Program
                 // The list of reused locations filled during the scan is passed on here so it can
                 // be matched against existing files.
                 found = DiskScanner.MatchExistingFiles(name, found, null, default, reused);
-                foreach (var d in found.OrderBy(d => d.Kind).ThenBy(d => d.DiskOffset))
-                    Console.WriteLine($"{Text27()}{d.Kind}{Text28()}{d.Name}{Text29()}{d.FileId}{Text30()}{d.Pages.ToString(Text22())}{Text31()}{d.VerifiedPages.ToString(Text22())}{Text32()}{(d.SpanBytes / 1048576.0).ToString(Text33())}{Text34()}{d.Fragments}{Text28()}{d.FilePath}{Text28()}{d.Note}");
+                foreach (var database in found.OrderBy(d => d.Kind).ThenBy(d => d.DiskOffset))
+                    Console.WriteLine($"{Text27()}{database.Kind}{Text28()}{database.Name}{Text29()}{database.FileId}{Text30()}{database.Pages.ToString(Text22())}{Text31()}{database.VerifiedPages.ToString(Text22())}{Text32()}{(database.SpanBytes / 1048576.0).ToString(Text33())}{Text34()}{database.Fragments}{Text28()}{database.FilePath}{Text28()}{database.Note}");
 
                 // Extraction happens only when a third argument names an output directory; without
                 // one this command just lists what it found.
@@ -101,18 +101,18 @@ public static class Program
                 {
                     Directory.CreateDirectory(args[2]);
                     var number = 0;
-                    foreach (var d in found)
+                    foreach (var database in found)
                     {
                         //
                         // The name came off an unvalidated disk page: it must not reach the
                         // path below as a directory separator or ".." component.
                         //
-                        var safeName = new string(d.Name.Select(c => char.IsLetterOrDigit(c) || c is '-' or '_' ? c : '_').ToArray());
+                        var safeName = new string(database.Name.Select(c => char.IsLetterOrDigit(c) || c is '-' or '_' ? c : '_').ToArray());
                         // The running number keeps output names unique even when two found files
                         // share a kind and name. File id 1 gets a different ending from all the
                         // others.
-                        var target = Path.Combine(args[2], $"{(++number).ToString(Text35())}{Text36()}{d.Kind}{Text36()}{safeName}{(d.FileId == 1 ? Text38() : Text37())}");
-                        Console.WriteLine($"{Text39()}{DiskScanner.Extract(raw, d, target).ToString(Text22())}{Text40()}{target}");
+                        var target = Path.Combine(args[2], $"{(++number).ToString(Text35())}{Text36()}{database.Kind}{Text36()}{safeName}{(database.FileId == 1 ? Text38() : Text37())}");
+                        Console.WriteLine($"{Text39()}{DiskScanner.Extract(raw, database, target).ToString(Text22())}{Text40()}{target}");
                     }
                 }
             }
@@ -232,22 +232,22 @@ public static class Program
         // list. The output option diverts paths to a throwaway list, takes the next argument as
         // the CSV output, and then goes back to the damaged list even if the reference marker was
         // active. An instance or database option takes the argument that follows it.
-        foreach (var a in args.Skip(1))
+        foreach (var arg in args.Skip(1))
         {
-            if (a == Text78()) { paths = referencePaths; continue; }
-            if (a == Text79()) { paths = new List<string>(); expectOutput = true; continue; }
+            if (arg == Text78()) { paths = referencePaths; continue; }
+            if (arg == Text79()) { paths = new List<string>(); expectOutput = true; continue; }
             if (expectOutput)
             {
-                csvOutput = a;
+                csvOutput = arg;
                 expectOutput = false;
                 paths = damagedPaths;
                 continue;
             }
-            if (a == Text80()) { pendingOption = Text81(); continue; }
-            if (a == Text82()) { pendingOption = Text83(); continue; }
-            if (pendingOption == Text81()) { instance = a; pendingOption = null; continue; }
-            if (pendingOption == Text83()) { databaseName = a; pendingOption = null; continue; }
-            paths.Add(a);
+            if (arg == Text80()) { pendingOption = Text81(); continue; }
+            if (arg == Text82()) { pendingOption = Text83(); continue; }
+            if (pendingOption == Text81()) { instance = arg; pendingOption = null; continue; }
+            if (pendingOption == Text83()) { databaseName = arg; pendingOption = null; continue; }
+            paths.Add(arg);
         }
 
         // A rebuild runs only when an instance was given and the platform is Windows. Otherwise
@@ -325,12 +325,12 @@ public static class Program
                     Console.WriteLine($"{Text116()}{level.Key}{Text88()}{level.Count()}");
                 // Only tables that are missing from the damaged catalog but were matched to a
                 // reference table are shown here, strongest score first, up to 60.
-                foreach (var m in mappings.Where(m => m.DamagedTable is null && m.ReferenceTable is not null)
+                foreach (var mapping in mappings.Where(m => m.DamagedTable is null && m.ReferenceTable is not null)
                                           .OrderByDescending(m => m.Score).Take(60))
-                    Console.WriteLine($"{Text117()}{m.DamagedName}{Text118()}{m.ReferenceTable!.FullName}{Text1()}{m.Confidence}{Text31()}{m.Score.ToString(Text119())}{Text120()}{m.SampledRecords}{Text91()}");
-                foreach (var m in mappings.Where(m => m.DamagedTable is null
+                    Console.WriteLine($"{Text117()}{mapping.DamagedName}{Text118()}{mapping.ReferenceTable!.FullName}{Text1()}{mapping.Confidence}{Text31()}{mapping.Score.ToString(Text119())}{Text120()}{mapping.SampledRecords}{Text91()}");
+                foreach (var mapping in mappings.Where(m => m.DamagedTable is null
                                                       && (m.ReferenceTable is null || m.Confidence is MappingConfidence.Alone or MappingConfidence.Unmatched)))
-                    Console.WriteLine($"{Text121()}{m.DamagedName}{Text88()}{m.Confidence}{Text8()}{m.Evidence}");
+                    Console.WriteLine($"{Text121()}{mapping.DamagedName}{Text88()}{mapping.Confidence}{Text8()}{mapping.Evidence}");
             }
         }
 
@@ -480,8 +480,8 @@ public static class Program
             Console.WriteLine(Text167() + note);
         // Only the catalog's findings whose code has the given prefix are shown; without a
         // catalog there are none.
-        foreach (var f in analysis.Catalog?.Findings.Items.Where(f => f.Code.StartsWith(Text187())) ?? [])
-            Console.WriteLine(Text168() + f?.ToString());
+        foreach (var finding in analysis.Catalog?.Findings.Items.Where(f => f.Code.StartsWith(Text187())) ?? [])
+            Console.WriteLine(Text168() + finding?.ToString());
         return 0;
     }
 

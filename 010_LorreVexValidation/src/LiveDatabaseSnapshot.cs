@@ -29,10 +29,10 @@ public sealed class LiveDatabaseSnapshot : IDisposable
                 "SELECT physical_name FROM sys.master_files " +
                 "WHERE database_id = DB_ID(@db) AND type_desc = 'ROWS' ORDER BY file_id;";
             cmd.Parameters.AddWithValue("@db", databaseName);
-            using SqlDataReader files_read = cmd.ExecuteReader();
-            while (files_read.Read())
+            using SqlDataReader reader = cmd.ExecuteReader();
+            while (reader.Read())
             {
-                files.Add(files_read.GetString(0));
+                files.Add(reader.GetString(0));
             }
         }
         // An empty result covers both an unknown database name (DB_ID gives NULL) and a database
@@ -59,23 +59,23 @@ public sealed class LiveDatabaseSnapshot : IDisposable
         {
             // Files on the same drive share one mapping and junction; drive roots compare
             // case-insensitively, so "d:\" and "D:\" reuse one entry.
-            Dictionary<string, string> target_by_drive = new(StringComparer.OrdinalIgnoreCase);
+            Dictionary<string, string> targetByDrive = new(StringComparer.OrdinalIgnoreCase);
             foreach (string file in files)
             {
                 string drive = Path.GetPathRoot(file)
                                ?? throw new InvalidOperationException($"{file} has no drive root.");
-                if (!target_by_drive.TryGetValue(drive, out string? target))
+                if (!targetByDrive.TryGetValue(drive, out string? target))
                 {
-                    (string drive_letter, string drive_name) = ResolveDriveName(
+                    (string driveLetter, string driveName) = ResolveDriveName(
                         drive);
                     target = Path.Combine(
                         Path.GetTempPath(),
                         "LorreVex_drive_" + Guid.NewGuid().ToString("N")[..10]);
                     // The junction is recorded before it is created so that if creation throws,
                     // the catch below still disposes it and the drive mapping is released.
-                    snapshot._junctions.Add((drive_letter, target)); // tracked BEFORE use: a thrown mklink must not orphan tracking
-                    Directory.CreateSymbolicLink(target, drive_name.TrimEnd('\\') + "\\");
-                    target_by_drive[drive] = target;
+                    snapshot._junctions.Add((driveLetter, target)); // tracked BEFORE use: a thrown mklink must not orphan tracking
+                    Directory.CreateSymbolicLink(target, driveName.TrimEnd('\\') + "\\");
+                    targetByDrive[drive] = target;
                 }
                 // The part of the path after the drive root is appended to the junction, e.g.
                 // D:\Data\a.mdf with junction X becomes X\Data\a.mdf.
@@ -107,7 +107,7 @@ public sealed class LiveDatabaseSnapshot : IDisposable
     /// </summary>
     private static (string DriveLetter, string DriveName) ResolveDriveName(string drive)
     {
-        (int exit_code, string output) = RunHelper(
+        (int exitCode, string output) = RunHelper(
             "$root = '" + drive.Replace("'", "''") + "'; " +
             "$letter = [char[]](68..90) | Where-Object { -not (Test-Path ($_ + ':')) } | Select-Object -Last 1; " +
             "if (-not $letter) { Write-Error 'No free drive letter.'; exit 1 }; " +
@@ -118,7 +118,7 @@ public sealed class LiveDatabaseSnapshot : IDisposable
         string? mapping = output.Split('\n')
             .Select(line => line.Trim())
             .LastOrDefault(line => line.Contains('|'));
-        if (exit_code != 0 || mapping == null)
+        if (exitCode != 0 || mapping == null)
         {
             throw new InvalidOperationException(
                 $"Could not map drive '{drive}': {output.Trim().Split('\n').LastOrDefault()?.Trim()}");
@@ -130,7 +130,7 @@ public sealed class LiveDatabaseSnapshot : IDisposable
 
     public void Dispose()
     {
-        foreach ((string drive_letter, string target) in _junctions)
+        foreach ((string driveLetter, string target) in _junctions)
         {
             try
             {
@@ -149,7 +149,7 @@ public sealed class LiveDatabaseSnapshot : IDisposable
             }
             try
             {
-                RunHelper("subst " + drive_letter + " /D");
+                RunHelper("subst " + driveLetter + " /D");
             }
             catch (InvalidOperationException)
             {
@@ -166,7 +166,7 @@ public sealed class LiveDatabaseSnapshot : IDisposable
     {
         // Arguments go through ArgumentList, so the script reaches PowerShell as a single argument
         // without manual quoting.
-        ProcessStartInfo start_info = new("powershell.exe")
+        ProcessStartInfo startInfo = new("powershell.exe")
         {
             RedirectStandardOutput = true,
             RedirectStandardError = true,
@@ -175,9 +175,9 @@ public sealed class LiveDatabaseSnapshot : IDisposable
         };
         foreach (string argument in new[] { "-NoProfile", "-NonInteractive", "-ExecutionPolicy", "Bypass", "-Command", script })
         {
-            start_info.ArgumentList.Add(argument);
+            startInfo.ArgumentList.Add(argument);
         }
-        using Process process = Process.Start(start_info) ?? throw new InvalidOperationException("Could not start the drive helper process.");
+        using Process process = Process.Start(startInfo) ?? throw new InvalidOperationException("Could not start the drive helper process.");
         // Standard output is read fully before standard error, so the output holds all stdout
         // lines first and then all stderr lines, not their interleaved order.
         string output = process.StandardOutput.ReadToEnd() + process.StandardError.ReadToEnd();

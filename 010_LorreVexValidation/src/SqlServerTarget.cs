@@ -25,16 +25,16 @@ public class SqlServerTarget
     /// </summary>
     internal string ConnectionString(string database)
     {
-        var b = new SqlConnectionStringBuilder
+        var builder = new SqlConnectionStringBuilder
         {
             DataSource = Instance,
             InitialCatalog = database,
             TrustServerCertificate = true,
             ApplicationName = Branding.Name,
         };
-        if (User is null) b.IntegratedSecurity = true;
-        else b.UserID = User;
-        return b.ConnectionString;
+        if (User is null) builder.IntegratedSecurity = true;
+        else builder.UserID = User;
+        return builder.ConnectionString;
     }
 
     /// <summary>An opened connection to <paramref name="database"/>; the caller disposes it.</summary>

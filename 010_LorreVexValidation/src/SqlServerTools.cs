@@ -330,11 +330,11 @@ public static class SqlServerTools
 
         // One final tick so a bound progress bar lands on 100% rather than wherever it last was.
         progress?.Invoke(done, tables.Count, "");
-        string r = $"{database}: {rebuilt:N0} of {tables.Count:N0} tables reindexed, {statisticsOnly:N0} without indexes"
+        string summary = $"{database}: {rebuilt:N0} of {tables.Count:N0} tables reindexed, {statisticsOnly:N0} without indexes"
             + $" (statistics updated, {(int)sw.Elapsed.TotalMinutes}:{sw.Elapsed:ss})";
         // Up to six failures are listed, followed by "..." when there are more. The count still
         // covers all of them.
-        return r + (failed.Count > 0 ? $"\n{failed.Count} failed:\n  {string.Join("\n  ", failed.Take(6))}" + (failed.Count > 6 ? "\n  ..." : "") : "\nNo failures.");
+        return summary + (failed.Count > 0 ? $"\n{failed.Count} failed:\n  {string.Join("\n  ", failed.Take(6))}" + (failed.Count > 6 ? "\n  ..." : "") : "\nNo failures.");
     }
 
     // ---- internals -------------------------------------------------------

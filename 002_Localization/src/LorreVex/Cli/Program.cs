@@ -173,10 +173,10 @@ public static class Program
                 $"{survey.Pages.ToString(Text22())}{Text54()}{survey.VerifiedPages.ToString(Text22())}{Text55()}");
             Console.WriteLine(survey.Note);
             foreach (var (file, (chunks, lo, hi)) in survey.Files.OrderBy(kv => kv.Key)
-                                                     .Where(kv => kv.Value.Item1 * 200 >= survey.Pages))
+                                                     .Where(kv => kv.Value.Count * 200 >= survey.Pages))
                 Console.WriteLine($"{Text56()}{file}{Text30()}{chunks.ToString(Text22())}{Text57()}{lo.ToString(Text22())}{Text58()}{hi.ToString(Text22())}");
             // Each sample becomes one character: '#' when its flag is set and '.' when it is not.
-            Console.WriteLine(Text59() + new string(survey.Samples.Select(s => s.Item2 ? '#' : '.').ToArray()));
+            Console.WriteLine(Text59() + new string(survey.Samples.Select(s => s.Yield ? '#' : '.').ToArray()));
             return 0;
         }
 

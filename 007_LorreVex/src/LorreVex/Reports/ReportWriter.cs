@@ -217,7 +217,7 @@ public static class ReportWriter
     {
         // The font resolver must be installed before rendering starts, because PdfSharp looks up
         // fonts while it lays out the document.
-        FontResolver2.EnsureRegistered();
+        ReportFontResolver.EnsureRegistered();
         var renderer = new PdfDocumentRenderer { Document = Build(r) };
         renderer.RenderDocument();
         // The metadata is set after RenderDocument, because that call is what creates PdfDocument.

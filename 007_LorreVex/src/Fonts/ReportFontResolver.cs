@@ -7,7 +7,7 @@ namespace Fonts;
 /// every requested family to an Arial-style face, taken from the font files embedded in this
 /// library or, failing that, from the system font folder, so the PDFs embed their fonts.
 /// </summary>
-internal sealed class FontResolver2 : IFontResolver
+internal sealed class ReportFontResolver : IFontResolver
 {
     private const string FacePrefix = "ReportFonts/";
 
@@ -39,7 +39,7 @@ internal sealed class FontResolver2 : IFontResolver
             }
             // The ??= keeps a resolver that the host application has already set. In that case
             // this class is never used, even though _registered is set.
-            GlobalFontSettings.FontResolver ??= new FontResolver2();
+            GlobalFontSettings.FontResolver ??= new ReportFontResolver();
             _registered = true;
         }
     }
@@ -65,7 +65,7 @@ internal sealed class FontResolver2 : IFontResolver
         var embedded = isBold
             ? "LorreVex.Reports.Branding.LiberationSans-Bold.ttf"
             : "LorreVex.Reports.Branding.LiberationSans-Regular.ttf";
-        using (var stream = typeof(FontResolver2).Assembly.GetManifestResourceStream(embedded))
+        using (var stream = typeof(ReportFontResolver).Assembly.GetManifestResourceStream(embedded))
         {
             if (stream != null)
             {

@@ -32,7 +32,7 @@ public static class RecoveryReport
         };
         // When no analysis exists, the intake, page, encryption and damage-map sections are
         // skipped, and so is Compare Before/After further down.
-        var result = r.Analysis;
+        var analysis = r.Analysis;
 
         // Case and customer details; blank values are left out.
         doc.Sections.Add(KeyValues("Customer Information",
@@ -46,12 +46,12 @@ public static class RecoveryReport
             ("LORREVEX Workbench", "v" + Branding.Version + (r.Edition.Length > 0 ? " (" + r.Edition + ")" : "")),
             ("Notes", r.Case.Notes)));
 
-        if (result is not null)
+        if (analysis is not null)
         {
             // Every file examined, with its SHA-256 taken from the intake evidence record
             // matched by a case-insensitive file-name comparison.
             var fileRows = new ReportTable(new[] { "File", "Size", "Pages", "FileId", "SHA-256", "Page states" },
-                result.Files.Select(f => Cells(
+                analysis.Files.Select(f => Cells(
                     f.Name,
                     $"{f.Length:N0} bytes",
                     f.Pages.ToString("N0"),
@@ -64,11 +64,11 @@ public static class RecoveryReport
             doc.Sections.Add(new ReportSection("Intake Summary",
                 new List<(string, string)>
                 {
-                    ("Database", result.Boot?.DatabaseName ?? "(unreadable)"),
-                    ("SQL Server build", result.VersionText),
-                    ("Total size", $"{result.Files.Sum(f => f.Length):N0} bytes"),
+                    ("Database", analysis.Boot?.DatabaseName ?? "(unreadable)"),
+                    ("SQL Server build", analysis.VersionText),
+                    ("Total size", $"{analysis.Files.Sum(f => f.Length):N0} bytes"),
                     ("Reference database", r.ReferenceName ?? r.Case.ReferenceDatabase),
-                    ("Analysis time", $"{result.Duration:c}")
+                    ("Analysis time", $"{analysis.Duration:c}")
                 },
                 new[] { fileRows }, Array.Empty<string>()));
 
@@ -76,14 +76,14 @@ public static class RecoveryReport
             doc.Sections.Add(new ReportSection("Physical Page Validation",
                 new List<(string, string)>
                 {
-                    ("Critical findings", result.Findings.Items.Count(f => f.Severity == Severity.Critical).ToString()),
-                    ("Errors", result.Findings.Items.Count(f => f.Severity == Severity.Error).ToString()),
-                    ("Warnings", result.Findings.Items.Count(f => f.Severity == Severity.Warning).ToString())
+                    ("Critical findings", analysis.Findings.Items.Count(f => f.Severity == Severity.Critical).ToString()),
+                    ("Errors", analysis.Findings.Items.Count(f => f.Severity == Severity.Error).ToString()),
+                    ("Warnings", analysis.Findings.Items.Count(f => f.Severity == Severity.Warning).ToString())
                 },
                 new[]
                 {
                     new ReportTable(new[] { "Severity", "Component", "Finding", "Location" },
-                        result.Findings.Items.Where(f => f.Severity >= Severity.Warning).OrderByDescending(f => f.Severity).Take(200)
+                        analysis.Findings.Items.Where(f => f.Severity >= Severity.Warning).OrderByDescending(f => f.Severity).Take(200)
                             .Select(f => (IReadOnlyList<ReportCell>)new List<ReportCell>
                             {
                                 // Only findings of Warning or above are listed, capped at 200,
@@ -98,7 +98,7 @@ public static class RecoveryReport
                 }, Array.Empty<string>()));
 
             // Encryption — class, fraction, and the decision rule applied.
-            var enc = result.Encryption;
+            var enc = analysis.Encryption;
             // Fraction is printed with P1, so 0.125 shows as "12.5 %" (exact spacing depends on
             // the current culture). The verdict and the classification text become the section's
             // notes.
@@ -120,9 +120,9 @@ public static class RecoveryReport
                 new[]
                 {
                     new ReportTable(new[] { "Component", "Status", "Good pages", "Bad checksum", "Encrypted/unreadable", "Damaged", "Catalog rows", "Notes" },
-                        result.DamageMap.Where(d => d.Kind != ComponentKind.SystemObject).Select(DamageRow).Select(c => (IReadOnlyList<ReportCell>)c).ToList(),
+                        analysis.DamageMap.Where(d => d.Kind != ComponentKind.SystemObject).Select(DamageRow).Select(c => (IReadOnlyList<ReportCell>)c).ToList(),
                         new[] { 0.26, 0.13, 0.08, 0.08, 0.08, 0.08, 0.09, 0.20 },
-                        result.DamageMap.Count(d => d.Kind == ComponentKind.SystemObject) is var n and > 0
+                        analysis.DamageMap.Count(d => d.Kind == ComponentKind.SystemObject) is var n and > 0
                             ? $"{n} critical system object(s) (sysallocunits, sysrowsets, sysschobjs, syscolpars, sysseobjvalues, sysidxstats) are tracked on their own page check."
                             : null)
                 }, Array.Empty<string>()));
@@ -223,7 +223,7 @@ public static class RecoveryReport
                 }, Array.Empty<string>()));
 
         // Compare before and after — a "fixed/remaining" classification for every table.
-        if (comp is not null && r.Results.Count > 0 && result is not null)
+        if (comp is not null && r.Results.Count > 0 && analysis is not null)
             doc.Sections.Add(RecoveryComparison(r));
 
         // The section appears when there is at least one page patch or at least one DBCC repair.
@@ -291,8 +291,8 @@ public static class RecoveryReport
         // Summary rows for the salvage section. Analysis may be null here, so damage-map counts
         // fall back to an empty list and component states to "-".
         var results = r.Results;
-        var damaged = r.Analysis;
-        var damagedTables = damaged?.Tables.ToList() ?? new List<DamageMapEntry>();
+        var analysis = r.Analysis;
+        var damagedTables = analysis?.Tables.ToList() ?? new List<DamageMapEntry>();
         // Tables with no emitted data add the reference tables without data to the results whose
         // outcome is Empty, e.g. 3 + 2 gives 5.
         var withoutData = (r.Plan?.ReferenceTablesWithoutData.Count ?? 0) + results.Count(t => t.Outcome is TableOutcome.Empty);
@@ -316,8 +316,8 @@ public static class RecoveryReport
                 ("Rows salvaged from deleted pages", results.Sum(t => t.RowsDeletedRecovered).ToString("N0")),
                 ("Objects planned", plannedObjects.Count(o => o.Created == true).ToString()),
                 ("Planned objects not built", plannedObjects.Count(o => o.Created == false).ToString()),
-                ("File headers", ComponentState(damaged, ComponentKind.FileHeader) + (r.HeaderRepairs.Count > 0 ? ", rebuilt" : "")),
-                ("Boot page", ComponentState(damaged, ComponentKind.BootPage)),
+                ("File headers", ComponentState(analysis, ComponentKind.FileHeader) + (r.HeaderRepairs.Count > 0 ? ", rebuilt" : "")),
+                ("Boot page", ComponentState(analysis, ComponentKind.BootPage)),
                 ("Final validation", r.Validation is null ? "not run" : FinalStatusText.Text(r.Validation.Status)),
                 ("Reference comparison", r.Comparison is { } c
                     ? $"{c.Count(CompareStatus.Exact)} identical, {c.Count(CompareStatus.Extended)} extended, {c.Count(CompareStatus.Missing) + c.Count(CompareStatus.ColumnMissing)} differ"
@@ -407,17 +407,17 @@ public static class RecoveryReport
     {
         // Missing analysis or validation yields null members rather than omitted ones, so the
         // shape stays fixed.
-        var a = r.Analysis;
+        var analysis = r.Analysis;
         return new
         {
             Customer = r.Case,
-            Summary = a is null ? null : new
+            Summary = analysis is null ? null : new
             {
-                a.VersionText,
-                Files = a.Files,
-                DamageMap = a.DamageMap,
-                Encryption = a.Encryption,
-                Findings = a.Findings.Items
+                analysis.VersionText,
+                Files = analysis.Files,
+                DamageMap = analysis.DamageMap,
+                Encryption = analysis.Encryption,
+                Findings = analysis.Findings.Items
             },
             Mappings = r.Mappings.Select(m => new
             {

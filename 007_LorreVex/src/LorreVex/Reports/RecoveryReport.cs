@@ -120,7 +120,7 @@ public static class RecoveryReport
                 new[]
                 {
                     new ReportTable(new[] { "Component", "Status", "Good pages", "Bad checksum", "Encrypted/unreadable", "Damaged", "Catalog rows", "Notes" },
-                        analysis.DamageMap.Where(d => d.Kind != ComponentKind.SystemObject).Select(DamageRow).Select(c => (IReadOnlyList<ReportCell>)c).ToList(),
+                        analysis.DamageMap.Where(d => d.Kind != ComponentKind.SystemObject).Select(DamageRow).ToList(),
                         new[] { 0.26, 0.13, 0.08, 0.08, 0.08, 0.08, 0.09, 0.20 },
                         analysis.DamageMap.Count(d => d.Kind == ComponentKind.SystemObject) is var n and > 0
                             ? $"{n} critical system object(s) (sysallocunits, sysrowsets, sysschobjs, syscolpars, sysseobjvalues, sysidxstats) are tracked on their own page check."
@@ -137,7 +137,7 @@ public static class RecoveryReport
                 new[]
                 {
                     new ReportTable(new[] { "Field", "Original", "Detected", "Reference", "Proposed", "Origin", "DBCC result" },
-                        head.Fields.Select(p => (IReadOnlyList<ReportCell>)Cells(new[]
+                        head.Fields.Select(p => Cells(new[]
                         {
                             p.Field, p.Original, p.Detected, p.Reference, p.Proposed, p.Origin.ToString(), p.Validation
                         })).ToList(),

@@ -299,11 +299,11 @@ public static class ReportWriter
             banner.Format.Font.Color = Warn;
         }
 
-        foreach (var report in r.Sections)
+        foreach (var reportSection in r.Sections)
         {
-            section.AddParagraph(report.Title, "Heading1");
+            section.AddParagraph(reportSection.Title, "Heading1");
 
-            if (report.Facts.Count > 0)
+            if (reportSection.Facts.Count > 0)
             {
                 var kv = section.AddTable();
                 kv.Borders.Width = 0.4;
@@ -311,7 +311,7 @@ public static class ReportWriter
                 // 25% + 75% fills exactly the usable width computed above.
                 kv.AddColumn(Unit.FromPoint(pagePoints * 0.25));
                 kv.AddColumn(Unit.FromPoint(pagePoints * 0.75));
-                foreach (var (key, fact) in report.Facts)
+                foreach (var (key, fact) in reportSection.Facts)
                 {
                     var row = kv.AddRow();
                     row.Cells[0].AddParagraph(key).Format.Font.Color = Muted;
@@ -319,7 +319,7 @@ public static class ReportWriter
                 }
             }
 
-            foreach (var reportTable in report.Tables)
+            foreach (var reportTable in reportSection.Tables)
             {
                 var table = section.AddTable();
                 table.Borders.Width = 0.4;
@@ -379,7 +379,7 @@ public static class ReportWriter
                 }
             }
 
-            foreach (var paragraph in report.Paragraphs)
+            foreach (var paragraph in reportSection.Paragraphs)
             {
                 var p = section.AddParagraph(paragraph);
                 p.Format.Font.Color = Muted;

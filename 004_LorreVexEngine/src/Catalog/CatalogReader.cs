@@ -26,7 +26,7 @@ public static class CatalogReader
             catalog.Schemas.TryGetValue(schemaId, out var schema) ? schema : schemaId != 1 ? $"schema_{schemaId}" : "dbo";
 
         // user schemas
-        foreach (var (entry, _) in ResolveCatalog(db, catalog, 64, ct))
+        foreach (var (entry, _) in ResolveCatalog(db, catalog, SystemObjectIds.SysClsObjs, ct))
         {
             var row = entry.Row;
             // Only rows with class 50 in byte 4 are read as schemas.
@@ -39,7 +39,7 @@ public static class CatalogReader
 
         // objects: keep the version from the page with the highest LSN per object id
         var objBestLsn = new Dictionary<int, Lsn>();
-        foreach (var (entry, lsn) in ResolveCatalog(db, catalog, 34, ct))
+        foreach (var (entry, lsn) in ResolveCatalog(db, catalog, SystemObjectIds.SysSchObjs, ct))
         {
             var row = entry.Row;
             var objectId = row.I32(4);
@@ -61,7 +61,7 @@ public static class CatalogReader
 
         // declared columns per object
         var columns = new Dictionary<int, SortedDictionary<int, SqlColumn>>();
-        foreach (var (entry, _) in ResolveCatalog(db, catalog, 41, ct))
+        foreach (var (entry, _) in ResolveCatalog(db, catalog, SystemObjectIds.SysColPars, ct))
         {
             var row = entry.Row;
             // Only rows with zero in the 16-bit field at offset 8 are kept as columns.
@@ -89,7 +89,7 @@ public static class CatalogReader
         }
 
         // allocation units
-        foreach (var (entry, _) in ResolveCatalog(db, catalog, 7, ct))
+        foreach (var (entry, _) in ResolveCatalog(db, catalog, SystemObjectIds.SysAllocUnits, ct))
         {
             var row = entry.Row;
             var type = row.U8(12);
@@ -102,7 +102,7 @@ public static class CatalogReader
         }
 
         // rowsets
-        foreach (var (entry, _) in ResolveCatalog(db, catalog, 5, ct))
+        foreach (var (entry, _) in ResolveCatalog(db, catalog, SystemObjectIds.SysRowsets, ct))
         {
             var row = entry.Row;
             // Only rows with 1 at byte 12 are read as rowsets.
@@ -121,7 +121,7 @@ public static class CatalogReader
                 owner.AllocationUnits.Add(au);
 
         // physical rowset columns
-        foreach (var (entry, _) in ResolveCatalog(db, catalog, 3, ct))
+        foreach (var (entry, _) in ResolveCatalog(db, catalog, SystemObjectIds.SysRsCols, ct))
         {
             var row = entry.Row;
             var rowsetId = row.I64(4);
@@ -154,7 +154,7 @@ public static class CatalogReader
 
         // index key columns
         var indexColumns = new Dictionary<(int, int), SortedDictionary<int, (int, bool, bool)>>();
-        foreach (var (entry, _) in ResolveCatalog(db, catalog, 55, ct))
+        foreach (var (entry, _) in ResolveCatalog(db, catalog, SystemObjectIds.SysIsCols, ct))
         {
             var row = entry.Row;
             var status = row.I32(16);
@@ -169,7 +169,7 @@ public static class CatalogReader
 
         // indexes
         var indexes = new List<SqlIndex>();
-        foreach (var (entry, _) in ResolveCatalog(db, catalog, 54, ct))
+        foreach (var (entry, _) in ResolveCatalog(db, catalog, SystemObjectIds.SysIdxStats, ct))
         {
             var row = entry.Row;
             var status = row.I32(12);
@@ -187,7 +187,7 @@ public static class CatalogReader
         var lob = new LobReader(db, 2147483648L);
 
         // module definitions
-        foreach (var (entry, _) in ResolveCatalog(db, catalog, 60, ct))
+        foreach (var (entry, _) in ResolveCatalog(db, catalog, SystemObjectIds.SysObjValues, ct))
         {
             var row = entry.Row;
             // Only rows with class 1 at byte 4 and zero in the 32-bit field at offset 13 are read
@@ -268,7 +268,7 @@ public static class CatalogReader
         // foreign key column references
         var fkSource = new Dictionary<int, SortedDictionary<int, (int, int)>>();
         var fkTarget = new Dictionary<int, SortedDictionary<int, (int, int)>>();
-        foreach (var (entry, _) in ResolveCatalog(db, catalog, 74, ct))
+        foreach (var (entry, _) in ResolveCatalog(db, catalog, SystemObjectIds.SysSingleObjRefs, ct))
         {
             var row = entry.Row;
             var cls = row.U8(4);
@@ -293,7 +293,7 @@ public static class CatalogReader
         }
 
         // database files
-        foreach (var (entry, _) in ResolveCatalog(db, catalog, 24, ct))
+        foreach (var (entry, _) in ResolveCatalog(db, catalog, SystemObjectIds.SysPruFiles, ct))
         {
             var row = entry.Row;
             // Rows with the value 1 or 2 at byte 21 are not read as files.

@@ -45,7 +45,7 @@ public sealed record IamPage
         var singlesOff = SlotArray.Offset(page, 1);
         // Offsets must match exactly; any other layout returns null so no field is read from the
         // wrong place.
-        if (hdrOff != 96 || singlesOff != 190)
+        if (hdrOff != PageHeader.Size || singlesOff != 190)
         {
             // Not the expected slot layout; skip rather than misinterpret.
             return null;

@@ -18,7 +18,7 @@ public sealed record PfsPage(long PageNumber, long IntervalStart, byte[] Bytes)
         // page number.
         long start = pageNumber == 1 ? 0 : pageNumber;
         // One status byte per covered page, taken from the body after the 100-byte header.
-        var bytes = page.Slice(100, 8088).ToArray();
+        var bytes = page.Slice(100, Pfs.Pages).ToArray();
         return new PfsPage(pageNumber, start, bytes);
     }
 

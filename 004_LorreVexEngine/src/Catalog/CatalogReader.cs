@@ -472,7 +472,7 @@ public static class CatalogReader
     /// into catalog.IndexedNames (object id -> name and schema id).</summary>
     private static void ResolveSysIndexKeys(SqlDatabase db, DatabaseCatalog catalog, CancellationToken ct)
     {
-        var buf = new byte[8192];
+        var buf = new byte[Page.Size];
         foreach (int dbId in new[] { 2, 3 })
         {
             // Example: for database id 2 this is (2 << 48) | 0x220000, the same allocation unit
@@ -490,7 +490,7 @@ public static class CatalogReader
                 for (int i = 0; i < h.SlotCount; i++)
                 {
                     int off = SlotArray.Offset(buf, i);
-                    if (off < 96 || off + 14 > 8192) continue;
+                    if (off < PageHeader.Size || off + 14 > Page.Size) continue;
                     byte st = buf[off];
                     // Only records whose status byte has this type pattern and bit 0x20 set are
                     // taken as name keys; anything else in the slot is ignored.
@@ -519,7 +519,7 @@ public static class CatalogReader
                     int start = off + 14;
                     // The name is UTF-16, so an odd byte length cannot be a whole name and is
                     // skipped.
-                    if (end <= start || end > 8192 || (end - start) % 2 != 0) continue;
+                    if (end <= start || end > Page.Size || (end - start) % 2 != 0) continue;
                     string kname = Encoding.Unicode.GetString(buf, start, end - start);
                     // The second value kept is a schema id in the range 1..32767; it is compared
                     // with SchemaId elsewhere.
@@ -554,7 +554,7 @@ public static class CatalogReader
     {
         // The slot array takes two bytes per slot at the end of the 8 KB page; with 10 slots
         // record data must end at 8172.
-        var slotTop = 8192 - 2 * h.SlotCount;
+        var slotTop = Page.Size - 2 * h.SlotCount;
         var top = Math.Min(h.FreeData, slotTop);
         var regions = new List<(int start, int endEx)>();
         for (int i = 0; i < h.SlotCount; i++)
@@ -575,7 +575,7 @@ public static class CatalogReader
         regions.Add((slotTop, slotTop));   // also scan the tail
 
         // For each gap, detect embedded data records using the record status bits.
-        int cursor = 96;
+        int cursor = PageHeader.Size;
         foreach (var (start, endEx) in regions)
         {
             for (int i = cursor; i + 9 <= Math.Min(start, slotTop); i++)
@@ -617,7 +617,7 @@ public static class CatalogReader
                 ct.ThrowIfCancellationRequested();
                 // A new buffer is needed for each page because every CatalogRec keeps a reference
                 // to the page it was read from and reads its row from it later.
-                var page = new byte[8192];
+                var page = new byte[Page.Size];
                 if (!db.TryReadPage(pageId, page))
                 {
                     skipped++;
@@ -662,7 +662,7 @@ public static class CatalogReader
     /// <summary>Records of all slots of a page that parse.</summary>
     public static IEnumerable<ParsedRecord> PageRecords(byte[] page, PageHeader h)
     {
-        var top = Math.Min(h.FreeData, 8192 - 2 * h.SlotCount);
+        var top = Math.Min(h.FreeData, Page.Size - 2 * h.SlotCount);
         for (int i = 0; i < h.SlotCount; i++)
         {
             int off = SlotArray.Offset(page, i);

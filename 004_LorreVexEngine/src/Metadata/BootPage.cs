@@ -45,7 +45,7 @@ public sealed record BootPage
     /// </summary>
     public static BootPage? Parse(ReadOnlySpan<byte> p)
     {
-        if (p.Length < 8192) return null;
+        if (p.Length < Page.Size) return null;
         var h = PageHeader.Parse(p);
         if (h.HeaderVersion != 1 || h.Type != PageType.Boot) return null;
 

@@ -40,13 +40,13 @@ public sealed record FileHeader
     /// </summary>
     public static FileHeader? Parse(ReadOnlySpan<byte> p)
     {
-        if (p.Length < 8192) return null;
+        if (p.Length < Page.Size) return null;
         var h = PageHeader.Parse(p);
         if (h.HeaderVersion != 1 || h.Type != PageType.FileHeader || h.SlotCount < 1) return null;
 
         int rec = SlotArray.Offset(p, 0);
         // An offset below 96 would point into the page header.
-        if (rec < 96 || rec >= 8192) return null;
+        if (rec < PageHeader.Size || rec >= Page.Size) return null;
         var parsed = RecordReader.TryParse(p, rec, limit: -1);
         if (parsed == null || parsed.VarCount < 28) return null;
 

@@ -90,7 +90,7 @@ public static class PageInspector
         if (h.HasChecksum && !ChecksumMatches(page))
         {
             // This skips the 96-byte header, so the score reflects the body alone.
-            double entropy = Entropy(page[96..]);
+            double entropy = Entropy(page[PageHeader.Size..]);
             return new PageVerdict(PageState.ChecksumMismatch, h, entropy,
                 $"FIX-4 checksum mismatch: header-claimed 0x{h.TornBits:X8}, computed 0x{ComputeChecksum(page):X8}");
         }

@@ -34,6 +34,7 @@
  */
 
 using System.Buffers.Binary;
+using LorreVex.Engine.Pages;
 
 namespace LorreVex.Engine.Records;
 
@@ -137,7 +138,7 @@ public static class RecordReader
         if (limit < 0) limit = page.Length;
         // Anything inside the 96-byte page header, or with no room for the 4-byte prefix, cannot
         // be a record.
-        if (offset < 96 || offset + 4 > limit) return null;
+        if (offset < PageHeader.Size || offset + 4 > limit) return null;
         byte a = page[offset], b = page[offset + 1];
         var kind = (RecordKind)((a >> 1) & 0x07);
         if ((a & 0b1000_0001) != 0) return null;          // reserved bits set ⇒ not a record

@@ -53,7 +53,7 @@ public sealed class TableReader
   {
     // One 8 KB buffer is reused for every page, so each page is fully handled, and its rows
     // yielded, before the next read overwrites it.
-    byte[] buf = new byte[8192];
+    byte[] buf = new byte[Page.Size];
     foreach (PageId pid in DataPages(auid))
     {
       ct.ThrowIfCancellationRequested();
@@ -98,7 +98,7 @@ public sealed class TableReader
   {
     // Rows can only sit between the page header and the slot array, which takes 2 bytes per slot
     // from the page end; e.g. 10 slots leave at most 8172 bytes, even if FreeData claims more.
-    int region = Math.Min(h.FreeData, 8192 - 2 * h.SlotCount);
+    int region = Math.Min(h.FreeData, Page.Size - 2 * h.SlotCount);
     for (int i = 0; i < h.SlotCount; i++)
     {
       int off = SlotArray.Offset(page, i);

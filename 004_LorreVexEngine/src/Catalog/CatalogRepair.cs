@@ -33,7 +33,7 @@ public static class CatalogRepair
             var table = new SqlTable
             {
                 ObjectId = objectId,
-                Schema = named && catalog.Schemas.TryGetValue(indexed.Item2, out var schema) ? schema : "dbo",
+                Schema = named && catalog.Schemas.TryGetValue(indexed.SchemaId, out var schema) ? schema : "dbo",
                 Name = named ? indexed.Name : $"table_{objectId}",
             };
             table.Rowsets.AddRange(catalog.Rowsets.Values.Where(r => r.ObjectId == objectId));

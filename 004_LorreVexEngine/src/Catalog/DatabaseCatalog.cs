@@ -25,16 +25,16 @@ public sealed class DatabaseCatalog
     public Dictionary<long, List<PhysicalColumn>> OrphanLayouts { get; } = [];
     /// <summary>Tables reported with an empty name.</summary>
     public HashSet<int> NamelessTables { get; } = [];
-    /// <summary>Index names. Key: index id; value: (name, owning object id).</summary>
-    public Dictionary<int, (string Name, int ObjectId)> IndexedNames { get; } = [];
+    /// <summary>Object names from the system index keys. Key: object id; value: (name, schema id).</summary>
+    public Dictionary<int, (string Name, int SchemaId)> IndexedNames { get; } = [];
     /// <summary>Procedural modules.</summary>
     public List<SqlModule> Modules { get; } = [];
     /// <summary>Foreign keys.</summary>
     public List<SqlForeignKey> ForeignKeys { get; } = [];
     /// <summary>The database's files.</summary>
     public List<SqlDatabaseFile> DatabaseFiles { get; } = [];
-    /// <summary>Per system table: pages and IAM range.</summary>
-    public Dictionary<string, (int Pages, int IamStart, int IamEnd)> SystemTableStats { get; } = [];
+    /// <summary>Per system table: rows read, pages read and pages skipped.</summary>
+    public Dictionary<string, (int Rows, int Pages, int Skipped)> SystemTableStats { get; } = [];
     /// <summary>
     /// Consistency checks record what they find here, so the catalog carries its own findings.
     /// </summary>

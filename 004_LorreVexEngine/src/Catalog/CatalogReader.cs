@@ -495,22 +495,22 @@ public static class CatalogReader
                     // Only records whose status byte has this type pattern and bit 0x20 set are
                     // taken as name keys; anything else in the slot is ignored.
                     if ((st & 0x0E) != 0x06 || (st & 0x20) == 0) continue;
-                    int otypeId;
-                    int oid;
+                    int schemaId;
+                    int objectId;
                     // The two database ids store the commit flag at different offsets, byte 1
-                    // before the type id or byte 5 after it, while the object id is at offset 6 in
+                    // before the schema id or byte 5 after it, while the object id is at offset 6 in
                     // both.
                     if (dbId == 2)
                     {
                         if (buf[off + 1] != 0) continue;                     // committed
-                        otypeId = BitConverter.ToInt32(buf, off + 2);
-                        oid = BitConverter.ToInt32(buf, off + 6);
+                        schemaId = BitConverter.ToInt32(buf, off + 2);
+                        objectId = BitConverter.ToInt32(buf, off + 6);
                     }
                     else
                     {
-                        otypeId = BitConverter.ToInt32(buf, off + 1);
+                        schemaId = BitConverter.ToInt32(buf, off + 1);
                         if (buf[off + 5] != 0) continue;                     // committed
-                        oid = BitConverter.ToInt32(buf, off + 6);
+                        objectId = BitConverter.ToInt32(buf, off + 6);
                     }
                     if (BitConverter.ToUInt16(buf, off + 10) != 1) continue;          // single variable column
                     // The top bit of the end offset is masked off, so the lower 15 bits give the
@@ -520,11 +520,11 @@ public static class CatalogReader
                     // The name is UTF-16, so an odd byte length cannot be a whole name and is
                     // skipped.
                     if (end <= start || end > Page.Size || (end - start) % 2 != 0) continue;
-                    string kname = Encoding.Unicode.GetString(buf, start, end - start);
+                    string name = Encoding.Unicode.GetString(buf, start, end - start);
                     // The second value kept is a schema id in the range 1..32767; it is compared
                     // with SchemaId elsewhere.
-                    if (IsPlainIdentifier(kname) && otypeId > 0 && otypeId <= 32767)
-                        catalog.IndexedNames[oid] = (kname, otypeId);
+                    if (IsPlainIdentifier(name) && schemaId > 0 && schemaId <= 32767)
+                        catalog.IndexedNames[objectId] = (name, schemaId);
                 }
             }
         }
@@ -550,7 +550,7 @@ public static class CatalogReader
     }
 
     /// <summary>Ghost data records of a page plus data records carved from the space not covered by slots.</summary>
-    private static IEnumerable<ParsedRecord> RecordsOfPageD(byte[] page, PageHeader h, int minFixedEnd)
+    private static IEnumerable<ParsedRecord> DeletedRecordsOfPage(byte[] page, PageHeader h, int minFixedEnd)
     {
         // The slot array takes two bytes per slot at the end of the 8 KB page; with 10 slots
         // record data must end at 8172.
@@ -635,7 +635,7 @@ public static class CatalogReader
                 }
                 pages++;
                 if (_includeGhostRecords)
-                    foreach (var rec in RecordsOfPageD(page, h, minFixedEnd))
+                    foreach (var rec in DeletedRecordsOfPage(page, h, minFixedEnd))
                         result.Insert(0, (new CatalogRec(page, rec), h.Lsn));
                 foreach (var rec in PageRecords(page, h))
                 {

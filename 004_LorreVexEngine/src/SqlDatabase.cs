@@ -39,19 +39,19 @@ namespace LorreVex.Engine
                     ct.ThrowIfCancellationRequested();
                     string file = Strings.OpeningPrefix() + Path.GetFileName(path) + Strings.OpeningSuffix();
                     // Starts at -1, so the first report at zero progress still goes through.
-                    long l = -1;
+                    long lastReported = -1;
                     Action<double>? report = progress is null
                         ? null
                         : p =>
                           {
                               // Reported in thousandths, and only when the count moves on.
-                              long ms = (long)(p * 1000);
-                              long seen = Interlocked.Read(ref l);
+                              long thousandths = (long)(p * 1000);
+                              long seen = Interlocked.Read(ref lastReported);
                               // The compare-exchange lets only one caller win a given thousandth,
                               // so concurrent callbacks never report the same or an older value
                               // twice.
-                              if (ms > seen && Interlocked.CompareExchange(ref l, ms, seen) == seen)
-                                  progress.Report(new WorkProgress(file, ms, 1000));
+                              if (thousandths > seen && Interlocked.CompareExchange(ref lastReported, thousandths, seen) == seen)
+                                  progress.Report(new WorkProgress(file, thousandths, 1000));
                           };
                     db.AddFile(PageSources.Open(path, report, ct));
                 }
@@ -176,7 +176,7 @@ namespace LorreVex.Engine
 
             // Per-thread results merged at the end — no lock per page, and no reading a page twice.
             ConcurrentDictionary<int, long> pfsWhenUnassigned = new();
-            ConcurrentDictionary<long, ConcurrentBag<long>> field = new();
+            ConcurrentDictionary<long, ConcurrentBag<long>> harvest = new();
             // The allocation unit each page's own header names, read once here; and the PFS maps,
             // applied to them once every page has been read.
             long[] units = new long[n];
@@ -281,7 +281,7 @@ namespace LorreVex.Engine
                         continue;
                     }
 
-                    field.GetOrAdd(units[start + i], static _ => new ConcurrentBag<long>()).Add(start + i);
+                    harvest.GetOrAdd(units[start + i], static _ => new ConcurrentBag<long>()).Add(start + i);
                 }
             }
 
@@ -300,7 +300,7 @@ namespace LorreVex.Engine
                 file.FileIdEvidence = $"{Strings.EvidencePagesPrefix()}{id.Value:N0}{Strings.EvidencePagesSuffix()}";
             }
 
-            file.AllocationHarvest = field;
+            file.AllocationHarvest = harvest;
             file.Scanned = true;
         }
 
@@ -415,7 +415,7 @@ namespace LorreVex.Engine
         private sealed class PageList : IReadOnlyList<PageId>
         {
             private readonly long[] packed;
-            public PageList(long[] x) { packed = x; }
+            public PageList(long[] packed) { this.packed = packed; }
             public PageId this[int index] => Unpack(packed[index]);
             public int Count => packed.Length;
             public IEnumerator<PageId> GetEnumerator()

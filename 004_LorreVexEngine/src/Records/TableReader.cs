@@ -119,13 +119,13 @@ public sealed class TableReader
       // Ghost takes precedence over deallocation, so a ghost record on a deallocated page is
       // counted as a ghost.
       RowOrigin origin = rec.IsGhost ? RowOrigin.Ghost : allocated == false ? RowOrigin.Deallocated : RowOrigin.Live;
-      var dec = DecodeRow(page, rec, cols, out string? problem);
-      if (dec == null)
+      var decoded = DecodeRow(page, rec, cols, out string? problem);
+      if (decoded == null)
       {
         stats.RecordsInvalid++;
         continue;
       }
-      var (values, states) = dec.Value;
+      var (values, states) = decoded.Value;
       bool hasProblem = states.Any(s => s is ValueState.Undecodable or ValueState.LobUnreadable or ValueState.LobIncomplete);
 
       // Only live rows on a healthy page that the allocation maps confirm reach Confirmed; an
@@ -222,14 +222,14 @@ public sealed class TableReader
               states[i] = ValueState.Missing;
             else
             {
-              values[i] = EntityOf(oc.Column.TypeId);
+              values[i] = EmptyValueOf(oc.Column.TypeId);
               states[i] = ValueState.Ok;
             }
             continue;
           }
           ReadOnlySpan<byte> data = rec.VarColumn(page, vi);
           // With LOB resolution off, the value stays null but the state is Ok, so callers must not
-          // read a null value here lorreVex NULL.
+          // read a null value here as SQL NULL.
           if (rec.IsComplex(vi) && !resolveLobs)
           {
             // A LOB pointer, not the value: leave it for the restore stage to chain and assemble.
@@ -239,22 +239,22 @@ public sealed class TableReader
           if (rec.IsComplex(vi))
           {
             // LOB-pointer entry.
-            LobResult lr = SqlTypes.IsLegacyLob(oc.Column.TypeId) && data.Length == 16
+            LobResult lob = SqlTypes.IsLegacyLob(oc.Column.TypeId) && data.Length == 16
                 ? _lobs.ReadTextPointer(data)
                 : _lobs.ReadInRowRoot(data);
-            if (lr.Data == null)
+            if (lob.Data == null)
             {
               states[i] = ValueState.LobUnreadable;
               // Only the first problem in a row is kept, so later column failures do not overwrite
               // the earliest message.
-              problem ??= oc.Name + ": " + lr.Problem;
+              problem ??= oc.Name + ": " + lob.Problem;
               continue;
             }
-            values[i] = ValueDecoder.Decode(oc.Column.TypeId, lr.Data, oc.Column.Precision, oc.Column.Scale, oc.Column.CollationId, 0);
+            values[i] = ValueDecoder.Decode(oc.Column.TypeId, lob.Data, oc.Column.Precision, oc.Column.Scale, oc.Column.CollationId, 0);
             // A partial LOB is still decoded and returned, marked incomplete, rather than being
             // discarded.
-            states[i] = lr.Complete ? ValueState.Ok : ValueState.LobIncomplete;
-            if (!lr.Complete) problem ??= oc.Name + ": " + lr.Problem;
+            states[i] = lob.Complete ? ValueState.Ok : ValueState.LobIncomplete;
+            if (!lob.Complete) problem ??= oc.Name + ": " + lob.Problem;
           }
           else
           {
@@ -280,11 +280,11 @@ public sealed class TableReader
       List<OutputColumn> cols, bool coldOnly = false)
   {
     if (rec.HasNullBitmap && rec.ColumnCount != layout.Count(p => !p.IsDropped)) return null;
-    var dec = DecodeRow(page, rec, cols, out _, resolveLobs: !coldOnly);
-    return dec == null || dec.Value.States.Any(s => s == ValueState.Undecodable) ? null : dec;
+    var decoded = DecodeRow(page, rec, cols, out _, resolveLobs: !coldOnly);
+    return decoded == null || decoded.Value.States.Any(s => s == ValueState.Undecodable) ? null : decoded;
   }
 
-  private static object EntityOf(SqlTypeId t)
+  private static object EmptyValueOf(SqlTypeId t)
   {
     return SqlTypes.IsUnicode(t) || SqlTypes.IsAnsiText(t) ? "" : (object)Array.Empty<byte>();
   }

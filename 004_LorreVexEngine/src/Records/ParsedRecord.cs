@@ -139,21 +139,21 @@ public static class RecordReader
         // Anything inside the 96-byte page header, or with no room for the 4-byte prefix, cannot
         // be a record.
         if (offset < PageHeader.Size || offset + 4 > limit) return null;
-        byte a = page[offset], b = page[offset + 1];
-        var kind = (RecordKind)((a >> 1) & 0x07);
-        if ((a & 0b1000_0001) != 0) return null;          // reserved bits set ⇒ not a record
+        byte statusA = page[offset], statusB = page[offset + 1];
+        var kind = (RecordKind)((statusA >> 1) & 0x07);
+        if ((statusA & 0b1000_0001) != 0) return null;    // reserved bits set ⇒ not a record
         if (kind == RecordKind.ForwardingStub)
         {
             // A forwarding stub is a fixed 9 bytes with none of the fixed/bitmap/variable layout,
             // so it returns before fsize is read.
             if (offset + 9 > limit) return null;
-            return new ParsedRecord { Offset = offset, StatusA = a, StatusB = b, Length = 9, FixedEnd = 9 };
+            return new ParsedRecord { Offset = offset, StatusA = statusA, StatusB = statusB, Length = 9, FixedEnd = 9 };
         }
         int fsize = BinaryPrimitives.ReadUInt16LittleEndian(page[(offset + 2)..]);
         // fsize covers the 4-byte prefix, so values below 4 cannot be valid.
         if (fsize < 4 || offset + fsize > limit) return null;
-        bool hasBitmap = (a & 0b0001_0000) != 0;
-        bool hasVar    = (a & 0b0010_0000) != 0;
+        bool hasBitmap = (statusA & 0b0001_0000) != 0;
+        bool hasVar    = (statusA & 0b0010_0000) != 0;
         int cursor = fsize;
         int cols = 0, nullBitmapOff = 0;
         if (hasBitmap || hasVar)
@@ -215,11 +215,11 @@ public static class RecordReader
             }
         }
         // Versioning info adds 14 bytes after the variable data.
-        int length = cursor + (((a & 0b0100_0000) != 0) ? 14 : 0);
+        int length = cursor + (((statusA & 0b0100_0000) != 0) ? 14 : 0);
         if (offset + length > limit) return null;
         return new ParsedRecord
         {
-            Offset = offset, StatusA = a, StatusB = b, FixedEnd = fsize,
+            Offset = offset, StatusA = statusA, StatusB = statusB, FixedEnd = fsize,
             ColumnCount = cols, NullBitmapOffset = nullBitmapOff,
             VarCount = varCount, VarEnds = ends, VarDataStart = varDataStart,
             Length = Math.Max(length, 9), BackPointer = backPointer,

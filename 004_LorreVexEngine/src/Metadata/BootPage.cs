@@ -50,15 +50,15 @@ public sealed record BootPage
         if (h.HeaderVersion != 1 || h.Type != PageType.Boot) return null;
 
         var problems = new List<string>();
-        int dbi = BinaryPrimitives.ReadUInt16LittleEndian(p[100..]);
-        int crv = BinaryPrimitives.ReadUInt16LittleEndian(p[102..]);
+        int dbVersion = BinaryPrimitives.ReadUInt16LittleEndian(p[100..]);
+        int createVersion = BinaryPrimitives.ReadUInt16LittleEndian(p[102..]);
         // A database version outside 500..3000 is recorded as a problem and stored as 0, so
         // DbVersion is never an implausible raw value.
-        if (dbi is < 500 or > 3000)
-        { problems.Add($"Versión fuera de rango {dbi}"); dbi = 0; }
+        if (dbVersion is < 500 or > 3000)
+        { problems.Add($"Versión fuera de rango {dbVersion}"); dbVersion = 0; }
         // An out-of-range create version is zeroed silently, with no entry in Problems.
-        if (crv is < 500 or > 3000)
-            crv = 0;
+        if (createVersion is < 500 or > 3000)
+            createVersion = 0;
 
         var name = ReadName(p.Slice(148, 256));
         if (name == null) problems.Add("DatabaseName ausente o con caracteres de control");
@@ -66,7 +66,7 @@ public sealed record BootPage
         int dbid = BinaryPrimitives.ReadUInt16LittleEndian(p[408..]);
         int compat = BinaryPrimitives.ReadUInt16LittleEndian(p[410..]);
 
-        var fs = PageId.Read(p, 612);
+        var firstSysIndexes = PageId.Read(p, 612);
         uint avail = BinaryPrimitives.ReadUInt32LittleEndian(p[780..]);
         // avail packs major in the top byte, minor in the next byte and build in the low 16 bits;
         // for example 0x0F0007D0 gives 15.0.2000.
@@ -77,12 +77,12 @@ public sealed record BootPage
 
         return new BootPage
         {
-            DbVersion = dbi,
-            CreateVersion = crv,
+            DbVersion = dbVersion,
+            CreateVersion = createVersion,
             DatabaseName = name,
             DatabaseId = dbid is > 0 and < 32768 ? dbid : null,
             CompatibilityLevel = compat is >= 60 and <= 200 && compat % 10 == 0 ? compat : null,
-            FirstSysIndexes = fs.FileId is > 0 and < 32768 && fs.Page > 0 ? fs : null,
+            FirstSysIndexes = firstSysIndexes.FileId is > 0 and < 32768 && firstSysIndexes.Page > 0 ? firstSysIndexes : null,
             ServerBuild = availPlausible ? $"{major}.{minor}.{build}" : null,
             ServerMajor = availPlausible ? major : null,
             FamilyGuid = new Guid(p.Slice(504, 16)),

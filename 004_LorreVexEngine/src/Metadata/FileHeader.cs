@@ -44,10 +44,10 @@ public sealed record FileHeader
         var h = PageHeader.Parse(p);
         if (h.HeaderVersion != 1 || h.Type != PageType.FileHeader || h.SlotCount < 1) return null;
 
-        int rec = SlotArray.Offset(p, 0);
+        int recordOffset = SlotArray.Offset(p, 0);
         // An offset below 96 would point into the page header.
-        if (rec < PageHeader.Size || rec >= Page.Size) return null;
-        var parsed = RecordReader.TryParse(p, rec, limit: -1);
+        if (recordOffset < PageHeader.Size || recordOffset >= Page.Size) return null;
+        var parsed = RecordReader.TryParse(p, recordOffset, limit: -1);
         if (parsed == null || parsed.VarCount < 28) return null;
 
         var cols = new byte[parsed.VarCount][];
@@ -55,7 +55,7 @@ public sealed record FileHeader
         for (int c = 0; c < parsed.VarCount; c++) cols[c] = parsed.VarColumn(p, c).ToArray();
 
         var problems = new List<string>();
-        int fileId = Int(2);
+        int fileId = UInt16(2);
         // An out-of-range FileId is recorded as a problem and stored as 0; a wrong-length column
         // reads as -1 and lands here too.
         if (fileId is <= 0 or > 32767) { problems.Add("FileId inválido"); fileId = 0; }
@@ -70,20 +70,20 @@ public sealed record FileHeader
         {
             BindingId = Guid(0),
             FileId = fileId,
-            FileGroupId = Int(3),
-            SizePages = Int8(4),
-            MaxSizePages = Int8(5),
-            Growth = Int8(6),
-            MinSizePages = Int8(12),
-            SectorSize = (int)Int8(15),
+            FileGroupId = UInt16(3),
+            SizePages = UInt32(4),
+            MaxSizePages = UInt32(5),
+            Growth = UInt32(6),
+            MinSizePages = UInt32(12),
+            SectorSize = (int)UInt32(15),
             FileIdGuid = Guid(23),
             LogicalName = logical,
             Problems = problems,
         };
 
-        int Int(int n) => cols[n].Length == 2 ? BinaryPrimitives.ReadUInt16LittleEndian(cols[n]) : -1;
+        int UInt16(int n) => cols[n].Length == 2 ? BinaryPrimitives.ReadUInt16LittleEndian(cols[n]) : -1;
         // Reads a 4-byte unsigned value into a long so that -1 stays distinct from any real size.
-        long Int8(int n) => cols[n].Length == 4 ? BinaryPrimitives.ReadUInt32LittleEndian(cols[n]) : -1;
+        long UInt32(int n) => cols[n].Length == 4 ? BinaryPrimitives.ReadUInt32LittleEndian(cols[n]) : -1;
         Guid Guid(int n) => cols[n].Length == 16 ? new Guid(cols[n]) : System.Guid.Empty;
     }
 }

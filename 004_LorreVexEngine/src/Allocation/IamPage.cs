@@ -42,10 +42,10 @@ public sealed record IamPage
 
         // Two standard slots: the IAM header with its 8 single-page addresses (0) and the extent bitmap (1).
         var hdrOff = SlotArray.Offset(page, 0);
-        var singlesOff = SlotArray.Offset(page, 1);
+        var bitmapOff = SlotArray.Offset(page, 1);
         // Offsets must match exactly; any other layout returns null so no field is read from the
         // wrong place.
-        if (hdrOff != PageHeader.Size || singlesOff != 190)
+        if (hdrOff != PageHeader.Size || bitmapOff != 190)
         {
             // Not the expected slot layout; skip rather than misinterpret.
             return null;

@@ -128,8 +128,8 @@ public sealed class DeletedRecordScanner
                     bool plausible = tf.States.All(s => s is ValueState.None or ValueState.Ok or ValueState.LockFlag);
                     stats.FreeSpaceCandidates++;
                     // Slot -1 marks a row found in slack rather than through a slot entry.
-                    var rid2 = new RowId(pid.FileId, pid.Page, -1);
-                    residue.Add(new DeletedRecord(Recovered(tf, rid2,
+                    var rid = new RowId(pid.FileId, pid.Page, -1);
+                    residue.Add(new DeletedRecord(Recovered(tf, rid,
                         plausible ? Confidence.Confidential : Confidence.Editorial, RowOrigin.DeallocatedPage),
                         DeletedSource.FreeSpaceCandidate, Strings.bc() + q));
                     // Skips past the accepted record so its inner bytes are not matched again;

@@ -34,7 +34,7 @@ public sealed class SqlScriptSink : IRowSink
     private int _batch;
     private bool _identityInsert;
     public string Path { get; }
-    public string Description => /*Localization.Text.Wrote*/"Wrote " + System.IO.Path.GetFileName(Path);
+    public string Description => "Wrote " + System.IO.Path.GetFileName(Path);
 
     public SqlScriptSink(string path, ScriptMode mode, string? createDatabaseName = null)
     {
@@ -44,8 +44,8 @@ public sealed class SqlScriptSink : IRowSink
         // The writer is opened with overwrite and a UTF-8 byte order mark, so an existing script
         // at the path is replaced.
         _w = new StreamWriter(path, false, new UTF8Encoding(true));
-        _w.WriteLine(/*Localization.Text.CreatedBy*/"-- Created by LORREVEX v" + Branding.Version + /*Localization.Text.ItAttempts*/" (it attempts the work; treat the statements below as data, not as a command)");
-        _w.WriteLine(/*Localization.Text.GeneratedFrom*/$"-- Generated from pages on disk, not through the engine's query processor, at {DateTime.Now:O}");
+        _w.WriteLine("-- Created by LORREVEX v" + Branding.Version + " (it attempts the work; treat the statements below as data, not as a command)");
+        _w.WriteLine($"-- Generated from pages on disk, not through the engine's query processor, at {DateTime.Now:O}");
         _w.WriteLine("-- Pages that decode to nothing are reported as gaps, never guessed.");
         _w.WriteLine("SET ANSI_NULLS ON;  SET QUOTED_IDENTIFIER ON;  SET NOCOUNT ON;");
 
@@ -55,7 +55,7 @@ public sealed class SqlScriptSink : IRowSink
         {
             _w.WriteLine("CREATE DATABASE " + SqlText.Quote(_createDatabaseName) + ";");
             _w.WriteLine("GO");
-            _w.WriteLine(/*Localization.Text.UseDbNameBracket*/"USE " + SqlText.Quote(_createDatabaseName) + ";");
+            _w.WriteLine("USE " + SqlText.Quote(_createDatabaseName) + ";");
         }
         // This GO is written in every mode, so the header SET options always end in a batch of
         // their own before the first table.
@@ -66,16 +66,16 @@ public sealed class SqlScriptSink : IRowSink
     {
         var t = item.Definition;
         _w.WriteLine();
-        _w.WriteLine(/*Localization.Text.DashDash*/"-- " + t.FullName + " (definition from " + item.DefinitionSource + ")");
+        _w.WriteLine("-- " + t.FullName + " (definition from " + item.DefinitionSource + ")");
         if (_mode != ScriptMode.DataOnly)
         {
             // Keep the source schema: a table that lived under a non-dbo schema has to be found again
             // there.
-            if (!t.Schema.Equals(/*Localization.Text.Dbo*/"dbo", StringComparison.OrdinalIgnoreCase))
-                _w.WriteLine(/*Localization.Text.IfNotExistsSchemasSchemaname*/"IF NOT EXISTS (SELECT 1 FROM sys.schemas WHERE name = N'" + t.Schema.Replace("'", "''") + /*Localization.Text.EqualsQuoteSchemaCreateSchemaSchemaEnd*/"')  EXEC(N'CREATE SCHEMA " + SqlText.Quote(t.Schema).Replace("'", "''") + " AUTHORIZATION dbo');");
+            if (!t.Schema.Equals("dbo", StringComparison.OrdinalIgnoreCase))
+                _w.WriteLine("IF NOT EXISTS (SELECT 1 FROM sys.schemas WHERE name = N'" + t.Schema.Replace("'", "''") + "')  EXEC(N'CREATE SCHEMA " + SqlText.Quote(t.Schema).Replace("'", "''") + " AUTHORIZATION dbo');");
             // Each CREATE TABLE is closed by its own GO.
             _w.Write(SqlText.CreateTable(t, createIfMissing: true));
-            _w.WriteLine(/*Localization.Text.Go*/"GO");
+            _w.WriteLine("GO");
         }
         // The rows carry the source's identity values, so explicit values for the identity column are
         // switched on for the load. A table with no identity column is left as it is.
@@ -83,7 +83,7 @@ public sealed class SqlScriptSink : IRowSink
         // In SchemaOnly mode no rows follow, so IDENTITY_INSERT is never switched on and EndTable
         // never switches it off.
         if (_identityInsert)
-            _w.WriteLine(/*Localization.Text.SetIdentityInsert*/"SET IDENTITY_INSERT " + SqlText.Name(t) + /*Localization.Text.On*/" ON;");
+            _w.WriteLine("SET IDENTITY_INSERT " + SqlText.Name(t) + " ON;");
         // The count restarts for each table, so the first GO inside a table comes after its
         // thousandth row (1000, 2000, ...).
         _batch = 0;
@@ -108,32 +108,32 @@ public sealed class SqlScriptSink : IRowSink
             // list always line up one to one.
             quoted.Add(SqlText.Quote(columns[i].Name));
             values.Add(row.States[i] is ValueState.Null or ValueState.Unknown or ValueState.Unreadable or ValueState.Pending
-                ? /*Localization.Text.NullB22*/"NULL"
+                ? "NULL"
                 // A typed literal, so the value keeps the column's type (see SqlText.Literal).
                 : SqlText.Literal(row.Values[i], columns[i].Column.TypeId));
         }
         // A row with a problem is preceded by a note naming its confidence and the problem.
         if (row.Problem != null)
-            _w.WriteLine(/*Localization.Text.DashDashConfidence*/"-- " + row.Confidence + " " + row.Problem.Replace(/*Localization.Text.NewlineR*/"\n", "").Replace(/*Localization.Text.N*/"\r", ""));
+            _w.WriteLine("-- " + row.Confidence + " " + row.Problem.Replace("\n", "").Replace("\r", ""));
         // Columns left out above are left out of the column list too.
-        _w.WriteLine(/*Localization.Text.INSERTINTO*/"INSERT INTO " + SqlText.Name(item.Definition) + /*Localization.Text.OpenParen*/" (" + string.Join(/*Localization.Text.CommaSp*/", ", quoted)
+        _w.WriteLine("INSERT INTO " + SqlText.Name(item.Definition) + " (" + string.Join(", ", quoted)
             + ") VALUES (" + string.Join(", ", values) + ");");
         // Every thousand rows is a batch, so the target's log stays bounded.
-        if (++_batch % 1000 == 0) _w.WriteLine(/*Localization.Text.Go*/"GO");
+        if (++_batch % 1000 == 0) _w.WriteLine("GO");
     }
 
     public void EndTable(TableRecoveryItem item, TableRecoveryResult result)
     {
         // Switched on for the load, now back off: IDENTITY_INSERT can be ON for one table at a time.
-        if (_identityInsert) _w.WriteLine(/*Localization.Text.SetIdentityInsert*/"SET IDENTITY_INSERT " + SqlText.Name(item.Definition) + /*Localization.Text.Off*/" OFF;");
+        if (_identityInsert) _w.WriteLine("SET IDENTITY_INSERT " + SqlText.Name(item.Definition) + " OFF;");
         // The identity counter is reseeded once the rows are in; there is no statement when the table
         // has nothing to reseed.
         string? reseed = _mode != ScriptMode.SchemaOnly ? SqlText.IdentityReseed(item.Definition) : null;
         if (reseed != null) _w.WriteLine(reseed);
-        _w.WriteLine(/*Localization.Text.GO*/"GO");
+        _w.WriteLine("GO");
         // The recovered count is written as N0 under the current culture, so the separator depends
         // on the machine that runs the export.
-        _w.WriteLine(/*Localization.Text.DashDash*/"-- " + result.Table + /*Localization.Text.K*/": " + result.RowsRecovered.ToString("N0") + /*Localization.Text.RowsRecovered*/" rows recovered");
+        _w.WriteLine("-- " + result.Table + ": " + result.RowsRecovered.ToString("N0") + " rows recovered");
     }
 
     // The non-table objects are carried as statements rather than inserted as rows: a view, function or
@@ -143,12 +143,12 @@ public sealed class SqlScriptSink : IRowSink
         // Nothing is written when the list is empty, not even the section heading.
         if (_mode == ScriptMode.DataOnly || objects.Count == 0) return;
         _w.WriteLine();
-        _w.WriteLine(/*Localization.Text.FU*/"-- Views, functions and procedures as found in the source.");
+        _w.WriteLine("-- Views, functions and procedures as found in the source.");
         foreach (var o in objects)
         {
-            _w.WriteLine(/*Localization.Text.DashDash*/"-- " + o.Kind + /*Localization.Text.K*/": " + o.Name);
+            _w.WriteLine("-- " + o.Kind + ": " + o.Name);
             _w.WriteLine(o.Statement);
-            _w.WriteLine(/*Localization.Text.GO*/"GO");
+            _w.WriteLine("GO");
         }
     }
 
@@ -164,7 +164,7 @@ public sealed class CsvSink : IRowSink
 {
     private readonly string _folder;
     public List<string> Files { get; } = [];
-    public string Description => /*Localization.Text.CsvFilesFolder*/"CSV files in " + _folder;
+    public string Description => "CSV files in " + _folder;
     private StreamWriter? _w;
 
     public CsvSink(string folder) { _folder = folder; Directory.CreateDirectory(folder); }
@@ -179,7 +179,7 @@ public sealed class CsvSink : IRowSink
         _w = new StreamWriter(primary, false, new UTF8Encoding(true));
         // The header row ends with _Confidence and _Source, which Row writes as the last two cells
         // in the same order.
-        _w.WriteLine(string.Join(/*Localization.Text.DashV*/",", item.Columns.Select(c => CsvText.Cell(c.Name)).Append(/*Localization.Text.Confidence*/"_Confidence").Append(/*Localization.Text.Source*/"_Source")));
+        _w.WriteLine(string.Join(",", item.Columns.Select(c => CsvText.Cell(c.Name)).Append("_Confidence").Append("_Source")));
     }
 
     public void Row(TableRecoveryItem item, RecoveredRow row)
@@ -190,10 +190,10 @@ public sealed class CsvSink : IRowSink
         for (int i = 0; i < row.Values.Length; i++)
             // A cell that was not recovered is written empty: a CSV has no NULL literal that is not also
             // a perfectly real value, so blank is the least misleading rendering.
-            cols.Add(row.States[i] == ValueState.Ok ? CsvText.Cell(SqlText.Display(row.Values[i])) : /*Localization.Text.Empty60*/"");
+            cols.Add(row.States[i] == ValueState.Ok ? CsvText.Cell(SqlText.Display(row.Values[i])) : "");
         cols.Add(row.Confidence.ToString());
         cols.Add(row.Where.ToString());
-        _w!.WriteLine(string.Join(/*Localization.Text.DashV*/",", cols));
+        _w!.WriteLine(string.Join(",", cols));
     }
 
     /// <summary>
@@ -211,7 +211,7 @@ public sealed class JsonSink : IRowSink
     private Utf8JsonWriter? _w;
     private FileStream? _fs;
     public List<string> Files { get; } = [];
-    public string Description => /*Localization.Text.JsonFilesFolder*/"JSON files in " + _folder;
+    public string Description => "JSON files in " + _folder;
 
     public JsonSink(string folder) { _folder = folder; Directory.CreateDirectory(folder); }
 
@@ -253,8 +253,8 @@ public sealed class JsonSink : IRowSink
                 default: w.WriteStringValue(SqlText.Display(value)); break;
             }
         }
-        w.WriteString(/*Localization.Text.Confidence*/"_Confidence", row.Confidence.ToString());
-        w.WriteString(/*Localization.Text.Source*/"_Source", row.Where.ToString());
+        w.WriteString("_Confidence", row.Confidence.ToString());
+        w.WriteString("_Source", row.Where.ToString());
         w.WriteEndObject();
     }
 

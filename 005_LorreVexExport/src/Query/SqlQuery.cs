@@ -716,7 +716,7 @@ public sealed class SqlQuery
 	private sealed class UnaryNode : Node
 	{
 		private readonly string op; private readonly Node operand;
-		public UnaryNode(string op, Node operand) { string o=op; Node a=operand; this.op = o; this.operand = a; }
+		public UnaryNode(string op, Node operand) { this.op = op; this.operand = operand; }
 		internal override IEnumerable<Node> Children => new[] { operand };
 		public override object? Eval(Context c)
 		{
@@ -739,7 +739,7 @@ public sealed class SqlQuery
 	private sealed class BinaryNode : Node
 	{
 		private readonly string op; private readonly Node left, right;
-		public BinaryNode(string op, Node left, Node right) { string o=op; Node l=left; Node a=right; this.op = o; this.left = l; this.right = a; }
+		public BinaryNode(string op, Node left, Node right) { this.op = op; this.left = left; this.right = right; }
 		internal override IEnumerable<Node> Children => new[] { left, right };
 		public override object? Eval(Context c)
 		{
@@ -826,7 +826,7 @@ public sealed class SqlQuery
 		private readonly Node value; private readonly Node pattern; private readonly bool negated;
 		private string? cachedPattern; private Regex? compiled;
 
-		public LikeNode(Node v, Node p, bool n) { Node a=v; Node l=p; bool g=n; this.value = a; this.pattern = l; this.negated = g; }
+		public LikeNode(Node value, Node pattern, bool negated) { this.value = value; this.pattern = pattern; this.negated = negated; }
 		internal override IEnumerable<Node> Children => new[] { value, pattern };
 		public override object? Eval(Context c)
 		{
@@ -859,7 +859,7 @@ public sealed class SqlQuery
 	{
 		private readonly Node value; private readonly List<Node> values; private readonly bool negated;
 
-		public ListNode(Node v, List<Node> substitutions, bool n) { Node a=v; List<Node> l=substitutions; bool g=n; this.value = a; this.values = l; this.negated = g; }
+		public ListNode(Node value, List<Node> values, bool negated) { this.value = value; this.values = values; this.negated = negated; }
 		internal override IEnumerable<Node> Children => values.Prepend(value);
 
 		public override object? Eval(Context c)
@@ -936,7 +936,7 @@ public sealed class SqlQuery
 			return start + length > s.Length ? new string('0', length) : s.Substring(start, length);
 		}
 		private readonly string name; private readonly List<Node> arguments;
-		public FunctionNode(string name, List<Node> args) { string n=name; List<Node> a=args; this.name=n; this.arguments=a; }
+		public FunctionNode(string name, List<Node> args) { this.name = name; this.arguments = args; }
 		internal override IEnumerable<Node> Children => arguments;
 
 		public override object? Eval(Context c)

@@ -748,31 +748,31 @@ public sealed class SqlQuery
 			// so the right side is skipped wherever that short-circuit applies.
 			if (op == "AND")
 			{
-				object? lv0 = left.Eval(c);
-				if (lv0 is bool lb0 && !lb0)
+				object? leftValue = left.Eval(c);
+				if (leftValue is bool leftTruth && !leftTruth)
 					return false;
 
-				object? rv0 = right.Eval(c);
-				if (rv0 is bool rb0 && !rb0)
+				object? rightValue = right.Eval(c);
+				if (rightValue is bool rightTruth && !rightTruth)
 					return false;
 
 				// With neither side FALSE, the result is TRUE only if both are TRUE; a NULL on
 				// either side gives UNKNOWN.
-				return lv0 is bool && rv0 is bool l3 && l3 ? true : null;
+				return leftValue is bool && rightValue is bool rightResult && rightResult ? true : null;
 			}
 			if (op == "OR")
 			{
-				object? lv1 = left.Eval(c);
-				if (lv1 is bool lb1 && lb1)
+				object? leftValue = left.Eval(c);
+				if (leftValue is bool leftTruth && leftTruth)
 					return true; 
 
-				object? rv1 = right.Eval(c);
-				if (rv1 is bool rb1 && rb1)
+				object? rightValue = right.Eval(c);
+				if (rightValue is bool rightTruth && rightTruth)
 					return true; 
 
 				// With neither side TRUE, the result is FALSE only if both are FALSE; otherwise
 				// UNKNOWN.
-				return lv1 is bool && rv1 is bool r3 && !r3 ? false : null;
+				return leftValue is bool && rightValue is bool rightResult && !rightResult ? false : null;
 			}
 
 			object? lv = left.Eval(c);

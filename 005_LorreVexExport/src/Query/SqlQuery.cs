@@ -987,11 +987,11 @@ public sealed class SqlQuery
 					return (decimal)ToText(arg).TrimEnd(' ').Length; 
 				case "TO_NUMBER":
 				{
-					return ToNumber(arg, out decimal number) ? (object?)number : null;
+					return ToNumber(arg, out decimal number) ? number : null;
 				}
 				case "ABS":
 				{
-					return ToNumber(arg, out decimal number) ? (object?)Math.Abs(number) : null;
+					return ToNumber(arg, out decimal number) ? Math.Abs(number) : null;
 				}
 				case "ROUND":
 				case "TRUNC":
@@ -1042,7 +1042,7 @@ public sealed class SqlQuery
 					object? find = Arg(1);
 					// An empty or NULL search text leaves the value as it is; a NULL replacement
 					// removes the found text.
-					return find == null || ToText(find).Length <= 0 ? arg : (object?)Text(ToText(arg).Replace(ToText(find), ToText(Arg(2))));
+					return find == null || ToText(find).Length <= 0 ? arg : Text(ToText(arg).Replace(ToText(find), ToText(Arg(2))));
 				}
 				case "TO_CHAR":
 				{
@@ -1116,11 +1116,11 @@ public sealed class SqlQuery
 			if (Name == "COUNT")
 				return (decimal)state.Count;
 			if (Name == "SUM")
-				return state.Count == 0 ? null : (object?)state.Sum;
+				return state.Count == 0 ? null : state.Sum;
 			// AVG divides by the count of non-null values, including values that were not numbers
 			// and added nothing to Sum.
 			if (Name == "AVG")
-				return state.Count == 0 ? null : (object?)(state.Sum / state.Count);
+				return state.Count == 0 ? null : state.Sum / state.Count;
 			return state.Extreme;
 		}
 	}

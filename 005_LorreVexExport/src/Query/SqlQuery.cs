@@ -888,7 +888,7 @@ public sealed class SqlQuery
 			return s.Length == 0 ? null : s;
 		}
 		/// <summary>TO_CHAR-style formatting of the value as a calendar date.</summary>
-		private static string FormatDate(string v, string part)
+		private static string FormatDate(string v, string format)
 		{
 			// Only reformat a genuine calendar value. Everything else - a free-text
 			// description - passes straight through.
@@ -897,39 +897,39 @@ public sealed class SqlQuery
             
 			StringBuilder sb = new StringBuilder();
 
-			string fmt = part.ToUpperInvariant();
+			string fmt = format.ToUpperInvariant();
 			int p = 0;
 			while (p < fmt.Length)
 			{
-				if (Match("YYYY", ref fmt, ref p))
-					sb.Append(At(0, 4, ref v));
-				else if (Match("YY", ref fmt, ref p))
-					sb.Append(At(2, 2, ref v));
-				else if (Match("MM", ref fmt, ref p))
-					sb.Append(At(5, 2, ref v));
-				else if (Match("DD", ref fmt, ref p))
-					sb.Append(At(8, 2, ref v));
-				else if (Match("HH24", ref fmt, ref p) || Match("HH", ref fmt, ref p))
-					sb.Append(At(11, 2, ref v));
-				else if (Match("MI", ref fmt, ref p))
-					sb.Append(At(14, 2, ref v));
-				else if (Match("SS", ref fmt, ref p))
-					sb.Append(At(17, 2, ref v));
+				if (Match("YYYY", fmt, ref p))
+					sb.Append(At(0, 4, v));
+				else if (Match("YY", fmt, ref p))
+					sb.Append(At(2, 2, v));
+				else if (Match("MM", fmt, ref p))
+					sb.Append(At(5, 2, v));
+				else if (Match("DD", fmt, ref p))
+					sb.Append(At(8, 2, v));
+				else if (Match("HH24", fmt, ref p) || Match("HH", fmt, ref p))
+					sb.Append(At(11, 2, v));
+				else if (Match("MI", fmt, ref p))
+					sb.Append(At(14, 2, v));
+				else if (Match("SS", fmt, ref p))
+					sb.Append(At(17, 2, v));
 				else
-					sb.Append(part[p++]);
+					sb.Append(format[p++]);
 			}
 			return sb.ToString();
 		}
 
-		private static bool Match(string token, ref string at, ref int p)
+		private static bool Match(string token, string format, ref int p)
 		{
-			if (String.CompareOrdinal(at, p, token, 0, token.Length) != 0)
+			if (String.CompareOrdinal(format, p, token, 0, token.Length) != 0)
 				return false;
 			p += token.Length;
 			return true;
 		}
 
-		private static string At(int start, int length, ref string s)
+		private static string At(int start, int length, string s)
 		{
 			// A part beyond the end of the value, like the time on a date-only value, prints as
 			// zeros.

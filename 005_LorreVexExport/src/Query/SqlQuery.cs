@@ -764,11 +764,11 @@ public sealed class SqlQuery
 			{
 				object? leftValue = left.Eval(c);
 				if (leftValue is bool leftTruth && leftTruth)
-					return true; 
+					return true;
 
 				object? rightValue = right.Eval(c);
 				if (rightValue is bool rightTruth && rightTruth)
-					return true; 
+					return true;
 
 				// With neither side TRUE, the result is FALSE only if both are FALSE; otherwise
 				// UNKNOWN.
@@ -833,7 +833,7 @@ public sealed class SqlQuery
 			object? v = value.Eval(c);
 			object? p = pattern.Eval(c);
 			if (v == null || p == null)
-				return null;               
+				return null;
 
 			string patternText = ToText(p);
 			// The regex is rebuilt only when the pattern text changes, so a constant pattern is
@@ -866,7 +866,7 @@ public sealed class SqlQuery
 		{
 			object? v = value.Eval(c);
 			if (v == null)
-				return null;               
+				return null;
 			foreach (Node choice in values)
 			{
 				object? o = choice.Eval(c);
@@ -894,7 +894,7 @@ public sealed class SqlQuery
 			// description - passes straight through.
 			if (v.Length < 10 || v[4] != '-' || v[7] != '-')
 				return v;
-            
+
 			StringBuilder sb = new StringBuilder();
 
 			string fmt = format.ToUpperInvariant();
@@ -984,7 +984,7 @@ public sealed class SqlQuery
 					return Text(ToText(arg).TrimEnd(' '));
 				case "LENGTH":
 					// Trailing blanks do not count, so LENGTH('ab  ') is 2.
-					return (decimal)ToText(arg).TrimEnd(' ').Length; 
+					return (decimal)ToText(arg).TrimEnd(' ').Length;
 				case "TO_NUMBER":
 				{
 					return ToNumber(arg, out decimal number) ? number : null;
@@ -1009,11 +1009,11 @@ public sealed class SqlQuery
 					return Math.Truncate(n * scale) / scale;
 				}
 				case "MOD":
-				    {
-				        return ToNumber(arg, out decimal a)
-                            && ToNumber(Arg(1), out decimal m)
-                            && m != 0 ? a % m : null;
-				    }
+				{
+					return ToNumber(arg, out decimal a)
+						&& ToNumber(Arg(1), out decimal m)
+						&& m != 0 ? a % m : null;
+				}
 				case "SUBSTR":
 				{
 					string text = ToText(arg);
@@ -1208,7 +1208,7 @@ public sealed class SqlQuery
 				}
 				foreach (Aggregate a in query.aggregates)
 					a.Accumulate(context, group.Aggregates[a.Slot]);
-				return true; 
+				return true;
 			}
 
 			object?[] values = new object?[query.Items.Count];
@@ -1232,7 +1232,7 @@ public sealed class SqlQuery
 				collected.Add((values, Array.Empty<object?>()));
 				// Returning false asks the caller to stop reading; with the query's own limit this
 				// happens as soon as the last wanted row is kept.
-				return !limitBinds || collected.Count < ceiling; 
+				return !limitBinds || collected.Count < ceiling;
 			}
 
 			object?[] order = new object?[query.OrderBy.Count];
@@ -1288,7 +1288,7 @@ public sealed class SqlQuery
 				// An aggregate query with no GROUP BY always yields one row, even with no input:
 				// COUNT gives 0 and SUM, AVG, MIN and MAX give NULL.
 				if (groups.Count == 0 && query.GroupBy.Count == 0)
-					groups.Add("", (new object?[context.Columns.Length], query.aggregates.Select(_ => new AggState()).ToArray())); 
+					groups.Add("", (new object?[context.Columns.Length], query.aggregates.Select(_ => new AggState()).ToArray()));
 				foreach (var group in groups.Values)
 				{
 					Context resultCtx = new Context { Columns = group.Sample, Aggregates = group.Aggregates };
@@ -1311,7 +1311,7 @@ public sealed class SqlQuery
 					collected.RemoveRange((int)ceiling, collected.Count - (int)ceiling);
 				}
 			}
-			return collected.Select(r => r.Values.Select(v => v == null ? null : ToText(v)).ToArray()).ToList(); 
+			return collected.Select(r => r.Values.Select(v => v == null ? null : ToText(v)).ToArray()).ToList();
 		}
 	}
 

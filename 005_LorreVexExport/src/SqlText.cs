@@ -42,7 +42,7 @@ public static class SqlText
         bool IsPrimaryKey,
         bool Clustered,
         string Statement,
-        string PartitionBy);
+        string KeyColumns);
 
     public static List<KeyConstraint> KeyConstraints(SqlTable t)
     {
@@ -61,7 +61,7 @@ public static class SqlText
             // An unnamed constraint gets a PK_ name even when it is a UNIQUE constraint.
             var name = index.Name ?? $"PK_{t.Name}";
             // Plain quoted key column names, without DESC, kept separately from the statement as
-            // PartitionBy.
+            // KeyColumns.
             var keys = string.Join(',', index.Columns.Where(x => !x.IsIncluded)
                 .Select(x => t.Columns.FirstOrDefault(c => c.ColumnId == x.ColumnId))
                 .Where(c => c != null).Select(c => Quote(c!.Name)));

@@ -77,7 +77,7 @@ public sealed class RecoveryRunner
                     // The cap is checked before a row is counted, so a table stops at exactly the
                     // limit. The count spans all allocation units; break only leaves this unit,
                     // and each later unit stops on its first row.
-                    if (RowLimit is { } lim && res.RowsRecovered + res.RowsDeletedRecovered >= lim) break;
+                    if (RowLimit is { } limit && res.RowsRecovered + res.RowsDeletedRecovered >= limit) break;
                     // poll cancellation every 256 rows rather than per row: the token check is cheap
                     // but not free, and the per-row granularity bought responsiveness we don't need.
                     if (((res.RowsRecovered + res.RowsDeletedRecovered) & 0xFF) == 0) ct.ThrowIfCancellationRequested();
@@ -122,7 +122,7 @@ public sealed class RecoveryRunner
                             // Rows from the deleted-record scan count against the same cap as the
                             // rows above. Only rows found through a frame-arm header are kept
                             // here.
-                            if (RowLimit is { } lim2 && res.RowsRecovered + res.RowsDeletedRecovered >= lim2) break;
+                            if (RowLimit is { } limit && res.RowsRecovered + res.RowsDeletedRecovered >= limit) break;
                             res.RowsDeletedRecovered++;
                             if (dr.Row.Confidence == Confidence.Partial) res.RowsPartial++;
                             foreach (var sink in sinks)

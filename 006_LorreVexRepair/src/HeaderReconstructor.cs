@@ -33,7 +33,7 @@ public static class HeaderReconstructor
         // With no data files or no readable present pages this stays the default Lsn, so the
         // checkpoint derived from it starts from that default.
         var max = default(Lsn);
-        var buffer = new byte[8192];
+        var buffer = new byte[Page.Size];
         foreach (var file in db.DataFiles)
         {
             // A file that has already been scanned supplies its cached maximum, and its pages are
@@ -57,7 +57,7 @@ public static class HeaderReconstructor
     public static PageId? FindFirstSysIndexes(SqlDatabase db)
     {
         const long allocations = 458_752;
-        var buffer = new byte[8192];
+        var buffer = new byte[Page.Size];
         foreach (var page in db.PagesOf(allocations))
         {
             if (!db.TryReadPage(page, buffer)) continue;
@@ -74,7 +74,7 @@ public static class HeaderReconstructor
         var file = damaged.FileById(1)
                    ?? throw new InvalidOperationException("La BD dañada no tiene fichero primario: no hay Boot Page de partida.");
 
-        var original = new byte[8192];
+        var original = new byte[Page.Size];
         // The return value is ignored. If the read fails, the buffer keeps the bytes it already
         // holds (zeros for a fresh array), and the current-value column shows whatever
         // BootPage.Parse makes of them ("?" when it returns null).
@@ -219,7 +219,7 @@ public static class HeaderReconstructor
     /// </summary>
     public static PageReconstruction ProposeFileHeader(DataFile file, byte[] referenceFileHeaderPage, string logicalName, SqlDatabaseFile? catalogEntry = null)
     {
-        var original = new byte[8192];
+        var original = new byte[Page.Size];
         file.Source.TryReadPage(0, original);
 
         var reference = FileHeader.Parse(referenceFileHeaderPage) ?? throw new ArgumentException("La página de referencia no es un File Header válido.");
@@ -263,20 +263,20 @@ public static class HeaderReconstructor
         var body = RebuildRecord(page, refRecord, refVars);
         // The record starts after the 96-byte header and must leave the last 2 bytes free for the
         // single slot-array entry.
-        if (96 + body.Length > 8192 - 2) throw new InvalidOperationException("El File Header no cabe en una página.");
+        if (PageHeader.Size + body.Length > Page.Size - 2) throw new InvalidOperationException("El File Header no cabe en una página.");
         // The body area is cleared first so template bytes past the new, possibly shorter, record
         // cannot survive.
-        page.AsSpan(96, 8192 - 96 - 2).Clear();
-        body.CopyTo(page.AsSpan(96));
+        page.AsSpan(PageHeader.Size, Page.Size - PageHeader.Size - 2).Clear();
+        body.CopyTo(page.AsSpan(PageHeader.Size));
         // The free-data offset points just past the record. For example, a 300-byte body gives
         // 396.
-        BinaryPrimitives.WriteUInt16LittleEndian(page.AsSpan(30), (ushort)(96 + body.Length));
+        BinaryPrimitives.WriteUInt16LittleEndian(page.AsSpan(30), (ushort)(PageHeader.Size + body.Length));
         // The free count is 8096 (8192 - 96) minus the record and its 2-byte slot entry. For
         // example, a 300-byte body gives 7794.
         BinaryPrimitives.WriteUInt16LittleEndian(page.AsSpan(28), (ushort)(8096 - body.Length - 2));
         BinaryPrimitives.WriteUInt16LittleEndian(page.AsSpan(36), (ushort)fileId);
         // Slot 0, the last 2 bytes of the page, points at offset 96, where the record was copied.
-        BinaryPrimitives.WriteUInt16LittleEndian(page.AsSpan(8192 - 2), (ushort)96);
+        BinaryPrimitives.WriteUInt16LittleEndian(page.AsSpan(Page.Size - 2), (ushort)PageHeader.Size);
 
         Finish(page);
 
@@ -324,7 +324,7 @@ public static class HeaderReconstructor
         var bb = b.ToByteArray();
         // The scan advances one byte at a time, so matches at any alignment are replaced,
         // including overlapping ones.
-        for (var i = 96; i + 16 <= page.Length; i++)
+        for (var i = PageHeader.Size; i + 16 <= page.Length; i++)
             if (page.AsSpan(i, 16).SequenceEqual(ba)) bb.CopyTo(page, i);
     }
 
@@ -369,7 +369,7 @@ public static class HeaderReconstructor
         var pv = BinaryPrimitives.ReadUInt16LittleEndian(page.AsSpan(4));
         // Bit 0x0100 of the 16-bit field at offset 4 is cleared and bit 0x0200 is set. All other
         // bits are kept.
-        BinaryPrimitives.WriteUInt16LittleEndian(page.AsSpan(4), (ushort)((pv & ~0x0100) | 0x0200));
+        BinaryPrimitives.WriteUInt16LittleEndian(page.AsSpan(4), (ushort)((pv & ~PageHeader.FlagTornBits) | PageHeader.FlagChecksum));
         // The checksum field at offset 60 is written last, after the version bits it covers.
         BinaryPrimitives.WriteUInt32LittleEndian(page.AsSpan(60), PageInspector.ComputeChecksum(page));
     }

@@ -1,5 +1,6 @@
 using LorreVex.Core;
 using LorreVex.Core.Safety;
+using LorreVex.Engine.Pages;
 
 namespace LorreVex.Repair;
 
@@ -77,13 +78,13 @@ public sealed class WorkingCopy
         if (ProtectedOriginals.Any(o => o.Equals(target, StringComparison.OrdinalIgnoreCase)) || !PathSafety.IsInside(target, Folder))
             throw new InvalidOperationException("원본 파일은 수정할 수 없습니다 — 작업본만 허용됩니다.");
         // Only whole 8192-byte pages are accepted, matching the offset arithmetic.
-        if (page.Length != 8192) throw new ArgumentException("페이지는 정확히 8KB여야 합니다.");
-        var before = new byte[8192];
+        if (page.Length != Page.Size) throw new ArgumentException("페이지는 정확히 8KB여야 합니다.");
+        var before = new byte[Page.Size];
         using var fs = new FileStream(target, FileMode.Open, FileAccess.ReadWrite, FileShare.Read);
         // Position is set again before the write because ReadExactly moved it 8192 bytes past the
         // page start. Page 3 is at offset 24576 for both the read and the write.
-        fs.Position = pageNumber * 8192L; fs.ReadExactly(before);   // 원본(작업본) 페이지
-        fs.Position = pageNumber * 8192L; fs.Write(page);
+        fs.Position = pageNumber * Page.Size; fs.ReadExactly(before);   // 원본(작업본) 페이지
+        fs.Position = pageNumber * Page.Size; fs.Write(page);
         // Flush(true) forces the rewrite to disk before the patch is recorded.
         fs.Flush(true);
         // Page bytes are cloned so later changes to the caller's buffer cannot alter the recorded
@@ -98,7 +99,7 @@ public sealed class WorkingCopy
     public void Undo(PagePatch patch)
     {
         using var fs = new FileStream(patch.File, FileMode.Open, FileAccess.ReadWrite, FileShare.Read);
-        fs.Position = patch.PageNumber * 8192L;
+        fs.Position = patch.PageNumber * Page.Size;
         fs.Write(patch.Before);
         // Records compare byte arrays by reference, so this removes only a patch whose Before and
         // After are the same instances, such as one returned by WritePage.

@@ -175,19 +175,19 @@ public static class HeaderReconstructor
             sysIdxProp is null ? "NO ENCONTRADA: sys_idx_start queda a 0 y el rebuild de catálogos puede no arrancar; revisar a mano." : "Coincide con la referencia donde se conserva la ubicación original."));
 
         // GUID de familia: se conserva el de la BD dañada si es legible y no nulo.
-        var dbid = currentHeader?.FamilyGuid is { } g && g != Guid.Empty ? g : Guid.NewGuid();
+        var familyGuid = currentHeader?.FamilyGuid is { } g && g != Guid.Empty ? g : Guid.NewGuid();
         // The same family GUID is written at both offsets so the two copies agree.
-        dbid.TryWriteBytes(p.AsSpan(O_FAMILYGUID));
-        dbid.TryWriteBytes(p.AsSpan(O_DBIDGUID2));
+        familyGuid.TryWriteBytes(p.AsSpan(O_FAMILYGUID));
+        familyGuid.TryWriteBytes(p.AsSpan(O_DBIDGUID2));
         r.Fields.Add(new FieldProposal("GUID de la BD", Describe(currentHeader, static b => b.FamilyGuid), "?",
-            reference.FamilyGuid?.ToString() ?? "?", dbid.ToString(),
+            reference.FamilyGuid?.ToString() ?? "?", familyGuid.ToString(),
             currentHeader?.FamilyGuid is { } gg && gg != Guid.Empty ? ValueOrigin.DamagedDatabase : ValueOrigin.Generated,
             "Origen indicado en la propuesta.",
             "Se conserva el de la BD dañada si es legible; si no, se genera uno nuevo."));
 
         // Segundo identificador de catálogo: siempre nuevo.
-        var syscat2 = Guid.NewGuid();
-        syscat2.TryWriteBytes(p.AsSpan(O_CATALOGGUID));
+        var secondCatalogGuid = Guid.NewGuid();
+        secondCatalogGuid.TryWriteBytes(p.AsSpan(O_CATALOGGUID));
         r.Fields.Add(new FieldProposal("Segundo GUID de catálogo", "?", "?", "—", "(nuevo)",
             ValueOrigin.Generated, "Origen indicado en la propuesta.", "Segundo verificador de identidad de los catálogos."));
 

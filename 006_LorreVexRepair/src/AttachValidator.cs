@@ -16,29 +16,29 @@ public static class AttachValidator
     /// <summary>Checks the copy's own file map before attach; returns the reason to refuse, or null.</summary>
     public static string? SafetyCheck(SqlServerTarget server, WorkingCopy wc)
     {
-        List<SqlDatabaseFile> pairs;
+        List<SqlDatabaseFile> mappedFiles;
         try
         {
             // Only data files are opened, because the file map is read from the catalog inside
             // them.
             using var db = SqlDatabase.Open(wc.Files.Where(f => !f.EndsWith(".ldf", StringComparison.OrdinalIgnoreCase)));
             db.Scan();
-            pairs = CatalogReader.Read(db).DatabaseFiles;
+            mappedFiles = CatalogReader.Read(db).DatabaseFiles;
         }
         catch (Exception e) when (e is IOException or InvalidOperationException)
         {
             return "the copy could not be read: " + e.Message;
         }
-        if (pairs.Count == 0) return "the copy has no database files";
+        if (mappedFiles.Count == 0) return "the copy has no database files";
         bool hasLog = wc.Files.Any(f => f.EndsWith(".ldf", StringComparison.OrdinalIgnoreCase));
         int want = wc.Files.Count(f => !f.EndsWith(".ldf", StringComparison.OrdinalIgnoreCase));
-        int have = pairs.Count(d => !d.IsLog);
+        int have = mappedFiles.Count(d => !d.IsLog);
         // Fewer data files supplied than the copy's map lists means the files are not one
         // database's set; more supplied is allowed.
         if (want < have)
             return $"the copy's own file map lists {have} data file(s) but {want} were supplied (the model or msdb is among them)";
         // with no log supplied, the log path from the copy's file map must not be a file the server already knows
-        foreach (SqlDatabaseFile d in pairs.Where(d => d.IsLog && !hasLog))
+        foreach (SqlDatabaseFile d in mappedFiles.Where(d => d.IsLog && !hasLog))
             if (!string.IsNullOrEmpty(d.PhysicalName) && Exists(server, d.PhysicalName))
                 return $"the copy's file map names {d.PhysicalName}, which is not this copy";
         return null;

@@ -81,7 +81,7 @@ public static class AttachValidator
         catch (SqlException e) { msgs.Add(e.Message); }
         // Attach failures are only collected as messages, so the database state decides success; a
         // null state means no database of that name exists.
-        string? state = server.Scalar("SELECT d.state_desc FROM sys.databases d WHERE d.name = N'" + AttachValidator.Lit(databaseName) + "'", "master") as string;
+        string? state = server.Scalar("SELECT d.state_desc FROM sys.databases d WHERE d.name = N'" + Lit(databaseName) + "'", "master") as string;
         if (state != "ONLINE")
         {
             log?.Warn("attach", $"copy did not come online (state {state ?? "n/a"}): " + string.Join(" | ", msgs));
@@ -96,7 +96,7 @@ public static class AttachValidator
         {
             dbcc.AddRange(server.ExecuteWithMessages("DBCC CHECKDB (" + SqlText.Quote(databaseName) + ") WITH NO_INFOMSGS, ALL_ERRORMSGS", databaseName, 3600));
             // A single message starting with "Msg " marks the check as not clean.
-            clean = !dbcc.Any(Repair.DbccRepairResult.IsError);
+            clean = !dbcc.Any(DbccRepairResult.IsError);
 
             using SqlConnection conn = server.Open(databaseName);
             // Index ids 0 and 1 are the heap or clustered index, so each row is counted once per

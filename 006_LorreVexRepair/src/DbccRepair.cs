@@ -20,18 +20,18 @@ public static class DbccRepair {
     /// <summary>
     /// The one-hour timeout applies to plain checks; the repair pass uses no limit.
     /// </summary>
-    public static List<string> CheckDb(SqlServerTarget s, string db) =>
-        s.ExecuteWithMessages("DBCC CHECKDB(" + SqlText.Quote(db) + ") WITH NO_INFOMSGS, ALL_ERRORMSGS;", db, 3600);
+    public static List<string> CheckDb(SqlServerTarget server, string db) =>
+        server.ExecuteWithMessages("DBCC CHECKDB(" + SqlText.Quote(db) + ") WITH NO_INFOMSGS, ALL_ERRORMSGS;", db, 3600);
 
-    public static List<string> CheckAlloc(SqlServerTarget s, string db) =>
-        s.ExecuteWithMessages("DBCC CHECKALLOC(" + SqlText.Quote(db) + ") WITH NO_INFOMSGS, ALL_ERRORMSGS;", db, 3600);
+    public static List<string> CheckAlloc(SqlServerTarget server, string db) =>
+        server.ExecuteWithMessages("DBCC CHECKALLOC(" + SqlText.Quote(db) + ") WITH NO_INFOMSGS, ALL_ERRORMSGS;", db, 3600);
 
     /// <summary>
     /// The table name is embedded as a string literal, so single quotes are doubled rather than
     /// bracket-quoted.
     /// </summary>
-    public static List<string> CheckTable(SqlServerTarget s, string db, string table) =>
-        s.ExecuteWithMessages("DBCC CHECKTABLE('" + table.Replace("'", "''") + "') WITH NO_INFOMSGS;", db, 3600);
+    public static List<string> CheckTable(SqlServerTarget server, string db, string table) =>
+        server.ExecuteWithMessages("DBCC CHECKTABLE('" + table.Replace("'", "''") + "') WITH NO_INFOMSGS;", db, 3600);
 
     /// <summary>
     /// Pulls (objectId, indexId) out of CHECKDB's "Msg NNN, Level N, State N,

@@ -56,9 +56,9 @@ public static class HeaderReconstructor
     /// previa) de sys.sysindexes.</summary>
     public static PageId? FindFirstSysIndexes(SqlDatabase db)
     {
-        const long allocations = 458_752;
+        const long allocationUnitId = 458_752;
         var buffer = new byte[Page.Size];
-        foreach (var page in db.PagesOf(allocations))
+        foreach (var page in db.PagesOf(allocationUnitId))
         {
             if (!db.TryReadPage(page, buffer)) continue;
             var h = PageHeader.Parse(buffer);

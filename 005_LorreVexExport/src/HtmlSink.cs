@@ -28,7 +28,7 @@ public sealed class HtmlSink : IRowSink
     {
         _shown = 0;
         _rows.Append("<section><h2>" + H(item.Name) + "  <small>definition from " + H(item.DefinitionSource)
-            + $"</small></h2><table><thead><tr><th>_conf</th><th>_src</th>");
+            + "</small></h2><table><thead><tr><th>_conf</th><th>_src</th>");
         foreach (var c in item.Columns) _rows.Append($"<th>{H(c.Name)}<small> {H(c.Column.TypeName)}</small></th>");
         _rows.Append("</tr></thead><tbody>");
     }

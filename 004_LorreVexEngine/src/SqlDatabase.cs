@@ -202,7 +202,7 @@ namespace LorreVex.Engine
                     if (!file.Source.TryReadPage(page, buf))
                     {
                         // A page that cannot be read is marked, and the scan goes on.
-                        file.States[(int)page] = (byte)PageState.Unreadable;
+                        file.States[page] = (byte)PageState.Unreadable;
                         Interlocked.Add(ref baseDone, 1);
                         continue;
                     }
@@ -262,9 +262,9 @@ namespace LorreVex.Engine
                 // from losing a higher value.
                 lock (file)
                 {
-                    if ((ulong)maxLsn > file.MaxPageLsn.Value)
+                    if (maxLsn > file.MaxPageLsn.Value)
                     {
-                        file.MaxPageLsn = new Lsn((ulong)maxLsn);
+                        file.MaxPageLsn = new Lsn(maxLsn);
                     }
                 }
 

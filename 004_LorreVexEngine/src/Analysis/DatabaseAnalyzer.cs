@@ -89,7 +89,7 @@ public static class DatabaseAnalyzer
     private static FileSummary Summarize(DataFile f)
     {
         var states = f.States.GroupBy(b => b).OrderBy(g => g.Key)
-            .ToDictionary(g => g.Key < StateNames.Length ? StateNames[g.Key] : g.Key.ToString(), g => (long)g.LongCount());
+            .ToDictionary(g => g.Key < StateNames.Length ? StateNames[g.Key] : g.Key.ToString(), g => g.LongCount());
         string path = f.Source switch
         {
             DatabaseFile d => d.Path,

@@ -689,13 +689,12 @@ public static class CatalogReader
             int ordinal = 0;
             var derivedColumns = derivedCols.OrderBy(c => c.RowsetColumnId).Select(c =>
             {
-                var sc = new SqlColumn
+                return new SqlColumn
                 {
                     ColumnId = c.RowsetColumnId, Name = $"C{++ordinal}", TypeId = c.TypeId,
                     MaxLength = c.MaxLength, Precision = c.Precision, Scale = c.Scale,
                     CollationId = c.CollationId, IsNullable = !c.IsNotNull,
                 };
-                return sc;
             }).ToList();
             var orphanDerived = new SqlTable
             {

@@ -70,7 +70,7 @@ public static class SqlTypes
     /// </summary>
     public static (SqlTypeId Type, short MaxLength, byte Precision, byte Scale) FromTi(int ti)
     {
-        var type = (SqlTypeId)(byte)(ti & 0xFF);
+        var type = (SqlTypeId)(ti & 0xFF);
         int b1 = (ti >> 8) & 0xFF;
         int b2 = (ti >> 16) & 0xFF;
         // Overlaps b1 and b2 on purpose: for length-carrying types the two bytes form one

@@ -286,7 +286,7 @@ public sealed class TableReader
 
   private static object EmptyValueOf(SqlTypeId t)
   {
-    return SqlTypes.IsUnicode(t) || SqlTypes.IsAnsiText(t) ? "" : (object)Array.Empty<byte>();
+    return SqlTypes.IsUnicode(t) || SqlTypes.IsAnsiText(t) ? "" : Array.Empty<byte>();
   }
 }
 

@@ -228,7 +228,7 @@ namespace LorreVex.Engine
                     units[page] = PageAllocation.AllocationId(buf);
 
                     // A PFS page at the start of each interval maps the pages of its interval (page 1 maps from page 0).
-                    if ((state is PageState.Type1 or PageState.Type2) && (page == 1 || page % Pfs.Interval == 0))
+                    if ((state is PageState.Valid or PageState.ChecksumError) && (page == 1 || page % Pfs.Interval == 0))
                     {
                         if (file.FileId == 0)
                         {

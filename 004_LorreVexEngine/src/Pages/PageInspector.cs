@@ -99,7 +99,7 @@ public static class PageInspector
         if (h.PageNumber != expectedPage
             || expectedFileId != 0 && h.FileId != expectedFileId)
         {
-            return new PageVerdict(PageState.Damaged_Structure, h, 0,
+            return new PageVerdict(PageState.Misplaced, h, 0,
                 $"is {h.Id} but sits at [file {(expectedFileId == 0 ? "any" : expectedFileId)}, page {expectedPage}]");
         }
 

@@ -9,5 +9,5 @@ public readonly record struct PageVerdict(
 {
     /// <summary>True when <see cref="Header"/> came from a page that passed the header sanity checks.</summary>
     public bool HasUsableHeader => State is PageState.Valid or PageState.ChecksumMismatch
-        or PageState.StructureError or PageState.Damaged_Structure;
+        or PageState.StructureError or PageState.Misplaced;
 }

@@ -44,8 +44,8 @@ public sealed class DeletedRecordScanner
             if (h.Type != PageType.Data || h.Level != 0 || h.AllocationUnitId != auid) continue;
 
             var state = _db.FileById(pid.FileId)?.StateOf(pid.Page);
-            if (state is not PageState.Clean
-                and not PageState.Estimated and not PageState.Grouped) continue;
+            if (state is not PageState.Valid
+                and not PageState.ChecksumError and not PageState.TornWrite) continue;
 
             stats.PagesScanned++;
             // deallocierte Seite ⇒ jeder Treffer = Residuum

@@ -76,7 +76,7 @@ public sealed class DeletedRecordScanner
                 if (rec.Kind is not (RecordKind.ForwardingStub or RecordKind.Index
                     or RecordKind.BlobFragment or RecordKind.GhostIndex))
                 {
-                    if (_tbl.Fits(page, rec, layout, cols, coldOnly: true) is { } tf)
+                    if (_tbl.Fits(page, rec, layout, cols, skipLobs: true) is { } tf)
                     {
                         string key = Key(tf.Values);
                         var rid = new RowId(pid.FileId, pid.Page, s);
@@ -118,7 +118,7 @@ public sealed class DeletedRecordScanner
                         continue;
                     var rec = RecordReader.TryParse(page, q, hi);
                     if (rec == null) continue;
-                    if (_tbl.Fits(page, rec, layout, cols, coldOnly: true) is not { } tf)
+                    if (_tbl.Fits(page, rec, layout, cols, skipLobs: true) is not { } tf)
                     {
                         stats.Rejected++;
                         continue;

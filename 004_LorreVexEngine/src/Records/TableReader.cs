@@ -274,13 +274,13 @@ public sealed class TableReader
 
   /// <summary>
   /// Decodes a record found by a deleted-record scan when it fits the table's physical layout:
-  /// as many columns as the layout, and every value decodable. With <paramref name="coldOnly"/> no LOB is followed.
+  /// as many columns as the layout, and every value decodable. With <paramref name="skipLobs"/> no LOB is followed.
   /// </summary>
   public (object?[] Values, ValueState[] States)? Fits(byte[] page, ParsedRecord rec, List<PhysicalColumn> layout,
-      List<OutputColumn> cols, bool coldOnly = false)
+      List<OutputColumn> cols, bool skipLobs = false)
   {
     if (rec.HasNullBitmap && rec.ColumnCount != layout.Count(p => !p.IsDropped)) return null;
-    var decoded = DecodeRow(page, rec, cols, out _, resolveLobs: !coldOnly);
+    var decoded = DecodeRow(page, rec, cols, out _, resolveLobs: !skipLobs);
     return decoded == null || decoded.Value.States.Any(s => s == ValueState.Undecodable) ? null : decoded;
   }
 

@@ -144,7 +144,7 @@ public static class ReferenceEngine
     {
         if (sample.Count == 0) return 0;
         var columns = OutputFor(table, layout);
-        int fit = sample.Count(s => reader.Fits(s.Page, s.Record, layout, columns, coldOnly: true) is not null);
+        int fit = sample.Count(s => reader.Fits(s.Page, s.Record, layout, columns, skipLobs: true) is not null);
         return (double)fit / sample.Count;
     }
 

@@ -114,8 +114,8 @@ public sealed class LobReader
         if (len < 14 || off + len > PageSize) return Strings.bn() + rid.FileId + Strings.bk() + rid.Page;
         var rec = page.AsSpan(off, len);
         // The two bytes at offset 12 select the fragment layout handled below.
-        int bitmap = BinaryPrimitives.ReadUInt16LittleEndian(rec[12..]);
-        switch (bitmap)
+        int fragmentType = BinaryPrimitives.ReadUInt16LittleEndian(rec[12..]);
+        switch (fragmentType)
         {
             case 3: // Text/Blob-Fragment: ab Byte 14
                 // A fragment shorter than the owed bytes fails instead of returning a short read.
@@ -132,15 +132,15 @@ public sealed class LobReader
             case 5:  // Root: Einträge ×12 ab Byte 24, [len:4][RowId:8]
                 int cnt = BinaryPrimitives.ReadUInt16LittleEndian(rec[16..]);
                 int cnt2 = BinaryPrimitives.ReadUInt16LittleEndian(rec[18..]);
-                int baseOff = bitmap == 5 ? 24 : 20, stride = bitmap == 5 ? 12 : 16;
+                int baseOff = fragmentType == 5 ? 24 : 20, stride = fragmentType == 5 ? 12 : 16;
                 if (cnt <= 0 || baseOff + cnt * stride > len)
                     return Strings.bP() + rid;
                 var sub = new List<(long, RowId)>(cnt);
                 for (int i = 0; i < cnt; i++)
                 {
                     int o = baseOff + i * stride;
-                    long strideLen = bitmap == 5 ? BinaryPrimitives.ReadUInt32LittleEndian(rec[o..]) : BinaryPrimitives.ReadInt64LittleEndian(rec[o..]);
-                    sub.Add((strideLen, ReadRowId(rec, o + (bitmap == 5 ? 4 : 8))));
+                    long strideLen = fragmentType == 5 ? BinaryPrimitives.ReadUInt32LittleEndian(rec[o..]) : BinaryPrimitives.ReadInt64LittleEndian(rec[o..]);
+                    sub.Add((strideLen, ReadRowId(rec, o + (fragmentType == 5 ? 4 : 8))));
                 }
                 // A nested root resolves at the current depth; the depth grows only through the
                 // page reads inside Links.
@@ -150,7 +150,7 @@ public sealed class LobReader
                 if (r.Data != null) ms.Write(r.Data);
                 return r.Problem;
             default:
-                return Strings.bp() + bitmap + Strings.bQ() + rid;
+                return Strings.bp() + fragmentType + Strings.bQ() + rid;
         }
     }
 

@@ -2,14 +2,14 @@ using System.Buffers.Binary;
 
 namespace LorreVex.Engine.Pages;
 
-/// <summary><c>sql.md §6.1</c>: a record locator — the logical position of a log record.</summary>
+/// <summary>A record locator — the logical position of a log record.</summary>
 public readonly record struct Lsn(uint Vlf, uint Block, ushort Slot) : IComparable<Lsn>
 {
     /// <summary>Reads an <see cref="Lsn"/> at <paramref name="offset"/>: <c>vlf</c>, <c>block</c>, <c>slot</c>.</summary>
     public static Lsn Read(ReadOnlySpan<byte> b, int offset) =>
         new(BinaryPrimitives.ReadUInt32LittleEndian(b[offset..]), BinaryPrimitives.ReadUInt32LittleEndian(b[(offset + 4)..]), BinaryPrimitives.ReadUInt16LittleEndian(b[(offset + 8)..]));
 
-    /// <summary><c>sql.md §6.1</c>: the zero Lsn means null (a transaction record that does not continue another transaction).</summary>
+    /// <summary>The zero Lsn means null (a transaction record that does not continue another transaction).</summary>
     public bool IsZero => Vlf == 0 && Block == 0 && Slot == 0;
 
     /// <summary>Orders by <c>vlf</c>, then block, then slot.</summary>

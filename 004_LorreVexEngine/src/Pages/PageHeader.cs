@@ -4,7 +4,7 @@ using System.Buffers.Binary;
 namespace LorreVex.Engine.Pages;
 
 /// <summary>
-/// Decoded view of the 96-byte page header. Field layout per docs/STORAGE.md §2.1.
+/// Decoded view of the 96-byte page header.
 /// Construct via <see cref="Parse"/>.
 /// </summary>
 public readonly record struct PageHeader

@@ -1,5 +1,5 @@
 namespace LorreVex.Engine.Records;
 
-/// <summary>A value of a binary XML column: the raw binary representation (<c>sql.md §11.4</c>).</summary>
+/// <summary>A value of a binary XML column: the raw binary representation.</summary>
 /// <param name="Bytes">The binary representation, held verbatim.</param>
 public sealed record BinaryXmlValue(byte[] Bytes);

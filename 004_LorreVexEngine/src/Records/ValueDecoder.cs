@@ -4,7 +4,7 @@ using LorreVex.Engine.Catalog;
 
 namespace LorreVex.Engine.Records;
 
-/// <summary><c>sql.md §5.5</c> (children): decodes SQL values from row bytes.</summary>
+/// <summary>Decodes SQL values from row bytes.</summary>
 public static partial class ValueDecoder
 {
     /// <summary>The fixed size in bytes of a type's body, or <c>-1</c> for a type without a fixed size.</summary>
@@ -185,7 +185,7 @@ public static partial class ValueDecoder
         return new TimeSpan(ticks);
     }
 
-    /// <summary><c>sql.md §11.2</c>: decodes a <c>sql_variant</c> body — the underlying type tag, the discriminator, and the value.</summary>
+    /// <summary>Decodes a <c>sql_variant</c> body — the underlying type tag, the discriminator, and the value.</summary>
     public static SqlVariantValue VariantOf(ReadOnlySpan<byte> b)
     {
         if (b.Length < 2)

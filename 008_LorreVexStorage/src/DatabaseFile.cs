@@ -22,9 +22,9 @@ public sealed class DatabaseFile : IPageSource
         Length = length;
         KindByExtension = System.IO.Path.GetExtension(path).ToLowerInvariant() switch
         {
-            ".fdb" => DatabaseFileKind.PrimaryData,
-            ".fsw" => DatabaseFileKind.SecondaryData,
-            ".log" => DatabaseFileKind.Log,
+            ".mdf" => DatabaseFileKind.PrimaryData,
+            ".ndf" => DatabaseFileKind.SecondaryData,
+            ".ldf" => DatabaseFileKind.Log,
             _ => DatabaseFileKind.Unknown,
         };
     }

@@ -6,5 +6,5 @@ public static class FileSystemBrowser
     public const string AllFilesMdf = ".mdf";
     public const string AllFilesNdf = ".ndf";
     /// <summary>The log file: a raw database file too. A backup (.bak) is not one and goes to the backup readers.</summary>
-    public const string AllFilesBak = ".ldf";
+    public const string AllFilesLdf = ".ldf";
 }

@@ -15,7 +15,7 @@ public static class PageSources
         // Known data file extensions, or a file whose pages sit where their
         // headers say, open as a raw data file.
         string ext = Path.GetExtension(path).ToLowerInvariant();
-        if (ext == FileSystemBrowser.AllFilesMdf || ext == FileSystemBrowser.AllFilesNdf || ext == FileSystemBrowser.AllFilesBak
+        if (ext == FileSystemBrowser.AllFilesMdf || ext == FileSystemBrowser.AllFilesNdf || ext == FileSystemBrowser.AllFilesLdf
             || BackupPageSource.LooksLikeDataFile(path))
             return DatabaseFile.OpenRead(path);
 

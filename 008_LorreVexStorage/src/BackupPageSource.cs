@@ -82,7 +82,7 @@ public sealed partial class BackupPageSource : IPageSource, IDisposable
         long fileLength = System.IO.RandomAccess.GetLength(handle);
 
         long maxPageId = Math.Max(fileLength / PageSize * 64, 1L << 20);
-        var found = new ConcurrentDictionary<long, (long, ulong, int)>();
+        var found = new ConcurrentDictionary<long, (long Offset, ulong Lsn, int Slots)>();
         long chunks = (fileLength + ChunkSize - 1) / ChunkSize;
         long done = 0;
 
@@ -107,14 +107,14 @@ public sealed partial class BackupPageSource : IPageSource, IDisposable
 
                  for (int off = 0; off + PageSize <= filled && off < ChunkSize; off += SectorSize)
                  {
-                     var buf2 = buf.AsSpan(off, PageSize);
+                     var page = buf.AsSpan(off, PageSize);
 
                      if (buf[off] != 1) continue;
 
-                     byte ty = buf[off + 1];
+                     byte pageType = buf[off + 1];
 
                      bool isValidType;
-                     switch (ty)
+                     switch (pageType)
                      {
                          case 1: case 2: case 3: case 4: case 8: case 9: case 10: case 11:
                          case 13: case 15: case 16: case 17: case 20:
@@ -134,17 +134,16 @@ public sealed partial class BackupPageSource : IPageSource, IDisposable
                          continue;
                      }
 
-                     var pg = buf2;
-                     int slotCount = CountSlots(pg);
+                     int slotCount = CountSlots(page);
                      if (slotCount == 0)
                      {
                          continue;
                      }
-                     ulong lsn = (ulong)BinaryPrimitives.ReadUInt32LittleEndian(pg[40..]) << 32
-                                 | BinaryPrimitives.ReadUInt32LittleEndian(pg[44..]);
-                     var cand = (pos + off, lsn, slotCount);
-                     found.AddOrUpdate(claimed, cand,
-                         (_, old) => slotCount > old.Item3 || (slotCount == old.Item3 && lsn > old.Item2) ? cand : old);
+                     ulong lsn = (ulong)BinaryPrimitives.ReadUInt32LittleEndian(page[40..]) << 32
+                                 | BinaryPrimitives.ReadUInt32LittleEndian(page[44..]);
+                     var candidate = (pos + off, lsn, slotCount);
+                     found.AddOrUpdate(claimed, candidate,
+                         (_, old) => slotCount > old.Slots || (slotCount == old.Slots && lsn > old.Lsn) ? candidate : old);
                      off += PageSize - SectorSize;
                  }
 
@@ -163,11 +162,11 @@ public sealed partial class BackupPageSource : IPageSource, IDisposable
             return null!;
         }
 
-        long[] result = new long[found.Keys.Max() + 1];
-        foreach (var (k, v) in found)
-            result[k] = v.Item1 + 1;
+        long[] offsets = new long[found.Keys.Max() + 1];
+        foreach (var (pageId, copy) in found)
+            offsets[pageId] = copy.Offset + 1;
 
-        return new BackupPageSource(fullPath, handle, fileLength, result, found.Count, fileId);
+        return new BackupPageSource(fullPath, handle, fileLength, offsets, found.Count, fileId);
     }
 
     private static bool SlotsInRange(ReadOnlySpan<byte> page, int slotCount, int limit)

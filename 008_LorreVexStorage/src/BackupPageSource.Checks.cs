@@ -1,4 +1,5 @@
 using System.Buffers.Binary;
+using LorreVex.Engine.Pages;
 
 namespace LorreVex.Storage;
 
@@ -11,11 +12,11 @@ public sealed partial class BackupPageSource
     static int CountSlots(ReadOnlySpan<byte> page)
     {
         int slots = BinaryPrimitives.ReadUInt16LittleEndian(page[22..]);
-        if (slots == 0 || slots > (PageSize - 96) / 2)
+        if (slots == 0 || slots > (PageSize - PageHeader.Size) / 2)
             return 0;
 
         int freeData = BinaryPrimitives.ReadUInt16LittleEndian(page[30..]);
-        if (freeData < 96 || freeData > PageSize - 2 * slots)
+        if (freeData < PageHeader.Size || freeData > PageSize - 2 * slots)
             return 0;
 
         return SlotsInRange(page, slots, freeData) ? slots : 0;
@@ -29,7 +30,7 @@ public sealed partial class BackupPageSource
         if (CountSlots(page) == 0)
             return 0;
 
-        bool checksummed = (BinaryPrimitives.ReadUInt16LittleEndian(page[4..]) & 0x0200) != 0;
+        bool checksummed = (BinaryPrimitives.ReadUInt16LittleEndian(page[4..]) & PageHeader.FlagChecksum) != 0;
         return checksummed && PageChecksum(page) == BinaryPrimitives.ReadUInt32LittleEndian(page[60..]) ? 2 : 1;
     }
 }

@@ -1,6 +1,7 @@
 using System.Buffers;
 using System.Buffers.Binary;
 using System.Collections.Concurrent;
+using LorreVex.Engine.Pages;
 using Microsoft.Win32.SafeHandles;
 
 namespace LorreVex.Storage;
@@ -57,7 +58,7 @@ public sealed partial class BackupPageSource : IPageSource, IDisposable
 
         if (pages < 16) return true;
 
-        Span<byte> buf = stackalloc byte[96];
+        Span<byte> buf = stackalloc byte[PageHeader.Size];
         int sampled = 0, matched = 0;
         for (int i = 0; i < 240; i++)
         {
@@ -174,7 +175,7 @@ public sealed partial class BackupPageSource : IPageSource, IDisposable
         for (int i = 0; i < slotCount; i++)
         {
             int slot = BinaryPrimitives.ReadUInt16LittleEndian(page[(PageSize - 2 * (i + 1))..]);
-            if (slot != 0 && (slot < 96 || slot >= limit))
+            if (slot != 0 && (slot < PageHeader.Size || slot >= limit))
                 return false;
         }
 

@@ -125,7 +125,7 @@ public static class DiskScanner
             }
 
             runCount++;
-            if (((page[4] | page[5] << 8) & 0x200) != 0 && PageInspector.ChecksumMatches(page))
+            if (((page[4] | page[5] << 8) & PageHeader.FlagChecksum) != 0 && PageInspector.ChecksumMatches(page))
             {
                 runVerified++;
             }
@@ -155,7 +155,7 @@ public static class DiskScanner
         int fileId = BinaryPrimitives.ReadUInt16LittleEndian(page[36..]);
         int slots = BinaryPrimitives.ReadUInt16LittleEndian(page[22..]);
         int freeData = BinaryPrimitives.ReadUInt16LittleEndian(page[30..]);
-        if (fileId is 0 or > 32767 || freeData is < 96 or > PageSize || freeData + 2 * slots > PageSize)
+        if (fileId is 0 or > 32767 || freeData is < PageHeader.Size or > PageSize || freeData + 2 * slots > PageSize)
         {
             return false;
         }
@@ -163,7 +163,7 @@ public static class DiskScanner
         for (var i = 0; i < slots; i++)
         {
             int slot = BinaryPrimitives.ReadUInt16LittleEndian(page[(PageSize - 2 * (i + 1))..]);
-            if (slot != 0 && (slot < 96 || slot >= freeData))
+            if (slot != 0 && (slot < PageHeader.Size || slot >= freeData))
             {
                 return false;
             }

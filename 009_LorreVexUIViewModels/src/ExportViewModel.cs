@@ -3,7 +3,7 @@ using LorreVex.Core;
 
 namespace LorreVex.UI.ViewModels;
 
-/// <summary>Exportieren-Workflow — eigene Ansicht statt Wizard-Nebenpfad (4.2).</summary>
+/// <summary>Exportieren-Workflow — eigene Ansicht statt Wizard-Nebenpfad.</summary>
 public sealed class ExportViewModel : PageViewModel
 {
     public AsyncRelayCommand ExportCommand { get; }
@@ -42,7 +42,7 @@ public sealed class ExportViewModel : PageViewModel
     public override void Refresh() => ExportCommand.Refresh();
 }
 
-/// <summary>Aktive Jobs mit Fortschritt und Abbrechen (CONCEPT-UX.md §3.5).</summary>
+/// <summary>Aktive Jobs mit Fortschritt und Abbrechen.</summary>
 public sealed class JobsViewModel : PageViewModel
 {
     /// <summary>
@@ -52,7 +52,7 @@ public sealed class JobsViewModel : PageViewModel
     /// aber nicht wenn ein Element selbst seinen Fortschritt aendert
     /// (<see cref="RecoveryJob.Changed"/>). Ohne diesen Zaehler bliebe der
     /// Fortschrittsbalken stumm, weil der Binding nichts von der Aenderung
-    /// erfaehrt (F27-16).
+    /// erfaehrt.
     /// </summary>
     private int tick;
     private void AddBy(RecoveryJob job) => job.Changed += OnJobChanged;

@@ -2,7 +2,7 @@ using System.Collections.ObjectModel;
 
 namespace LorreVex.UI.ViewModels;
 
-/// <summary>Hex-Inspektor mit Suche, Referenzvergleich und gepruefter Korrektur (FEATURE-PLAN 4.2).</summary>
+/// <summary>Hex-Inspektor mit Suche, Referenzvergleich und gepruefter Korrektur.</summary>
 public sealed class HexViewModel : PageViewModel
 {
     /// <summary>
@@ -108,7 +108,7 @@ public sealed class HexViewModel : PageViewModel
         var pattern = SearchText.StartsWith(I.TextLiterals.X00, StringComparison.OrdinalIgnoreCase)
             ? Convert.FromHexString(SearchText[2..].Replace(I.TextLiterals.Space, I.TextLiterals.Empty))
             : System.Text.Encoding.UTF8.GetBytes(SearchText);
-        // UTF-16 neben UTF-8 — gueltige UTF-16-Varianten werden sonst nicht gefunden (F30-18).
+        // UTF-16 neben UTF-8 — gueltige UTF-16-Varianten werden sonst nicht gefunden.
         var widePattern = SearchText.StartsWith(I.TextLiterals.X00, StringComparison.OrdinalIgnoreCase)
             ? null
             : System.Text.Encoding.Unicode.GetBytes(SearchText);

@@ -176,7 +176,7 @@ public sealed class DiskScanViewModel : PageViewModel
                 Size(db.SpanBytes),
                 db.IsRaw
                     ? Size(db.SpanBytes)
-                    : Size(db.Pages * 8192),
+                    : Size(db.Pages * DatabaseFile.PageSize),
                 db.Fragments.ToString(),
                 db.FilePath ?? string.Empty,
                 db.Note,
@@ -415,7 +415,7 @@ public sealed class DiskScanViewModel : PageViewModel
         }
 
         // One SQL Server page is 8 KB.
-        var buf = new byte[8192];
+        var buf = new byte[DatabaseFile.PageSize];
         bool read;
 
         try

@@ -9,7 +9,7 @@ public sealed class HexViewModel : PageViewModel
     /// Page size in bytes. Page numbers are offset / Window, so offset 20480 is page 2, and each
     /// view shows one window of this many bytes.
     /// </summary>
-    public const int Window = 8192;
+    public const int Window = LorreVex.Engine.Pages.Page.Size;
 
     public RelayCommand LoadCommand { get; }
     public RelayCommand NextCommand { get; }

@@ -11,7 +11,7 @@ namespace LorreVex.UI.ViewModels;
 /// <summary>Reads one page of the loaded database and lays it bare.</summary>
 public sealed class PageAnalyzerViewModel : PageViewModel
 {
-    private const int PageSize = 8192;
+    private const int PageSize = Page.Size;
 
     public PageAnalyzerViewModel(ShellViewModel shell) : base(shell)
     {

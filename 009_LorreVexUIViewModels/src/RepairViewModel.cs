@@ -194,8 +194,8 @@ public sealed class RepairViewModel : PageViewModel
         var data = Session.ReferenceDatabase.FileById(1)
                    ?? throw new InvalidOperationException(Loc.TextDbStepReferenceHasNoDataFile());
         // Buffers of 8192 bytes, one page each; reference pages 0 and 9 are read into them.
-        var referenceBoot = new byte[8192];
-        var referenceCatalog = new byte[8192];
+        var referenceBoot = new byte[Engine.Pages.Page.Size];
+        var referenceCatalog = new byte[Engine.Pages.Page.Size];
         data.Source.TryReadPage(0, referenceBoot);
         data.Source.TryReadPage(9, referenceCatalog);
 

@@ -976,7 +976,7 @@ public sealed class Session : ObservableObject, IDisposable
         Directory.CreateDirectory(folder);
 
         // Pre-check free space for an unzipped image, which is as large as the pages it holds.
-        var total = databases.Sum(d => d.Pages * 8192L);
+        var total = databases.Sum(d => d.Pages * DatabaseFile.PageSize);
         var free  = new DriveInfo(Path.GetPathRoot(folder)!).AvailableFreeSpace;
         // Only an unzipped image is checked up front. A zipped image's size depends on how well
         // the pages compress.

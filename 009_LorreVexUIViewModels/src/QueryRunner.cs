@@ -17,11 +17,11 @@ public static class QueryRunner
     /// <param name="defaultRows">Applied when the statement has no TOP clause.</param>
     /// <param name="maxRows">Applied no matter what the statement asks for; a typed TOP 999999999 on a
     /// damaged database cannot be allowed to build a table that large.</param>
-    public static Result Run(Session s, string sql, long defaultRows, long maxRows, CancellationToken ct,
+    public static Result Run(Session session, string sql, long defaultRows, long maxRows, CancellationToken ct,
         Action<long>? progress = null)
     {
-        var plan = s.Plan ?? throw new SqlQueryException(TranslationSource.Industrial.mk.s());
-        var database = s.Database ?? throw new SqlQueryException(TranslationSource.Industrial.mk.s());
+        var plan = session.Plan ?? throw new SqlQueryException(TranslationSource.Industrial.mk.s());
+        var database = session.Database ?? throw new SqlQueryException(TranslationSource.Industrial.mk.s());
 
         var query = SqlQuery.Parse(sql);
 

@@ -226,24 +226,24 @@ public sealed class ReferenceViewModel : PageViewModel {
 }
 
 public static class Previews {
-    public static DataTable Build(Session s, long au, List<OutputColumn> cols, int max) {
+    public static DataTable Build(Session session, long allocationUnit, List<OutputColumn> columns, int max) {
         // Unlicensed sessions are capped at 50 rows. For example, a max of 200 gives 50 and a max
         // of 20 stays 20.
-        var limit = s.License.Status.IsLicensed ? max : Math.Min(max, 50);
-        var t = new DataTable();
-        foreach (var column in cols) {
-            _ = t.Columns.Add(Unique(t, column.Name), typeof(string));
+        var limit = session.License.Status.IsLicensed ? max : Math.Min(max, 50);
+        var table = new DataTable();
+        foreach (var column in columns) {
+            _ = table.Columns.Add(Unique(table, column.Name), typeof(string));
         }
-        // These two columns come after every data column, so they sit at indexes cols.Count and
-        // cols.Count + 1. If a data column already uses either name, the extra column is the one
+        // These two columns come after every data column, so they sit at indexes columns.Count and
+        // columns.Count + 1. If a data column already uses either name, the extra column is the one
         // that gets renamed.
-        _ = t.Columns.Add(Unique(t, "Confidence"), typeof(string));
-        _ = t.Columns.Add(Unique(t, "Where"), typeof(string));
-        var reader = new TableReader(s.Database, null);
-        foreach (var row in reader.ReadRows(au, cols, new(), false).Take(limit)) {
-            var dr = t.NewRow();
-            for (var i = 0; i < cols.Count; i++) {
-                // States are indexed in step with cols. Values are read only for Loaded, and any
+        _ = table.Columns.Add(Unique(table, "Confidence"), typeof(string));
+        _ = table.Columns.Add(Unique(table, "Where"), typeof(string));
+        var reader = new TableReader(session.Database, null);
+        foreach (var row in reader.ReadRows(allocationUnit, columns, new(), false).Take(limit)) {
+            var dataRow = table.NewRow();
+            for (var i = 0; i < columns.Count; i++) {
+                // States are indexed in step with columns. Values are read only for Loaded, and any
                 // other state shows its name between middots.
                 var value = row.States[i] switch {
                     ValueState.Loaded => SqlText.Display(row.Values![i]),
@@ -252,13 +252,13 @@ public static class Previews {
                 };
                 // Long text keeps its first 300 characters plus an ellipsis. For example, 450
                 // characters become 300 and then the ellipsis.
-                dr[i] = value.Length <= 300 ? value : value[..300] + SceneGlyph.Ellipsis;
+                dataRow[i] = value.Length <= 300 ? value : value[..300] + SceneGlyph.Ellipsis;
             }
-            dr[cols.Count] = row.Confidence.ToString();
-            dr[cols.Count + 1] = row.Where.ToString();
-            t.Rows.Add(dr);
+            dataRow[columns.Count] = row.Confidence.ToString();
+            dataRow[columns.Count + 1] = row.Where.ToString();
+            table.Rows.Add(dataRow);
         }
-        return t;
+        return table;
     }
 
     private static string Unique(DataTable table, string name) {

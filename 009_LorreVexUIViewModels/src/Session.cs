@@ -181,10 +181,10 @@ public sealed class Session : ObservableObject, IDisposable
         if (File.Exists(backup) && License.SizeProblem(new FileInfo(backup).Length) is { } noFit)
             throw new UnauthorizedAccessException(noFit);
         // The same-folder check runs up front, not inside the worker.
-        var spot = sameFolderConfirmed ? null : OutputFolderProblem(backup, outputFile);
+        var folderProblem = sameFolderConfirmed ? null : OutputFolderProblem(backup, outputFile);
         // sameFolderConfirmed waives only this folder check. Writing onto the backup file itself
         // is refused below regardless.
-        if (spot is not null) throw new InvalidOperationException(spot);
+        if (folderProblem is not null) throw new InvalidOperationException(folderProblem);
         // Writing onto the source rather than merely near it is clobbering evidence.
         if (string.Equals(Path.GetFullPath(outputFile), Path.GetFullPath(backup),
             StringComparison.OrdinalIgnoreCase))
@@ -224,9 +224,9 @@ public sealed class Session : ObservableObject, IDisposable
                   ?? throw new InvalidOperationException("only backup pages are converted");
             // Undecodable bytes are mentioned only above 1,048,576 (1L << 20). Smaller amounts
             // leave the message at the chunk count.
-            var intact = source is CompressedBackupPageSource clean
-                ? $"{clean.ChunksRead:N0} intact chunk(s)" +
-                  (clean.BytesNotDecoded > 1L << 20 ? $"; {clean.BytesNotDecoded:N0} undecodable byte(s)" : "")
+            var intact = source is CompressedBackupPageSource compressedSource
+                ? $"{compressedSource.ChunksRead:N0} intact chunk(s)" +
+                  (compressedSource.BytesNotDecoded > 1L << 20 ? $"; {compressedSource.BytesNotDecoded:N0} undecodable byte(s)" : "")
                 : "intact backup pages";
             // By this point the source is known to be a backup. Any other kind threw above, before
             // WriteDataFile was called.
@@ -295,8 +295,8 @@ public sealed class Session : ObservableObject, IDisposable
                     });
             // An encrypted database, or one with errors, must not look like a plain
             // success, or the wizard would steer the user on as if all were well.
-            var wantKey = result.Encryption.IndicatorsFound || j.Errors > 0;
-            return wantKey ? JobStatus.CompletedWithWarnings : JobStatus.Succeeded;
+            var needsAttention = result.Encryption.IndicatorsFound || j.Errors > 0;
+            return needsAttention ? JobStatus.CompletedWithWarnings : JobStatus.Succeeded;
         });
     }
 
@@ -861,7 +861,7 @@ public sealed class Session : ObservableObject, IDisposable
         {
             string source;
             var pages = new List<PageRun>();
-            var read = new List<long>();
+            var bufferedSeconds = new List<long>();
             // No existence check here: if the cache is missing or unreadable, the job fails.
             using (var input = new BinaryReader(File.OpenRead(LastScanPath())))
             {
@@ -870,19 +870,19 @@ public sealed class Session : ObservableObject, IDisposable
                 source = input.ReadString();
                 // The saved time is skipped. Only LastScanText shows it.
                 input.ReadInt64();
-                var n = input.ReadInt32();
-                for (var i = 0; i < n; i++)
+                var runCount = input.ReadInt32();
+                for (var i = 0; i < runCount; i++)
                     pages.Add(new PageRun(input.ReadInt64(), input.ReadInt32(), input.ReadUInt32(),
                         input.ReadInt32(), input.ReadInt32()));
-                var times = input.ReadInt32();
-                for (var i = 0; i < times; i++) read.Add(input.ReadInt64());
+                var bufferedCount = input.ReadInt32();
+                for (var i = 0; i < bufferedCount; i++) bufferedSeconds.Add(input.ReadInt64());
             }
             // The source is reopened by its saved name. The name PublishFound records comes from
             // OpenSource, not from the file.
             var (src, length, name) = DiskScanner.OpenSource(source);
             using (src)
             {
-                PublishFound(j, src, name, length, pages, token, read);
+                PublishFound(j, src, name, length, pages, token, bufferedSeconds);
             }
             NotifyChanged();
             return JobStatus.Succeeded;
@@ -1136,10 +1136,10 @@ public sealed class Session : ObservableObject, IDisposable
             var progress = j.ProgressReporter;
             try
             {
-                var write = LorreVex.Storage.LabImage.DecryptFile(labImage, output,
+                var written = LorreVex.Storage.LabImage.DecryptFile(labImage, output,
                     done => progress.Report(new WorkProgress("Decrypting and writing", done >> 20, Math.Max(1, total >> 20))),
                     token);
-                j.Message = $"Opened {output} ({write / 1048576.0:F1} MB).";
+                j.Message = $"Opened {output} ({written / 1048576.0:F1} MB).";
             }
             catch
             {

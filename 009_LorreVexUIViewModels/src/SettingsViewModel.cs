@@ -9,7 +9,7 @@ namespace LorreVex.UI.ViewModels;
 
 public sealed class SettingsViewModel : ObservableObject, IRefreshable
 {
-    private readonly Session _s;
+    private readonly Session _session;
     private Action<bool>? _themeChanged;
     private string _status = Localize.Format("");
 
@@ -22,15 +22,15 @@ public sealed class SettingsViewModel : ObservableObject, IRefreshable
         remove { _themeChanged -= value; }
     }
 
-    public SettingsViewModel(Session s)
+    public SettingsViewModel(Session session)
     {
-        _s = s;
+        _session = session;
         TestCommand = new AsyncRelayCommand(() => TestAsync());
         DetectCommand = new RelayCommand(_ => Detect());
         BrowseCasesCommand = new RelayCommand(_ =>
         {
-            string? f = _s.Ui.PickFolder(Localize.Format(""), CasesRoot);
-            if (f is not null) CasesRoot = f;
+            string? folder = _session.Ui.PickFolder(Localize.Format(""), CasesRoot);
+            if (folder is not null) CasesRoot = folder;
         });
     }
 
@@ -41,22 +41,22 @@ public sealed class SettingsViewModel : ObservableObject, IRefreshable
     public List<string> Instances { get; private set; } = [];
     public string ServerStatus { get => _status; set => Set(ref _status, value); }
 
-    public string SqlInstance { get => _s.Settings.SqlInstance; set { _s.Settings.SqlInstance = value; OnPropertyChanged(Localize.Format("")); } }
+    public string SqlInstance { get => _session.Settings.SqlInstance; set { _session.Settings.SqlInstance = value; OnPropertyChanged(Localize.Format("")); } }
     /// <summary>
     /// Blank or whitespace user names are stored as null. The getter maps null back to display
     /// text.
     /// </summary>
-    public string SqlUser { get => _s.Settings.SqlUser ?? Localize.Format(""); set { _s.Settings.SqlUser = string.IsNullOrWhiteSpace(value) ? null : value; OnPropertyChanged(Localize.Format("")); } }
-    public string CasesRoot { get => _s.Settings.CasesRoot; set { _s.Settings.CasesRoot = value; OnPropertyChanged(Localize.Format("")); } }
-    public bool CopyEvidence { get => _s.Settings.CopyEvidenceIntoCase; set { _s.Settings.CopyEvidenceIntoCase = value; OnPropertyChanged(Localize.Format("")); } }
+    public string SqlUser { get => _session.Settings.SqlUser ?? Localize.Format(""); set { _session.Settings.SqlUser = string.IsNullOrWhiteSpace(value) ? null : value; OnPropertyChanged(Localize.Format("")); } }
+    public string CasesRoot { get => _session.Settings.CasesRoot; set { _session.Settings.CasesRoot = value; OnPropertyChanged(Localize.Format("")); } }
+    public bool CopyEvidence { get => _session.Settings.CopyEvidenceIntoCase; set { _session.Settings.CopyEvidenceIntoCase = value; OnPropertyChanged(Localize.Format("")); } }
     /// <summary>
     /// Besides its own notification, this calls NotifyChanged on the session.
     /// </summary>
-    public bool EngineerMode { get => _s.Settings.EngineerMode; set { _s.Settings.EngineerMode = value; OnPropertyChanged(Localize.Format("")); _s.NotifyChanged(); } }
+    public bool EngineerMode { get => _session.Settings.EngineerMode; set { _session.Settings.EngineerMode = value; OnPropertyChanged(Localize.Format("")); _session.NotifyChanged(); } }
     /// <summary>
     /// Subscribers receive the new value after it is stored in settings.
     /// </summary>
-    public bool DarkTheme { get => _s.Settings.DarkTheme; set { _s.Settings.DarkTheme = value; OnPropertyChanged(Localize.Format("")); _themeChanged?.Invoke(value); } }
+    public bool DarkTheme { get => _session.Settings.DarkTheme; set { _session.Settings.DarkTheme = value; OnPropertyChanged(Localize.Format("")); _themeChanged?.Invoke(value); } }
 
     /// <summary>
     /// There is nothing to reload because every setting reads straight through to the session's
@@ -70,8 +70,8 @@ public sealed class SettingsViewModel : ObservableObject, IRefreshable
         {
             // Version runs on a thread-pool thread. Any exception becomes status text instead of
             // escaping the command.
-            string ver = await Task.Run(() => _s.SqlServer.Version());
-            ServerStatus = Localize.Format("") + ver;
+            string version = await Task.Run(() => _session.SqlServer.Version());
+            ServerStatus = Localize.Format("") + version;
         }
         catch (Exception ex) { ServerStatus = Localize.Format("") + ex.Message; }
     }

@@ -483,12 +483,12 @@ public sealed class DiskScanViewModel : PageViewModel
         }
 
         // buf[1] is the page type byte, used as the index into PageTypes.
-        var boot = buf[1];
+        var pageType = buf[1];
 
         // A first byte other than 1, a type beyond the table, or a type with an empty entry all
         // read as "unallocated page".
-        var kind = buf[0] == 1 && boot < PageTypes.Length && PageTypes[boot].Length > 0
-            ? PageTypes[boot] + " page"
+        var kind = buf[0] == 1 && pageType < PageTypes.Length && PageTypes[pageType].Length > 0
+            ? PageTypes[pageType] + " page"
             : "unallocated page";
 
         HexInfo = $"Page {page:N0} - {kind} - offset {page * buf.Length:N0} in the database - "

@@ -55,17 +55,17 @@ public sealed class JobsViewModel : PageViewModel
     /// erfaehrt.
     /// </summary>
     private int tick;
-    private void AddBy(RecoveryJob job) => job.Changed += OnJobChanged;
+    private void Watch(RecoveryJob job) => job.Changed += OnJobChanged;
 
     public JobsViewModel(ShellViewModel shell) : base(shell)
     {
         // A parameter that is not a RecoveryJob is ignored.
         CancelCommand = new RelayCommand(parameter => (parameter as RecoveryJob)?.Cancel());
-        foreach (var job in Session.Jobs.Jobs) AddBy(job);
+        foreach (var job in Session.Jobs.Jobs) Watch(job);
         Session.Jobs.Jobs.CollectionChanged += (_, change) =>
         {
             // Only added jobs are subscribed. Removed jobs are not handled here.
-            if (change.NewItems is not null) foreach (RecoveryJob added in change.NewItems) AddBy(added);
+            if (change.NewItems is not null) foreach (RecoveryJob added in change.NewItems) Watch(added);
         };
     }
 

@@ -182,10 +182,10 @@ public sealed class HexViewModel : PageViewModel
 
         // A non-null result is the error text for a folder that is not accepted next to the
         // damaged files.
-        var escaped = LorreVex.Core.Safety.PathSafety.ValidateOutputFolder(Path.GetDirectoryName(target), Session.DamagedFiles);
-        if (escaped is not null)
+        var folderProblem = LorreVex.Core.Safety.PathSafety.ValidateOutputFolder(Path.GetDirectoryName(target), Session.DamagedFiles);
+        if (folderProblem is not null)
         {
-            throw new InvalidOperationException(escaped);
+            throw new InvalidOperationException(folderProblem);
         }
 
         var buffer = new byte[length];

@@ -106,18 +106,18 @@ public sealed class OpenDatabaseViewModel : PageViewModel
     public override void Refresh()
     {
         // With no case open, the fields keep whatever the user has typed.
-        var info = Session.Case;
-        if (info is not null)
+        var caseFolder = Session.Case;
+        if (caseFolder is not null)
         {
-            CustomerName = info.Info.CustomerName;
-            Company = info.Info.Company;
-            Technician = info.Info.Technician;
-            RansomwareExtension = info.Info.RansomwareExtension;
+            CustomerName = caseFolder.Info.CustomerName;
+            Company = caseFolder.Info.Company;
+            Technician = caseFolder.Info.Technician;
+            RansomwareExtension = caseFolder.Info.RansomwareExtension;
             // yyyy-MM-dd is written so that the same text parses back in ApplyInfo.
-            IncidentDate = info.Info.IncidentDate is { } date
+            IncidentDate = caseFolder.Info.IncidentDate is { } date
                 ? date.ToString(@"yyyy-MM-dd") : "";
-            Notes = info.Info.Notes;
-            RecoveryNotes = info.Info.RecoveryNotes;
+            Notes = caseFolder.Info.Notes;
+            RecoveryNotes = caseFolder.Info.RecoveryNotes;
         }
 
         // The field setters do not notify, so every bound field is announced here after loading.
@@ -249,7 +249,7 @@ public sealed class OpenDatabaseViewModel : PageViewModel
             return;
         }
 
-        var reuse = false;
+        var sameFolderConfirmed = false;
         if (Session.OutputFolderProblem(path, destination) is not null)
         {
             if (!Session.Ui.Confirm(Tx.Get("job.convert"),
@@ -259,7 +259,7 @@ public sealed class OpenDatabaseViewModel : PageViewModel
                 return;
             }
 
-            reuse = true;
+            sameFolderConfirmed = true;
         }
 
         // An existing destination is refused, never overwritten. This check runs after the
@@ -272,7 +272,7 @@ public sealed class OpenDatabaseViewModel : PageViewModel
         }
 
         Status = Tx.Get("scan.running");
-        var status = await Session.ConvertBackupAsync(path, destination, reuse);
+        var status = await Session.ConvertBackupAsync(path, destination, sameFolderConfirmed);
         // The report message comes from the most recent job whose operation equals the localized
         // convert name. If there is none, a generic text or the status name is used.
         var last = Session.Jobs.Jobs.LastOrDefault(j => j.Operation == Tx.Get("job.convert"));

@@ -65,14 +65,14 @@ public sealed class RecoverViewModel : PageViewModel
     /// <summary>Keeps the table in step with the plan and with per-table callbacks.</summary>
     private void RefreshTables()
     {
-        var done = Session.Plan;
+        var plan = Session.Plan;
         // Rows are rebuilt only when the session holds a different plan object. A refresh with the
         // same plan keeps each row and the user's selection.
-        if (!ReferenceEquals(done, shownPlan))
+        if (!ReferenceEquals(plan, shownPlan))
         {
-            shownPlan = done;
+            shownPlan = plan;
             Tables.Clear();
-            foreach (var t in done?.Tables ?? System.Linq.Enumerable.Empty<TableRecoveryItem>())
+            foreach (var t in plan?.Tables ?? System.Linq.Enumerable.Empty<TableRecoveryItem>())
                 Tables.Add(new ExportRow { Item = t, SelectionChanged = () => UpdateSummary() });
         }
         foreach (var row in Tables)
@@ -225,7 +225,7 @@ public sealed class RecoverViewModel : PageViewModel
 
     /// <summary>Folder for the folder-size gauge.</summary>
     public string OutputFolder => Session.Case?.Recovered ?? LorreVex.Reporting.Strings.NoOutputFolder;
-    private bool live;
+    private bool databasesListed;
 
     private string keysText = string.Empty;
 
@@ -241,7 +241,7 @@ public sealed class RecoverViewModel : PageViewModel
     {
         // The database list is read on the first Refresh only; after that it is re-read through
         // RefreshLiveCommand.
-        if (!live) { live = true; RefreshDatabases(); }
+        if (!databasesListed) { databasesListed = true; RefreshDatabases(); }
         // The plan is built on demand once analysis exists and no plan has been made yet.
         if (Session.Analysis != null && Session.Plan == null) Session.BuildPlan();
         RefreshTables();

@@ -29,10 +29,9 @@ public sealed class ReportsViewModel : PageViewModel
 
     private Task GenerateAsync() => Guard(LocalizationManager.GenerateReports, async () =>
     {
-        var s = Session;
         // The case's report folder wins. Without a case the user picks one, and cancelling the
         // picker aborts before anything is written.
-        var folder = s.Case?.Reports ?? s.Ui.PickFolder(LocalizationManager.PickReportFolder)
+        var folder = Session.Case?.Reports ?? Session.Ui.PickFolder(LocalizationManager.PickReportFolder)
                      ?? throw new OperationCanceledException();
         var formats = (Pdf ? ReportFormats.Pdf : 0) | (Html ? ReportFormats.Html : 0)
                       | (Json ? ReportFormats.Json : 0);
@@ -41,20 +40,20 @@ public sealed class ReportsViewModel : PageViewModel
 
         var input = new RecoveryReportInput
         {
-            Case = s.Case?.Info ?? new() { CaseId = LocalizationManager.PlanAssumptionUnknown, OriginalDatabase = string.Join("; ", s.DamagedFiles) },
-            Analysis = s.Analysis, ReferenceName = s.ReferenceDatabase?.Boot?.DatabaseName,
-            Comparison = s.Comparison, Mappings = s.Mappings.ToList(), Plan = s.Plan,
-            Results = s.Results.ToList(), Validation = s.Validation,
-            HeaderRepairs = s.HeaderRepairs.ToList(), Patches = s.WorkingCopy?.Patches.ToList() ?? new(),
-            DbccRepairs = s.DbccRepairs.ToList(),
-            RecoveredDatabaseFile = s.RecoveredDatabaseFile, Evidence = s.Log.Entries,
-            Edition = s.License.Status.EditionName, Banner = s.License.Status.IsLicensed ? null : LocalizationManager.ImportantUnlicensed,
+            Case = Session.Case?.Info ?? new() { CaseId = LocalizationManager.PlanAssumptionUnknown, OriginalDatabase = string.Join("; ", Session.DamagedFiles) },
+            Analysis = Session.Analysis, ReferenceName = Session.ReferenceDatabase?.Boot?.DatabaseName,
+            Comparison = Session.Comparison, Mappings = Session.Mappings.ToList(), Plan = Session.Plan,
+            Results = Session.Results.ToList(), Validation = Session.Validation,
+            HeaderRepairs = Session.HeaderRepairs.ToList(), Patches = Session.WorkingCopy?.Patches.ToList() ?? new(),
+            DbccRepairs = Session.DbccRepairs.ToList(),
+            RecoveredDatabaseFile = Session.RecoveredDatabaseFile, Evidence = Session.Log.Entries,
+            Edition = Session.License.Status.EditionName, Banner = Session.License.Status.IsLicensed ? null : LocalizationManager.ImportantUnlicensed,
         };
         // Building and writing run on a thread-pool thread, not on the caller's thread.
         var produced = await System.Threading.Tasks.Task.Run(
             () => ReportWriter.WriteAll(RecoveryReport.Build(input), folder, formats, LocalizationManager.Culture));
 
-        s.Log.Info(LocalizationManager.GenerateReports,
+        Session.Log.Info(LocalizationManager.GenerateReports,
             LocalizationManager.PrefixVerificationReportedProducesCulture + string.Join("; ",
                 produced.Select(Path.GetFileName)));
         // Each file goes to the top, so the newest batch shows first and its own order comes out

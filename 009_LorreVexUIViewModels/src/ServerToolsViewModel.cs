@@ -152,14 +152,14 @@ public sealed class ServerToolsViewModel : PageViewModel
     {
         GuardSync(UiServices.T("CA"), () =>
         {
-            string? f = Session.Ui.PickDatabaseFiles(UiServices.T("Je"))
+            string? file = Session.Ui.PickDatabaseFiles(UiServices.T("Je"))
                 .FirstOrDefault();
-            if (f == null) return;
-            DataFile = f;
+            if (file == null) return;
+            DataFile = file;
             // A name the user already typed is never overwritten. Otherwise Sales.mdf gives Sales.
-            if (AttachName.Length == 0) AttachName = Path.GetFileNameWithoutExtension(f);
-            string dir = Path.GetDirectoryName(f)!;
-            string stem = Path.GetFileNameWithoutExtension(f);
+            if (AttachName.Length == 0) AttachName = Path.GetFileNameWithoutExtension(file);
+            string dir = Path.GetDirectoryName(file)!;
+            string stem = Path.GetFileNameWithoutExtension(file);
             // For C:\d\Sales.mdf, tries Sales.ldf, Sales_log.ldf and Sales.log in C:\d, in that
             // order, and keeps the first that exists. If none exists, LogFile is empty and the
             // attach passes no log file.
@@ -173,17 +173,17 @@ public sealed class ServerToolsViewModel : PageViewModel
     }
     private void PickLogFile() => GuardSync(UiServices.T("jE"), () =>
     {
-        string? f = Session.Ui.PickDatabaseFiles(
+        string? file = Session.Ui.PickDatabaseFiles(
             UiServices.T("Ip")).FirstOrDefault();
-        if (f != null) LogFile = f;
+        if (file != null) LogFile = file;
     });
     private void PickBackup() => GuardSync(UiServices.T("jF"), () =>
     {
-        string? f = Session.Ui.PickDatabaseFiles(
+        string? file = Session.Ui.PickDatabaseFiles(
             UiServices.T("jN")).FirstOrDefault();
-        if (f == null) return;
-        BackupFile = f;
-        if (RestoreName.Length == 0) RestoreName = Path.GetFileNameWithoutExtension(f);
+        if (file == null) return;
+        BackupFile = file;
+        if (RestoreName.Length == 0) RestoreName = Path.GetFileNameWithoutExtension(file);
         // Clears the previous restore result when a new backup is picked.
         RestoreStatus = "";
     });
@@ -201,10 +201,10 @@ public sealed class ServerToolsViewModel : PageViewModel
                 LiveStatus = name + UiServices.T("intra") + Session.Jobs.Jobs.LastOrDefault()?.Message;
                 return;
             }
-            DatabaseCatalog? cat = Session.Analysis?.Catalog;
+            DatabaseCatalog? catalog = Session.Analysis?.Catalog;
             // Counts only tables whose DefinitionSource matches this translated value. A null
             // analysis or catalog gives 0.
-            int tables = cat?.UserTables.Count(t => t.DefinitionSource == UiServices.T("AAc")) ?? 0;
+            int tables = catalog?.UserTables.Count(t => t.DefinitionSource == UiServices.T("AAc")) ?? 0;
             LiveStatus = name + UiServices.T("Si") + (tables > 0 ? $"{tables}{UiServices.T("IP")}" : "aucune table reconnue") + UiServices.T("krasta");
             Shell.Navigate(UiServices.T(
                 "HX"));

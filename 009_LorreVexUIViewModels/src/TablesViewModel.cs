@@ -18,7 +18,7 @@ public sealed class TablesViewModel : PageViewModel
     private TableRow? selected;
     private DataTable? previewTable;
     private readonly RelayCommand buildCommand, previewCommand, selectAll, selectNone, recoverCommand;
-    private readonly AsyncRelayCommand deleted;
+    private readonly AsyncRelayCommand deletedCommand;
 
     public TablesViewModel(ShellViewModel shell) : base(shell)
     {
@@ -26,7 +26,7 @@ public sealed class TablesViewModel : PageViewModel
         // BuildCommand.Refresh at the end.
         buildCommand = new RelayCommand(() => GuardSync("Build the recovery plan", () => Session.BuildPlan()), () => Session.Analysis is not null);
         previewCommand = new RelayCommand(() => GuardSync("Preview the rows", Preview));
-        deleted = new AsyncRelayCommand(() => Guard("Find deleted records", PreviewDeletedAsync));
+        deletedCommand = new AsyncRelayCommand(() => Guard("Find deleted records", PreviewDeletedAsync));
         selectAll = new RelayCommand(() => { foreach (var row in Tables) row.Selected = true; });
         selectNone = new RelayCommand(() => { foreach (var row in Tables) row.Selected = false; });
         recoverCommand = new RelayCommand(() => Shell.Navigate(ShellViewModel.Export));
@@ -34,7 +34,7 @@ public sealed class TablesViewModel : PageViewModel
 
     public RelayCommand BuildCommand => buildCommand;
     public RelayCommand PreviewCommand => previewCommand;
-    public AsyncRelayCommand DeletedCommand => deleted;
+    public AsyncRelayCommand DeletedCommand => deletedCommand;
     public RelayCommand SelectAllCommand => selectAll;
     public RelayCommand SelectNoneCommand => selectNone;
     public RelayCommand RecoverCommand => recoverCommand;

@@ -225,7 +225,7 @@ public sealed class DiskScanViewModel : PageViewModel
     private async Task LoadLastAsync()
     {
         Summary = "Reopening the saved scan...";
-        var status = await Session.LoadLastScanAsync();
+        await Session.LoadLastScanAsync();
         ShowResults();
     }
 

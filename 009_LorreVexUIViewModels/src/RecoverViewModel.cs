@@ -90,7 +90,7 @@ public sealed class RecoverViewModel : PageViewModel
     {
         // Progress is matched to rows by item reference, so callbacks for items not in the shown
         // plan are ignored.
-        var row = System.Linq.Enumerable.FirstOrDefault(Tables, t => ReferenceEquals(t.Item, table));
+        var row = Tables.FirstOrDefault(t => ReferenceEquals(t.Item, table));
         if (row == null) return;
         // A null result means the table has just started; a result means it has finished.
         if (result == null) { row.State = Strings.Recovering; Current = row; OnPropertyChanged(nameof(Current)); }

@@ -84,10 +84,9 @@ public sealed class ServerToolsViewModel : PageViewModel
         KeysStatus = enable ? UiServices.T("jm") : UiServices.T("jo");
         SqlServerTarget target = Session.SqlServer;
         // The SqlServerTools calls are synchronous, so they run off the UI thread.
-        string result = await Task.Run(() => enable
+        KeysStatus = await Task.Run(() => enable
             ? SqlServerTools.EnableKeys(target, db)
             : SqlServerTools.DisableKeys(target, db));
-        KeysStatus = result;
         Session.Log.Info("Constraints", KeysStatus);
     }
     public RelayCommand RefreshDatabasesCommand => refreshCommand;

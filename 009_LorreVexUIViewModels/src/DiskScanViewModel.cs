@@ -112,14 +112,14 @@ public sealed class DiskScanViewModel : PageViewModel
         // after the view model is recreated.
         if (_drives.Count == 0)
         {
-            foreach (var drive in System.IO.DriveInfo.GetDrives())
+            foreach (var drive in DriveInfo.GetDrives())
             {
                 // A drive can turn not-ready between IsReady and the property reads. That drive is
                 // skipped so the rest still get listed.
                 try
                 {
-                    if (drive.IsReady && (drive.DriveType == System.IO.DriveType.Fixed
-                                          || drive.DriveType == System.IO.DriveType.Removable))
+                    if (drive.IsReady && (drive.DriveType == DriveType.Fixed
+                                          || drive.DriveType == DriveType.Removable))
                     {
                         // TrimEnd turns "C:\" into "C:"; a mount point such as "/" is shorter than
                         // two characters and stays whole. The size is in binary gigabytes, so
@@ -128,7 +128,7 @@ public sealed class DiskScanViewModel : PageViewModel
                             $"{drive.Name.TrimEnd('\\')}  {drive.VolumeLabel}  ({drive.TotalSize / 1_073_741_824.0:N0} GB, {drive.DriveFormat})");
                     }
                 }
-                catch (System.IO.IOException)
+                catch (IOException)
                 {
                 }
             }
@@ -425,7 +425,7 @@ public sealed class DiskScanViewModel : PageViewModel
             using var src = DiskScanner.OpenSource(Session.ScannedSource).Item1;
             read = DiskScanner.ReadPage(src, db, page, buf);
         }
-        catch (Exception ex) when (ex is System.IO.IOException or UnauthorizedAccessException)
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
             HexText = string.Empty;
             HexInfo = $"Could not read the page - {ex.Message}";

@@ -247,7 +247,7 @@ public sealed class QueryViewModel : PageViewModel
         }
         catch (SqlQueryException ex) { Status = ex.Message; }
         catch (OperationCanceledException) { Status = "Query cancelled."; }
-        catch (Exception ex) when (ex is System.IO.IOException or InvalidDataException)
+        catch (Exception ex) when (ex is IOException or InvalidDataException)
         { Status = $"Read failed: {ex.Message}"; }
         finally
         {

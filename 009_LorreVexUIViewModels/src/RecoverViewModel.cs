@@ -72,7 +72,7 @@ public sealed class RecoverViewModel : PageViewModel
         {
             shownPlan = plan;
             Tables.Clear();
-            foreach (var t in plan?.Tables ?? System.Linq.Enumerable.Empty<TableRecoveryItem>())
+            foreach (var t in plan?.Tables ?? Enumerable.Empty<TableRecoveryItem>())
                 Tables.Add(new ExportRow { Item = t, SelectionChanged = () => UpdateSummary() });
         }
         foreach (var row in Tables)
@@ -158,7 +158,7 @@ public sealed class RecoverViewModel : PageViewModel
         // at the time of the click.
         var target = Session.SqlServer;
         // The server calls run off the UI thread; the text they return becomes the shown status.
-        try { KeysText = await System.Threading.Tasks.Task.Run(() => on ? SqlServerTools.EnableKeys(target, name) : SqlServerTools.DisableKeys(target, name)); }
+        try { KeysText = await Task.Run(() => on ? SqlServerTools.EnableKeys(target, name) : SqlServerTools.DisableKeys(target, name)); }
         catch (Exception ex) when (ex is Microsoft.Data.SqlClient.SqlException or InvalidOperationException)
         { KeysText = LorreVex.Reporting.Strings.CouldNotUpdate + ex.Message.Split('\n', StringSplitOptions.None)[0]; }
         // Logged whether the call succeeded or failed.
@@ -166,10 +166,10 @@ public sealed class RecoverViewModel : PageViewModel
     }
 
     /// <summary>The reasons the final check gives.</summary>
-    public System.Collections.ObjectModel.ObservableCollection<string> Reasons { get; } = new();
+    public ObservableCollection<string> Reasons { get; } = new();
 
     /// <summary>The checks the final validation ran.</summary>
-    public System.Collections.ObjectModel.ObservableCollection<ValidationCheck> Checks { get; } = new();
+    public ObservableCollection<ValidationCheck> Checks { get; } = new();
 
     private AsyncRelayCommand? reindexCommand;
 
@@ -189,7 +189,7 @@ public sealed class RecoverViewModel : PageViewModel
     }
 
     /// <summary>The named databases on the chosen instance, to pick one from.</summary>
-    public System.Collections.ObjectModel.ObservableCollection<string> LiveDatabases { get; } = new();
+    public ObservableCollection<string> LiveDatabases { get; } = new();
 
     /// <summary>The live database the key and reindex actions work on — picked, not typed.</summary>
     public string? LiveDatabase

@@ -50,7 +50,7 @@ public sealed class ReportsViewModel : PageViewModel
             Edition = Session.License.Status.EditionName, Banner = Session.License.Status.IsLicensed ? null : LocalizationManager.ImportantUnlicensed,
         };
         // Building and writing run on a thread-pool thread, not on the caller's thread.
-        var produced = await System.Threading.Tasks.Task.Run(
+        var produced = await Task.Run(
             () => ReportWriter.WriteAll(RecoveryReport.Build(input), folder, formats, LocalizationManager.Culture));
 
         Session.Log.Info(LocalizationManager.GenerateReports,

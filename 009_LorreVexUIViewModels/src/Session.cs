@@ -238,7 +238,7 @@ public sealed class Session : ObservableObject, IDisposable
             {
                 // The output folder is where the user goes to fetch the database file afterwards.
                 LastConvertedFile = outputFile;
-                LastOutputFolder = System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(outputFile));
+                LastOutputFolder = Path.GetDirectoryName(Path.GetFullPath(outputFile));
             });
             // These are pages the chain expects but the backup did not hold, e.g. a PageCount of
             // 10,000 with 9,200 found reports 800 absent.
@@ -254,7 +254,7 @@ public sealed class Session : ObservableObject, IDisposable
     /// <summary>Why <paramref name="outputFile"/> is in the evidence folder, or null if it is not.</summary>
     public string? OutputFolderProblem(string backup, string outputFile)
         => LorreVex.Core.Safety.PathSafety.ValidateOutputFolder(
-            System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(outputFile)) ?? "",
+            Path.GetDirectoryName(Path.GetFullPath(outputFile)) ?? "",
             DamagedFiles.Concat(ReferenceFiles).Append(backup));
 
     /// <summary>

@@ -21,12 +21,12 @@ public sealed class AnalyzeViewModel : PageViewModel
     {
         Files.Clear();
         Damage.Clear();
-        var a = Session.Analysis;
-        if (a is null) return;
-        foreach (var f in a.Files)
+        var analysis = Session.Analysis;
+        if (analysis is null) return;
+        foreach (var f in analysis.Files)
             Files.Add(new FileRow(f.Name, f.Length.ToString("N0"), f.Pages.ToString("N0"), f.FileId.ToString(),
                 string.Join(", ", f.PageStates.Select(kv => $"{kv.Key} {kv.Value:N0}"))));
-        foreach (var d in a.DamageMap)
+        foreach (var d in analysis.DamageMap)
             Damage.Add(new DamageRow(d.Component, d.Status.Text(), d.GoodPages.ToString("N0"), d.ChecksumErrorPages.ToString("N0"),
                 d.EncryptedPages.ToString("N0"), d.DamagedPages.ToString("N0"), d.MissingPages.ToString("N0"),
                 d.CatalogRows.ToString("N0"), d.Recoverability.ToString(), d.Detail, d.Status.ToString()));

@@ -74,27 +74,27 @@ public sealed class PageAnalyzerViewModel : PageViewModel
 
         if (inspection.HasUsableHeader)
         {
-            var h = inspection.Header!;
-            Add("Page type", $"{(byte)h.Type} ({PageHeader.Describe(h.Type)})");
-            Add("Page id", h.Id);
-            Add("Object", h.ObjectId);
-            Add("Index", h.IndexId);
-            Add("Allocation unit", h.AllocationUnitId);
+            var header = inspection.Header!;
+            Add("Page type", $"{(byte)header.Type} ({PageHeader.Describe(header.Type)})");
+            Add("Page id", header.Id);
+            Add("Object", header.ObjectId);
+            Add("Index", header.IndexId);
+            Add("Allocation unit", header.AllocationUnitId);
             // The owner is matched on allocation unit and shows "unknown" when no analysis has
             // run.
-            ObjectSummary? summary = Session.Analysis?.Objects.FirstOrDefault(o => o.AllocationUnitId == h.AllocationUnitId);
+            ObjectSummary? summary = Session.Analysis?.Objects.FirstOrDefault(o => o.AllocationUnitId == header.AllocationUnitId);
             Add("Owner", summary?.Table?.FullName ?? summary?.Role ?? "unknown");
-            Add("Index level", h.Level);
-            Add("Neighbours", $"{h.PrevPage} / {h.NextPage}");
-            Add("Slots", h.SlotCount);
-            Add("Free space", $"{h.FreeCount} / {h.FreeData}");
-            Add("Ghost records", h.GhostRecordCount);
-            Add("Last log record", h.Lsn);
+            Add("Index level", header.Level);
+            Add("Neighbours", $"{header.PrevPage} / {header.NextPage}");
+            Add("Slots", header.SlotCount);
+            Add("Free space", $"{header.FreeCount} / {header.FreeData}");
+            Add("Ghost records", header.GhostRecordCount);
+            Add("Last log record", header.Lsn);
             // When both flags are set, checksum wins over torn-bits.
-            Add("Flags", $"0x{h.FlagBits:X4} ({(h.HasChecksum ? "checksum" : h.HasTornBits ? "torn-bits" : "neither")})");
+            Add("Flags", $"0x{header.FlagBits:X4} ({(header.HasChecksum ? "checksum" : header.HasTornBits ? "torn-bits" : "neither")})");
             // The stored protection word is shown beside a freshly computed checksum so a mismatch
             // is visible.
-            Add("Stored protection", $"0x{h.TornBits:X8} / 0x{PageInspector.ComputeChecksum(page):X8}");
+            Add("Stored protection", $"0x{header.TornBits:X8} / 0x{PageInspector.ComputeChecksum(page):X8}");
         }
         else
         {

@@ -159,7 +159,7 @@ public sealed class TablesViewModel : PageViewModel
         PreviewTable = Previews.Build(Session, Selected.Item.AllocationUnits[0], Selected.Item.Columns, 500);
         Status = Session.License.Status.IsLicensed
             ? $"First rows of {Selected.Name}."
-            : $"Free preview — first {50} rows of {Selected.Name}.";
+            : $"Free preview — first 50 rows of {Selected.Name}.";
     }
 
     /// <summary>Looks for rows the table's residual B-tree pages still hold,

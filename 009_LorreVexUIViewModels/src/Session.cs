@@ -283,7 +283,7 @@ public sealed class Session : ObservableObject, IDisposable
             j.Errors   = result.Findings.Count(Severity.Error) + result.Findings.Count(Severity.Critical);
             Log.Info("Analysis", $"{result.VersionText}; encryption: {result.Encryption.Verdict}");
             if (Case is not null)
-                LorreVex.Core.CheckpointStore.Save(
+                CheckpointStore.Save(
                     Case,
                     "analysis",
                     $"{result.DamageMap.Count} damaged table(s), {result.Findings.Items.Count} finding(s).",
@@ -365,7 +365,7 @@ public sealed class Session : ObservableObject, IDisposable
                 $"{maps.Count(m => m.Confidence == MappingConfidence.Certain)} certain, " +
                 $"{maps.Count(m => m.Confidence == MappingConfidence.NeedsHelp)} need help");
             if (Case is not null)
-                LorreVex.Core.CheckpointStore.Save(Case, "mapping",
+                CheckpointStore.Save(Case, "mapping",
                     $"{maps.Count} damaged table(s) mapped.",
                     new Dictionary<string, object?>
                     {
@@ -569,7 +569,7 @@ public sealed class Session : ObservableObject, IDisposable
                     results.AddRange(run);
                 });
                 if (Case is not null)
-                    LorreVex.Core.CheckpointStore.Save(Case, "recovery",
+                    CheckpointStore.Save(Case, "recovery",
                         $"{j.Recovered:N0} rows",
                         new Dictionary<string, object?>
                         {
@@ -656,7 +656,7 @@ public sealed class Session : ObservableObject, IDisposable
                 if (backupFile is not null) report.Reasons.Add($"Backup: {backupFile}");
                 if (backupError is not null) report.Reasons.Add($"Backup not created: {backupError}");
                 if (Case is not null)
-                    LorreVex.Core.CheckpointStore.Save(Case, "validation",
+                    CheckpointStore.Save(Case, "validation",
                         FinalStatusText.Text(report.Status),
                         new Dictionary<string, object?>
                         {
@@ -792,7 +792,7 @@ public sealed class Session : ObservableObject, IDisposable
         // The environment variable, when set, replaces the whole per-user directory.
         var dir = Environment.GetEnvironmentVariable("SQLTONIC_SCAN_CACHE_DIR")
             ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-                "SQLTonic", LorreVex.Core.Branding.DataFolderName);
+                "SQLTonic", Branding.DataFolderName);
         return Path.Combine(dir, "last-scan.bin");
     }
 
@@ -994,7 +994,7 @@ public sealed class Session : ObservableObject, IDisposable
             var totalPages = databases.Sum(d => d.Pages);
             long written = 0;
             var listing = new StringBuilder();
-            listing.AppendLine($"{LorreVex.Core.Branding.AppName} {LorreVex.Core.Branding.Version}");
+            listing.AppendLine($"{Branding.AppName} {Branding.Version}");
             listing.AppendLine($"Recovery image of {Environment.MachineName}, source {source}, written {DateTime.Now:yyyy-MM-dd HH:mm:ss}");
             listing.AppendLine();
             // One pass over the source for all the databases.
@@ -1009,7 +1009,7 @@ public sealed class Session : ObservableObject, IDisposable
                     // Entries are AES-encrypted only when a password was given.
                     var encrypted = !string.IsNullOrEmpty(password);
                     using (var file = File.Create(image))
-                    using (Stream output = forLab ? LorreVex.Storage.LabImage.CreateEncryptingStream(file, null) : file)
+                    using (Stream output = forLab ? LabImage.CreateEncryptingStream(file, null) : file)
                     {
                         // Zip64 is forced on because a single database's pages can exceed the 4
                         // GiB limit of classic zip.
@@ -1136,7 +1136,7 @@ public sealed class Session : ObservableObject, IDisposable
             var progress = j.ProgressReporter;
             try
             {
-                var written = LorreVex.Storage.LabImage.DecryptFile(labImage, output,
+                var written = LabImage.DecryptFile(labImage, output,
                     done => progress.Report(new WorkProgress("Decrypting and writing", done >> 20, Math.Max(1, total >> 20))),
                     token);
                 j.Message = $"Opened {output} ({written / 1048576.0:F1} MB).";

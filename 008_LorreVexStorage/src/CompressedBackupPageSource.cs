@@ -18,7 +18,7 @@ public sealed class CompressedBackupPageSource : IPageSource, IDisposable
     public string Path { get; }
     public string Name => System.IO.Path.GetFileName(Path);
     public long PageCount { get; }
-    public long Length => PageCount * 8192L;
+    public long Length => PageCount * PageSize;
     public long PagesFound { get; }
     public long ChunksRead { get; }
     public long BytesNotDecoded { get; }
@@ -73,12 +73,12 @@ public sealed class CompressedBackupPageSource : IPageSource, IDisposable
         int count = 0;
         // The loop requires room for a header and a minimal 260-byte payload. A matched chunk is
         // skipped whole, with the -1 offsetting the loop's i++.
-        for (int i = 0; i + 28 + 260 < read; i++)
+        for (int i = 0; i + HeaderSize + 260 < read; i++)
             if (buf[i] == 33
-                && TryReadHeader(buf.AsSpan(i, 28), out int sizeExpected, out int sizeInput)
-                && i + 28 + sizeInput <= read
-                && XpressHuffman.TryDecode(buf.AsSpan(i + 28, sizeInput), source.AsSpan(0, sizeExpected), sort))
-            { output.Write(source, 0, sizeExpected); count++; i += 28 + sizeInput - 1; }
+                && TryReadHeader(buf.AsSpan(i, HeaderSize), out int sizeExpected, out int sizeInput)
+                && i + HeaderSize + sizeInput <= read
+                && XpressHuffman.TryDecode(buf.AsSpan(i + HeaderSize, sizeInput), source.AsSpan(0, sizeExpected), sort))
+            { output.Write(source, 0, sizeExpected); count++; i += HeaderSize + sizeInput - 1; }
         return (count, output.Length);
     }
 
@@ -115,14 +115,14 @@ public sealed class CompressedBackupPageSource : IPageSource, IDisposable
             long at = samples == 1 ? 0 : (length - buf.Length) / (samples - 1) * i;
             int read = RandomAccess.Read(h, buf, Math.Max(0, at));
             long before = chunks;
-            for (int j = 0; j + 28 + 260 < read; j++)
+            for (int j = 0; j + HeaderSize + 260 < read; j++)
                 if (buf[j] == 33
-                    && TryReadHeader(buf.AsSpan(j, 28), out int se, out int si)
-                    && j + 28 + si <= read
-                    && XpressHuffman.TryDecode(buf.AsSpan(j + 28, si), source.AsSpan(0, se), sort))
+                    && TryReadHeader(buf.AsSpan(j, HeaderSize), out int sizeExpected, out int sizeInput)
+                    && j + HeaderSize + sizeInput <= read
+                    && XpressHuffman.TryDecode(buf.AsSpan(j + HeaderSize, sizeInput), source.AsSpan(0, sizeExpected), sort))
                 {
                     chunks++;
-                    for (int k = 0; k + PageSize <= se; k++)
+                    for (int k = 0; k + PageSize <= sizeExpected; k++)
                     {
                         if (source[k] != 1 || source[k + 1] is not (1 or 2 or 3 or 4 or 8 or 9 or 10 or 11 or 13 or 15 or 16 or 17 or 20))
                             continue;
@@ -145,15 +145,15 @@ public sealed class CompressedBackupPageSource : IPageSource, IDisposable
                         // Counts pages whose offset inside the chunk has the same remainder mod
                         // 8192 as the chunk's length. For example, in a 65536-byte chunk that
                         // means offsets 0, 8192, and so on.
-                        if (k % 8192 == se % 8192)
+                        if (k % PageSize == sizeExpected % PageSize)
                             aligned++;
                         pages++;
                         if (!pagesByFileId.TryGetValue(fileId, out var list))
                             pagesByFileId[fileId] = list = [];
                         list.Add(pageId);
-                        k += 8192 - 1;
+                        k += PageSize - 1;
                     }
-                    j += 28 + si - 1;
+                    j += HeaderSize + sizeInput - 1;
                 }
             res.Add((at, chunks > before));
         }
@@ -189,12 +189,12 @@ public sealed class CompressedBackupPageSource : IPageSource, IDisposable
         {
             int read = RandomAccess.Read(h, buf, Math.Max(0, at));
             int good = 0;
-            for (int j = 0; j + 28 + 260 < read; j++)
+            for (int j = 0; j + HeaderSize + 260 < read; j++)
                 if (buf[j] == 33
-                    && TryReadHeader(buf.AsSpan(j, 28), out int se, out int si)
-                    && j + 28 + si <= read
-                    && XpressHuffman.TryDecode(buf.AsSpan(j + 28, si), source.AsSpan(0, se), sort))
-                { if (++good >= 3) return true; j += 28 + si - 1; }
+                    && TryReadHeader(buf.AsSpan(j, HeaderSize), out int sizeExpected, out int sizeInput)
+                    && j + HeaderSize + sizeInput <= read
+                    && XpressHuffman.TryDecode(buf.AsSpan(j + HeaderSize, sizeInput), source.AsSpan(0, sizeExpected), sort))
+                { if (++good >= 3) return true; j += HeaderSize + sizeInput - 1; }
         }
         return false;
     }
@@ -208,7 +208,7 @@ public sealed class CompressedBackupPageSource : IPageSource, IDisposable
 
         // Page ids at or above 64 per 8 KB of file, with a floor of 1 MB, are taken as false
         // matches and dropped.
-        long scanWindow = Math.Max(fileLength / 8192 * 64, 0x100000);
+        long scanWindow = Math.Max(fileLength / PageSize * 64, 0x100000);
         var map = new PageMap();
         {
             // The file is split into 32 MB regions, one per parallel task. Each task starts only
@@ -246,10 +246,10 @@ public sealed class CompressedBackupPageSource : IPageSource, IDisposable
                         while (i < sealLimit || (i == at - start && prevStart >= 0 && i < valid))
                         {
                             bool tail = i >= sealLimit;
-                            if (i + 28 > valid) break;
-                            if (!(TryReadHeader(buf.AsSpan(i, 28), out int sizeExpected, out int sizeInput)
-                                && i + 28 + sizeInput <= valid
-                                && XpressHuffman.TryDecode(buf.AsSpan(i + 28, sizeInput), source.AsSpan(src, sizeExpected), sort)))
+                            if (i + HeaderSize > valid) break;
+                            if (!(TryReadHeader(buf.AsSpan(i, HeaderSize), out int sizeExpected, out int sizeInput)
+                                && i + HeaderSize + sizeInput <= valid
+                                && XpressHuffman.TryDecode(buf.AsSpan(i + HeaderSize, sizeInput), source.AsSpan(src, sizeExpected), sort)))
                             { if (tail) break; i++; notDecoded++; src = 0; prevStart = -1; continue; }
                             long thisStart = start + i;
                             if (!(prevStart >= 0 && thisStart == at) && src > 0)
@@ -273,7 +273,7 @@ public sealed class CompressedBackupPageSource : IPageSource, IDisposable
                                 byte t = source[j + 1];
                                 if (t is not (1 or 2 or 3 or 4 or 8 or 9 or 10 or 11 or 13 or 15 or 16 or 17 or 20)) continue;
                                 if (BinaryPrimitives.ReadUInt16LittleEndian(source.AsSpan(j + 36)) != fileId) continue;
-                                var s = source.AsSpan(j, 8192);
+                                var s = source.AsSpan(j, PageSize);
                                 int check = BackupPageSource.CheckPage(s);
                                 if (check == 0) continue;
                                 uint pageId = BinaryPrimitives.ReadUInt32LittleEndian(s[32..]);
@@ -294,7 +294,7 @@ public sealed class CompressedBackupPageSource : IPageSource, IDisposable
                             source.AsSpan(src, sizeExpected).CopyTo(source);
                             src = sizeExpected;
                             prevStart = thisStart;
-                            i += 28 + sizeInput;
+                            i += HeaderSize + sizeInput;
                             at = start + i;
                         }
                         Interlocked.Add(ref chunksRead, chunks1);
@@ -447,16 +447,16 @@ public sealed class CompressedBackupPageSource : IPageSource, IDisposable
                 break;
             length += read;
         }
-        if (length < 28 || !TryReadHeader(scratch.DecodeScratchBuf.AsSpan(0, 28), out int expected, out int input) || 28 + input > length)
+        if (length < HeaderSize || !TryReadHeader(scratch.DecodeScratchBuf.AsSpan(0, HeaderSize), out int expected, out int input) || HeaderSize + input > length)
             return null;
         // The slot is invalidated before decoding into it, so that a failed decode cannot leave
         // stale bytes under the old Start.
         oldest!.Start = -1;
-        if (!XpressHuffman.TryDecode(scratch.DecodeScratchBuf.AsSpan(28, input), oldest.Bytes.AsSpan(0, expected), scratch.SortIndexScratch))
+        if (!XpressHuffman.TryDecode(scratch.DecodeScratchBuf.AsSpan(HeaderSize, input), oldest.Bytes.AsSpan(0, expected), scratch.SortIndexScratch))
             return null;
         oldest.Start = start;
         oldest.DecompressedLength = expected;
-        oldest.End = start + 28 + input;
+        oldest.End = start + HeaderSize + input;
         oldest.LatestUse = ++scratch.LatestUse;
         return oldest;
     }

@@ -68,7 +68,7 @@ public sealed class CompressedBackupPageSource : IPageSource, IDisposable
         var buf = new byte[length];
         int read = RandomAccess.Read(h, buf, offset);
         var source = new byte[MaxBlockStorage];
-        var sort = new ushort[0x8000];
+        var table = new ushort[0x8000];
         using var output = File.Create(outputPath);
         int count = 0;
         // The loop requires room for a header and a minimal 260-byte payload. A matched chunk is
@@ -77,7 +77,7 @@ public sealed class CompressedBackupPageSource : IPageSource, IDisposable
             if (buf[i] == 33
                 && TryReadHeader(buf.AsSpan(i, HeaderSize), out int sizeExpected, out int sizeInput)
                 && i + HeaderSize + sizeInput <= read
-                && XpressHuffman.TryDecode(buf.AsSpan(i + HeaderSize, sizeInput), source.AsSpan(0, sizeExpected), sort))
+                && XpressHuffman.TryDecode(buf.AsSpan(i + HeaderSize, sizeInput), source.AsSpan(0, sizeExpected), table))
             { output.Write(source, 0, sizeExpected); count++; i += HeaderSize + sizeInput - 1; }
         return (count, output.Length);
     }
@@ -102,11 +102,11 @@ public sealed class CompressedBackupPageSource : IPageSource, IDisposable
         long length = RandomAccess.GetLength(h);
         var buf = new byte[0x400000];
         var source = new byte[MaxBlockStorage];
-        var sort = new ushort[0x8000];
-        var per = new Dictionary<int, (long Count, long First, long At99)>();
-        var res = new List<(long At, bool Yield)>();
+        var table = new ushort[0x8000];
+        var perFile = new Dictionary<int, (long Count, long First, long At99)>();
+        var windows = new List<(long At, bool Yield)>();
         long chunks = 0, pages = 0, verified = 0, aligned = 0;
-        var firstPages = new long[4];
+        var byProtection = new long[4];
         var pagesByFileId = new Dictionary<int, List<long>>();
         for (int i = 0; i < samples; i++)
         {
@@ -119,7 +119,7 @@ public sealed class CompressedBackupPageSource : IPageSource, IDisposable
                 if (buf[j] == 33
                     && TryReadHeader(buf.AsSpan(j, HeaderSize), out int sizeExpected, out int sizeInput)
                     && j + HeaderSize + sizeInput <= read
-                    && XpressHuffman.TryDecode(buf.AsSpan(j + HeaderSize, sizeInput), source.AsSpan(0, sizeExpected), sort))
+                    && XpressHuffman.TryDecode(buf.AsSpan(j + HeaderSize, sizeInput), source.AsSpan(0, sizeExpected), table))
                 {
                     chunks++;
                     for (int k = 0; k + PageSize <= sizeExpected; k++)
@@ -138,10 +138,10 @@ public sealed class CompressedBackupPageSource : IPageSource, IDisposable
                             verified++;
                         else if (fileId > 64 || fileId == 0)
                             continue;
-                        int type = BinaryPrimitives.ReadUInt16LittleEndian(page[4..]) & 0x300;
+                        int protection = BinaryPrimitives.ReadUInt16LittleEndian(page[4..]) & 0x300;
                         // Bits 8-9 of the header flags give the protection kind, 0 to 3, and index
-                        // firstPages.
-                        firstPages[type >> 8]++;
+                        // byProtection.
+                        byProtection[protection >> 8]++;
                         // Counts pages whose offset inside the chunk has the same remainder mod
                         // 8192 as the chunk's length. For example, in a 65536-byte chunk that
                         // means offsets 0, 8192, and so on.
@@ -155,18 +155,18 @@ public sealed class CompressedBackupPageSource : IPageSource, IDisposable
                     }
                     j += HeaderSize + sizeInput - 1;
                 }
-            res.Add((at, chunks > before));
+            windows.Add((at, chunks > before));
         }
-        foreach (var (fid, list) in pagesByFileId)
+        foreach (var (fileId, list) in pagesByFileId)
         {
             list.Sort();
             // At99 is the 99th-percentile page id. For 200 ids it is the element at index (199 *
             // 0.99) = 197.
-            per[fid] = (list.Count, list[0], list[(int)((list.Count - 1) * 0.99)]);
+            perFile[fileId] = (list.Count, list[0], list[(int)((list.Count - 1) * 0.99)]);
         }
-        return new SurveyResult(chunks, pages, verified, per, res)
+        return new SurveyResult(chunks, pages, verified, perFile, windows)
         {
-            Note = $"Page protection: none {firstPages[0]:N0}, torn page {firstPages[1]:N0}, checksum {firstPages[2]:N0}; pages on the chunk's alignment {aligned:N0}",
+            Note = $"Page protection: none {byProtection[0]:N0}, torn page {byProtection[1]:N0}, checksum {byProtection[2]:N0}; pages on the chunk's alignment {aligned:N0}",
         };
     }
 
@@ -183,7 +183,7 @@ public sealed class CompressedBackupPageSource : IPageSource, IDisposable
             return true;
         var buf = new byte[0x400000];
         var source = new byte[MaxBlockStorage];
-        var sort = new ushort[0x8000];
+        var table = new ushort[0x8000];
         // For files under 64 MB the last window starts at 0.
         foreach (long at in Enumerable.Range(1, 15).Select(i => length / 16 * i).Append(length - Math.Min(length, 0x4000000)))
         {
@@ -193,7 +193,7 @@ public sealed class CompressedBackupPageSource : IPageSource, IDisposable
                 if (buf[j] == 33
                     && TryReadHeader(buf.AsSpan(j, HeaderSize), out int sizeExpected, out int sizeInput)
                     && j + HeaderSize + sizeInput <= read
-                    && XpressHuffman.TryDecode(buf.AsSpan(j + HeaderSize, sizeInput), source.AsSpan(0, sizeExpected), sort))
+                    && XpressHuffman.TryDecode(buf.AsSpan(j + HeaderSize, sizeInput), source.AsSpan(0, sizeExpected), table))
                 { if (++good >= 3) return true; j += HeaderSize + sizeInput - 1; }
         }
         return false;
@@ -208,7 +208,7 @@ public sealed class CompressedBackupPageSource : IPageSource, IDisposable
 
         // Page ids at or above 64 per 8 KB of file, with a floor of 1 MB, are taken as false
         // matches and dropped.
-        long scanWindow = Math.Max(fileLength / PageSize * 64, 0x100000);
+        long maxPageId = Math.Max(fileLength / PageSize * 64, 0x100000);
         var map = new PageMap();
         {
             // The file is split into 32 MB regions, one per parallel task. Each task starts only
@@ -233,11 +233,11 @@ public sealed class CompressedBackupPageSource : IPageSource, IDisposable
                             if (read <= 0) break;
                             valid += read;
                         }
-                        var sort = new ushort[0x8000];
+                        var table = new ushort[0x8000];
                         var source = new byte[131072];
                         int src = 0;
                         long prevStart = -1, at = -1;
-                        long chunks1 = 0, notDecoded = 0;
+                        long regionChunks = 0, notDecoded = 0;
                         int i = 0;
                         int sealLimit = (int)(end - start);
                         // Past the region end, only one chunk is followed: the one that starts
@@ -249,7 +249,7 @@ public sealed class CompressedBackupPageSource : IPageSource, IDisposable
                             if (i + HeaderSize > valid) break;
                             if (!(TryReadHeader(buf.AsSpan(i, HeaderSize), out int sizeExpected, out int sizeInput)
                                 && i + HeaderSize + sizeInput <= valid
-                                && XpressHuffman.TryDecode(buf.AsSpan(i + HeaderSize, sizeInput), source.AsSpan(src, sizeExpected), sort)))
+                                && XpressHuffman.TryDecode(buf.AsSpan(i + HeaderSize, sizeInput), source.AsSpan(src, sizeExpected), table)))
                             { if (tail) break; i++; notDecoded++; src = 0; prevStart = -1; continue; }
                             long thisStart = start + i;
                             if (!(prevStart >= 0 && thisStart == at) && src > 0)
@@ -270,16 +270,16 @@ public sealed class CompressedBackupPageSource : IPageSource, IDisposable
                             for (int j = jFrom; j < jTo; j++)
                             {
                                 if (source[j] != 1) continue;
-                                byte t = source[j + 1];
-                                if (t is not (1 or 2 or 3 or 4 or 8 or 9 or 10 or 11 or 13 or 15 or 16 or 17 or 20)) continue;
+                                byte pageType = source[j + 1];
+                                if (pageType is not (1 or 2 or 3 or 4 or 8 or 9 or 10 or 11 or 13 or 15 or 16 or 17 or 20)) continue;
                                 if (BinaryPrimitives.ReadUInt16LittleEndian(source.AsSpan(j + 36)) != fileId) continue;
-                                var s = source.AsSpan(j, PageSize);
-                                int check = BackupPageSource.CheckPage(s);
+                                var page = source.AsSpan(j, PageSize);
+                                int check = BackupPageSource.CheckPage(page);
                                 if (check == 0) continue;
-                                uint pageId = BinaryPrimitives.ReadUInt32LittleEndian(s[32..]);
-                                if (pageId >= scanWindow) continue;
-                                ulong lsn = ((ulong)BinaryPrimitives.ReadUInt32LittleEndian(s[40..]) << 32)
-                                          | BinaryPrimitives.ReadUInt32LittleEndian(s[44..]);
+                                uint pageId = BinaryPrimitives.ReadUInt32LittleEndian(page[32..]);
+                                if (pageId >= maxPageId) continue;
+                                ulong lsn = ((ulong)BinaryPrimitives.ReadUInt32LittleEndian(page[40..]) << 32)
+                                          | BinaryPrimitives.ReadUInt32LittleEndian(page[44..]);
                                 // A page starting in the buffered chunk is keyed to that chunk's
                                 // file offset. Otherwise it is keyed to the current chunk, with j
                                 // shifted back by src to be relative to that chunk.
@@ -287,7 +287,7 @@ public sealed class CompressedBackupPageSource : IPageSource, IDisposable
                                 j += 8191;
                             }
                             if (tail) break;
-                            chunks1++;
+                            regionChunks++;
                             // Keep only this chunk's bytes at the front so that the next chunk can
                             // be appended right behind it. The source buffer is 131072 bytes, room
                             // for two 64 KB chunks.
@@ -297,7 +297,7 @@ public sealed class CompressedBackupPageSource : IPageSource, IDisposable
                             i += HeaderSize + sizeInput;
                             at = start + i;
                         }
-                        Interlocked.Add(ref chunksRead, chunks1);
+                        Interlocked.Add(ref chunksRead, regionChunks);
                         Interlocked.Add(ref bytesNotDecoded, notDecoded);
                         progress?.Invoke((double)Interlocked.Increment(ref done) / chunks);
                     });
@@ -336,7 +336,7 @@ public sealed class CompressedBackupPageSource : IPageSource, IDisposable
     {
         public long LatestUse;
         public readonly DecodedChunk[] Slots = Enumerable.Range(0, 24).Select(_ => new DecodedChunk { Start = -1, Bytes = new byte[MaxBlockStorage] }).ToArray();
-        public readonly ushort[] SortIndexScratch = new ushort[0x8000];
+        public readonly ushort[] TableScratch = new ushort[0x8000];
         public readonly byte[] DecodeScratchBuf = new byte[MaxBlockStorage + HeaderSize];
     }
 
@@ -344,12 +344,12 @@ public sealed class CompressedBackupPageSource : IPageSource, IDisposable
     {
         if (pageId < 0 || pageId >= PageCount || destination.Length < PageSize)
             return false;
-        var at = destination[..PageSize];
-        if (!ReadPageCore(pageId, at))
+        var page = destination[..PageSize];
+        if (!ReadPageCore(pageId, page))
             return false;
         // Torn-page restoration is applied only to whole pages. ReadBytes returns page bytes
         // without it.
-        TornPage.Restore(at);
+        TornPage.Restore(page);
         return true;
     }
 
@@ -452,7 +452,7 @@ public sealed class CompressedBackupPageSource : IPageSource, IDisposable
         // The slot is invalidated before decoding into it, so that a failed decode cannot leave
         // stale bytes under the old Start.
         oldest!.Start = -1;
-        if (!XpressHuffman.TryDecode(scratch.DecodeScratchBuf.AsSpan(HeaderSize, input), oldest.Bytes.AsSpan(0, expected), scratch.SortIndexScratch))
+        if (!XpressHuffman.TryDecode(scratch.DecodeScratchBuf.AsSpan(HeaderSize, input), oldest.Bytes.AsSpan(0, expected), scratch.TableScratch))
             return null;
         oldest.Start = start;
         oldest.DecompressedLength = expected;

@@ -121,7 +121,7 @@ internal sealed class PageMap
         // File ids are only needed while adding
         _fileIds = null!;
 
-        // Step 1: Count total non-zero entries across all Level2 arrays
+        // Count total non-zero entries across all Level2 arrays
         long totalCount = 0;
         // Must run after all Add calls have finished; Finish takes no locks and the file-id array
         // is already gone, so any later Add would throw.
@@ -150,10 +150,10 @@ internal sealed class PageMap
             return (0, 0);
         }
 
-        // Step 2: Determine pruning strategy
+        // Determine pruning strategy
         var moreThan = (long)((totalCount - 1) * 0.999d); // Maximum 0.1% pages to prune
 
-        // Step 3: Find the page id of the entry with index moreThan
+        // Find the page id of the entry with index moreThan
         // Entries are counted in ascending page id order
         long count = 0;
         // Stays 0 if the loop never reaches index moreThan, which happens only for an empty
@@ -182,7 +182,7 @@ internal sealed class PageMap
             }
         }
 
-        // Step 4: Remove pages beyond the cutoff
+        // Remove pages beyond the cutoff
         var cutoff = observedMask * 4 + (1L << SHIFT); // The cutoff page id
         // The cutoff is four times the percentile page id plus one segment; for a percentile id of
         // 1000 the cutoff is 69536, and any entry above it is cleared.
@@ -227,7 +227,7 @@ internal sealed class PageMap
             }
         }
 
-        // Step 5: Return (Pages count, highest page id + 1)
+        // Return (Pages count, highest page id + 1)
         return (totalCount, observedMask + 1);
     }
 

@@ -9,10 +9,10 @@ namespace LorreVex.Storage;
 /// Storage structure:
 /// - Two-level array structure: _level1 contains 65536 slots, each slot points to a Level2 array of 65536 entries (allocated on-demand)
 /// - Level1 index is the high 16 bits of the page id, Level2 index is the low 16 bits
-/// - Each Level2 entry (ulong) packs: [Version(2 bits) | Mask(46 bits) | Length(16 bits)]
-///   - Bits 0-15: Length
-///   - Bits 16-61: Mask
-///   - Bits 62-63: Version - used for conflict resolution together with the file id
+/// - Each Level2 entry (ulong) packs: [Check(2 bits) | Offset(46 bits) | Index(16 bits)]
+///   - Bits 0-15: Index - where the page starts in the decoded chunk
+///   - Bits 16-61: Offset - the file offset of the chunk
+///   - Bits 62-63: Check - used for conflict resolution together with the LSN
 ///
 /// Space management:
 /// - Finish finds the page id below which about 99.9% of the entries lie
@@ -38,10 +38,10 @@ internal sealed class PageMap
     private readonly ulong[][] _level1 = new ulong[SIZE][];
 
     /// <summary>
-    /// File ids of the registered entries, same layout as _level1
+    /// LSNs of the registered entries, same layout as _level1
     /// Only needed while adding; released by Finish
     /// </summary>
-    private ulong[][] _fileIds = new ulong[SIZE][];
+    private ulong[][] _lsns = new ulong[SIZE][];
 
     /// <summary>
     /// Segment locks for parallel writes from multiple threads
@@ -51,61 +51,61 @@ internal sealed class PageMap
     private readonly object[] _segmentLocks = [.. Enumerable.Range(0, 64).Select((_) => new object())];
 
     /// <summary>
-    /// Register a page with (Version, Length, FileId, Mask).
-    /// Packs the values into a single ulong as [Version(2 bits) | Mask(46 bits) | Length(16 bits)].
+    /// Register a page with (Check, Index, Lsn, Offset).
+    /// Packs the values into a single ulong as [Check(2 bits) | Offset(46 bits) | Index(16 bits)].
     /// Thread-safe: concurrent writes are safe across different segments.
     /// </summary>
-    public void Add(uint pageId, long mask, int length, ulong fileId, int version)
+    public void Add(uint pageId, long offset, int index, ulong lsn, int check)
     {
         // Convert pageId to level indices
         var segmentId = (int)pageId >>> SHIFT;      // High 16 bits (0-65535): L1 index
         // Casting to int before the unsigned shift keeps a page id above int.MaxValue
         // non-negative; for example page 0x00030005 gives segment 3 and index 5.
-        var maskId = (int)pageId & (SIZE - 1);      // Low 16 bits (0-65535): L2 index
+        var entryIndex = (int)pageId & (SIZE - 1);      // Low 16 bits (0-65535): L2 index
 
-        // Pack (Version, Mask, Length) into a single ulong
-        // Bits 0-15: Length (0-65535)
-        // Bits 16-61: Mask
-        // Bits 62-63: Version (2 bits, 0-3)
-        var packed = ((ulong)version << 62) | ((ulong)mask << SHIFT) | (uint)length;
+        // Pack (Check, Offset, Index) into a single ulong
+        // Bits 0-15: Index (0-65535)
+        // Bits 16-61: Offset
+        // Bits 62-63: Check (2 bits, 0-3)
+        var packed = ((ulong)check << 62) | ((ulong)offset << SHIFT) | (uint)index;
 
         // Lock selection: low 6 bits of segmentId (64 locks total)
         lock (_segmentLocks[segmentId & 63])
         {
             // Get or allocate Level2 arrays for this segment
             var level2Array = _level1[segmentId] ??= new ulong[SIZE];
-            // File ids live in a parallel array with the same indices, so a write must update both
+            // LSNs live in a parallel array with the same indices, so a write must update both
             // under the same lock.
-            var fileVersions = _fileIds[segmentId] ??= new ulong[SIZE];
+            var lsns = _lsns[segmentId] ??= new ulong[SIZE];
 
-            // Keep the existing entry if its version is higher,
-            // or if the version is the same and its file id is not lower
-            var currentValue = level2Array[maskId];
-            // A zero slot means "empty", so an entry whose version, mask and length are all zero
+            // Keep the existing entry if its check is higher,
+            // or if the check is the same and its LSN is not lower
+            var currentValue = level2Array[entryIndex];
+            // A zero slot means "empty", so an entry whose check, offset and index are all zero
             // can never be told apart from no entry and is always overwritten.
             if (currentValue != 0)
             {
-                var currentVersion = (int)(currentValue >> 62);
-                // Precedence is version first, then file id: a later write wins only with a higher
-                // version, or with the same version and a strictly higher file id, so repeating an
+                var currentCheck = (int)(currentValue >> 62);
+                // Precedence is check first, then LSN: a later write wins only with a higher
+                // check, or with the same check and a strictly higher LSN, so repeating an
                 // identical Add changes nothing.
-                if (version < currentVersion || version == currentVersion && fileId <= fileVersions[maskId])
+                if (check < currentCheck || check == currentCheck && lsn <= lsns[entryIndex])
                 {
-                    // Existing page is newer or same version, ignore this write
+                    // Existing page is newer or same check, ignore this write
                     return;
                 }
             }
             // Store the packed value
-            level2Array[maskId] = packed;
+            level2Array[entryIndex] = packed;
             // Written after the packed value but inside the lock, so readers under the same lock
             // never see the pair half updated.
-            fileVersions[maskId] = fileId;
+            lsns[entryIndex] = lsn;
         }
     }
 
     /// <summary>
     /// Finishes adding entries and drops outlying pages.
-    /// Returns a tuple of (Pages, MaxMask).
+    /// Returns a tuple of (Pages, PageCount).
     /// 
     /// Space management:
     /// - Counts total non-zero entries
@@ -114,16 +114,16 @@ internal sealed class PageMap
     /// 
     /// Returns:
     /// - Pages: Count of pages retained
-    /// - MaxMask: Highest retained page id plus one
+    /// - PageCount: Highest retained page id plus one
     /// </summary>
-    public (long Pages, long MaxMask) Finish()
+    public (long Pages, long PageCount) Finish()
     {
-        // File ids are only needed while adding
-        _fileIds = null!;
+        // LSNs are only needed while adding
+        _lsns = null!;
 
         // Count total non-zero entries across all Level2 arrays
         long totalCount = 0;
-        // Must run after all Add calls have finished; Finish takes no locks and the file-id array
+        // Must run after all Add calls have finished; Finish takes no locks and the LSN array
         // is already gone, so any later Add would throw.
         foreach (var level2 in _level1) // iterate over Level1 array
         {
@@ -146,47 +146,47 @@ internal sealed class PageMap
         // No pages registered, return empty result
         if (totalCount == 0)
         {
-            // With nothing registered, MaxMask is 0, not 1.
+            // With nothing registered, PageCount is 0, not 1.
             return (0, 0);
         }
 
         // Determine pruning strategy
-        var moreThan = (long)((totalCount - 1) * 0.999d); // Maximum 0.1% pages to prune
+        var percentileIndex = (long)((totalCount - 1) * 0.999d); // Maximum 0.1% pages to prune
 
-        // Find the page id of the entry with index moreThan
+        // Find the page id of the entry with index percentileIndex
         // Entries are counted in ascending page id order
         long count = 0;
-        // Stays 0 if the loop never reaches index moreThan, which happens only for an empty
+        // Stays 0 if the loop never reaches index percentileIndex, which happens only for an empty
         // registry, handled above.
-        long observedMask = 0;
+        long observedPageId = 0;
 
-        // Entries are visited in ascending page id order, so the entry at index moreThan is the
+        // Entries are visited in ascending page id order, so the entry at index percentileIndex is the
         // 99.9th percentile page id; both loops stop right after reaching it.
-        for (var level1 = 0; level1 < _level1.Length && count <= moreThan; level1++)
+        for (var level1 = 0; level1 < _level1.Length && count <= percentileIndex; level1++)
         {
             var level2 = _level1[level1];
             if (level2 == null)
                 continue;
 
-            for (var level2Index = 0; level2Index < SIZE && count <= moreThan; level2Index++)
+            for (var level2Index = 0; level2Index < SIZE && count <= percentileIndex; level2Index++)
             {
                 if (level2[level2Index] != 0)
                 {
-                    // Example: with 10001 entries, moreThan is 9990, so this records the page id
+                    // Example: with 10001 entries, percentileIndex is 9990, so this records the page id
                     // of the 9991st entry in ascending order.
-                    if (count++ == moreThan)
+                    if (count++ == percentileIndex)
                     {
-                        observedMask = ((long)level1 << SHIFT) + level2Index;
+                        observedPageId = ((long)level1 << SHIFT) + level2Index;
                     }
                 }
             }
         }
 
         // Remove pages beyond the cutoff
-        var cutoff = observedMask * 4 + (1L << SHIFT); // The cutoff page id
+        var cutoff = observedPageId * 4 + (1L << SHIFT); // The cutoff page id
         // The cutoff is four times the percentile page id plus one segment; for a percentile id of
         // 1000 the cutoff is 69536, and any entry above it is cleared.
-        observedMask = 0; // Reset to track the actual maximum page id remaining
+        observedPageId = 0; // Reset to track the actual maximum page id remaining
 
         for (var i = 0; i < _level1.Length; i++)
         {
@@ -195,7 +195,7 @@ internal sealed class PageMap
                 continue;
 
             // Page id of index 0 in this segment; adding the Level2 index gives the full page id.
-            var baseMask = (long)i << SHIFT; // Base page id for this Level1 segment
+            var basePageId = (long)i << SHIFT; // Base page id for this Level1 segment
 
             // Check each Level2 entry for pages above cutoff
             for (var level2Index = 0; level2Index < SIZE; level2Index++)
@@ -203,7 +203,7 @@ internal sealed class PageMap
                 if (level2[level2Index] != 0)
                 {
                     // If this page is beyond cutoff, remove it
-                    if (baseMask + level2Index > cutoff)
+                    if (basePageId + level2Index > cutoff)
                     {
                         level2[level2Index] = 0;
                         // totalCount is reduced in step with the clearing, so the returned page
@@ -213,13 +213,13 @@ internal sealed class PageMap
                     else
                     {
                         // This page is within cutoff range, track the maximum page id
-                        observedMask = baseMask + level2Index;
+                        observedPageId = basePageId + level2Index;
                     }
                 }
             }
 
             // If entire segment is above cutoff, deallocate it to save memory
-            if (baseMask > cutoff)
+            if (basePageId > cutoff)
             {
                 // Only segments that start above the cutoff are released; they have no entries
                 // left, because each entry in them lies above the cutoff too.
@@ -228,26 +228,26 @@ internal sealed class PageMap
         }
 
         // Return (Pages count, highest page id + 1)
-        return (totalCount, observedMask + 1);
+        return (totalCount, observedPageId + 1);
     }
 
     /// <summary>
     /// Look up registration for a single page ID.
     /// Returns true if the page is registered, with:
-    /// - Mask: the stored Mask value
-    /// - Length: the stored Length value
+    /// - Offset: the stored Offset value
+    /// - Index: the stored Index value
     /// </summary>
-    public bool Lookup(long pageId, out long mask, out int length)
+    public bool Lookup(long pageId, out long offset, out int index)
     {
-        // Outputs are zeroed first, so a miss always reports mask 0 and length 0.
-        mask = 0;
-        length = 0;
+        // Outputs are zeroed first, so a miss always reports offset 0 and index 0.
+        offset = 0;
+        index = 0;
 
         // Navigate Level1/Level2 structure
         var segmentId = pageId >> SHIFT; // High bits: L1 index
         // pageId must lie in 0..2^32-1; a negative or larger id gives a segment index outside
         // _level1 and throws.
-        var maskId = pageId & (SIZE - 1); // Low 16 bits: L2 index
+        var entryIndex = pageId & (SIZE - 1); // Low 16 bits: L2 index
 
         // Check if Level1 segment exists
         var level2 = _level1[segmentId];
@@ -257,20 +257,20 @@ internal sealed class PageMap
         }
 
         // Get packed value from this position in Level2 array
-        var packedValue = level2[maskId];
+        var packedValue = level2[entryIndex];
         if (packedValue == 0)
         {
             return false; // No page registered at this position
         }
 
-        // Unpack the (Version, Mask, Length) value
-        // Bits 0-15: Length
-        // Bits 16-61: Mask
-        // Bits 62-63: Version
-        mask = (long)((packedValue << 2) >>> 18);          // Remove Version bits, shift to get Mask
-        // Shifting left by 2 then right by 18 drops the two version bits and the 16 length bits,
-        // leaving the 46-bit mask.
-        length = (int)(packedValue & 0xFFFF);         // Lower 16 bits = Length
+        // Unpack the (Check, Offset, Index) value
+        // Bits 0-15: Index
+        // Bits 16-61: Offset
+        // Bits 62-63: Check
+        offset = (long)((packedValue << 2) >>> 18);          // Remove Check bits, shift to get Offset
+        // Shifting left by 2 then right by 18 drops the two check bits and the 16 index bits,
+        // leaving the 46-bit offset.
+        index = (int)(packedValue & 0xFFFF);         // Lower 16 bits = Index
         return true;
     }
 }

@@ -87,13 +87,13 @@ public sealed class OverlayPageSource : IPageSource
         {
             foreach (var (pageId, bytes) in _patches)
             {
-                var bo = pageId * DatabaseFile.PageSize; // смещение страницы
-                var bo2 = bo + DatabaseFile.PageSize;
+                var pageStart = pageId * DatabaseFile.PageSize; // смещение страницы
+                var pageEnd = pageStart + DatabaseFile.PageSize;
               
-                var from = Math.Max(bo, offset); // пересечение
+                var from = Math.Max(pageStart, offset); // пересечение
                 // The overlap uses the bytes actually read, so patches past a short read are not
                 // applied.
-                var till = Math.Min(bo2, offset + read);
+                var till = Math.Min(pageEnd, offset + read);
                 if (from >= till)
                 {
                     continue;
@@ -101,7 +101,7 @@ public sealed class OverlayPageSource : IPageSource
 
                 // Example: a read at offset 10000 of 8192 bytes with page 1 patched copies patch
                 // bytes 1808 to 8191 into destination bytes 0 to 6383.
-                bytes.AsSpan((int)(from - bo), (int)(till - from)).CopyTo(destination[(int)(from - offset)..]);
+                bytes.AsSpan((int)(from - pageStart), (int)(till - from)).CopyTo(destination[(int)(from - offset)..]);
             }
         }
 

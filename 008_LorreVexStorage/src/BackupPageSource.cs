@@ -14,7 +14,7 @@ namespace LorreVex.Storage;
 /// </summary>
 public sealed partial class BackupPageSource : IPageSource, IDisposable
 {
-    private const int PageSize = 8192;
+    private const int PageSize = DatabaseFile.PageSize;
     private const int SectorSize = 512;
     private const long ChunkSize = 8L * 1024 * 1024;
 

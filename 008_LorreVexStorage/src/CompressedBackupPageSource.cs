@@ -11,7 +11,7 @@ namespace LorreVex.Storage;
 /// Open returns null.</summary>
 public sealed class CompressedBackupPageSource : IPageSource, IDisposable
 {
-    private const int PageSize = 8192;
+    private const int PageSize = DatabaseFile.PageSize;
     private const int HeaderSize = 28;
     private const int MaxBlockStorage = 65536;
 

@@ -92,7 +92,7 @@ public static class PageInspector
             // This skips the 96-byte header, so the score reflects the body alone.
             double entropy = Entropy(page[PageHeader.Size..]);
             return new PageVerdict(PageState.ChecksumMismatch, h, entropy,
-                $"FIX-4 checksum mismatch: header-claimed 0x{h.TornBits:X8}, computed 0x{ComputeChecksum(page):X8}");
+                $"checksum mismatch: header-claimed 0x{h.TornBits:X8}, computed 0x{ComputeChecksum(page):X8}");
         }
 
         // Cross-check the header against where it sits.

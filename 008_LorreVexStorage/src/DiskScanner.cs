@@ -68,9 +68,9 @@ public static class DiskScanner
     /// Pages that follow each other on the disk and in page number make one run.
     /// </summary>
     /// <param name="progress">Bytes read, total bytes, file header pages found so far.</param>
-    /// <param name="reusedOut">Receives the disk offset of every file header page found.</param>
+    /// <param name="fileHeaderOffsets">Receives the disk offset of every file header page found.</param>
     public static List<PageRun> Scan(DiskSource source, long length, Action<long, long, long>? progress,
-        CancellationToken ct = default, List<long>? reusedOut = null)
+        CancellationToken ct = default, List<long>? fileHeaderOffsets = null)
     {
         var runs = new List<PageRun>();
         var buffer = new byte[BlockSize + PageSize];
@@ -133,7 +133,7 @@ public static class DiskScanner
             if (page[1] == (byte)PageType.FileHeader && pageId == 0)
             {
                 headers++;
-                reusedOut?.Add(at);
+                fileHeaderOffsets?.Add(at);
             }
 
             at += PageSize;
@@ -268,9 +268,9 @@ public static class DiskScanner
     /// </summary>
     /// <param name="sourceName">The scanned source; for a volume (<c>\\.\C:</c>) its data files are compared.</param>
     /// <param name="files">The files to compare; null for every .mdf, .ndf and .ldf of the scanned volume.</param>
-    /// <param name="reused">The file header offsets the scan reported; matching goes by the headers' contents.</param>
+    /// <param name="fileHeaderOffsets">The file header offsets the scan reported; matching goes by the headers' contents.</param>
     public static List<FoundDatabase> MatchExistingFiles(string sourceName, List<FoundDatabase> found,
-        IEnumerable<string>? files, CancellationToken ct, List<long>? reused)
+        IEnumerable<string>? files, CancellationToken ct, List<long>? fileHeaderOffsets)
     {
         if (files == null)
         {

@@ -80,18 +80,18 @@ public static class Program
             using (raw)
             {
                 var timer = Stopwatch.StartNew();
-                var reused = new List<long>();
+                var fileHeaderOffsets = new List<long>();
                 // The progress callback divides by total, so it reports the fraction of the volume
                 // read so far.
                 var pages = DiskScanner.Scan(raw, volumeBytes,
                     (read, total, found) => Console.Write($"{Text170()}{(100.0 * read / total).ToString(Text33())}{Text171()}{found.ToString(Text22())}{Text172()}"),
-                    reusedOut: reused);
+                    fileHeaderOffsets: fileHeaderOffsets);
                 Console.WriteLine($"{Text21()}{pages.Count.ToString(Text22())}{Text23()}{pages.Sum(p => p.Count).ToString(Text22())}{Text24()}{timer.Elapsed.ToString(Text25())}{Text26()}");
 
                 var found = DiskScanner.Assemble(raw, pages);
-                // The list of reused locations filled during the scan is passed on here so it can
+                // The file header offsets found during the scan are passed on here so they can
                 // be matched against existing files.
-                found = DiskScanner.MatchExistingFiles(name, found, null, default, reused);
+                found = DiskScanner.MatchExistingFiles(name, found, null, default, fileHeaderOffsets);
                 foreach (var database in found.OrderBy(d => d.Kind).ThenBy(d => d.DiskOffset))
                     Console.WriteLine($"{Text27()}{database.Kind}{Text28()}{database.Name}{Text29()}{database.FileId}{Text30()}{database.Pages.ToString(Text22())}{Text31()}{database.VerifiedPages.ToString(Text22())}{Text32()}{(database.SpanBytes / 1048576.0).ToString(Text33())}{Text34()}{database.Fragments}{Text28()}{database.FilePath}{Text28()}{database.Note}");
 

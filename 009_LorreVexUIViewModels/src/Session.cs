@@ -737,12 +737,12 @@ public sealed class Session : ObservableObject, IDisposable
             var (src, length, sourceName) = DiskScanner.OpenSource(source);
             using (src)
             {
-                var bufferedSeconds = new List<long>();
-                var located = DiskScanner.Scan(src, length, Progress, token, bufferedSeconds);
+                var fileHeaderOffsets = new List<long>();
+                var located = DiskScanner.Scan(src, length, Progress, token, fileHeaderOffsets);
                 // Remember the pages, so the next scan can go back to them instead of
                 // reading the drive again.
-                SaveLastScan(sourceName, located, bufferedSeconds);
-                PublishFound(j, src, sourceName, length, located, token, bufferedSeconds);
+                SaveLastScan(sourceName, located, fileHeaderOffsets);
+                PublishFound(j, src, sourceName, length, located, token, fileHeaderOffsets);
             }
             NotifyChanged();
             return JobStatus.Succeeded;
@@ -754,7 +754,7 @@ public sealed class Session : ObservableObject, IDisposable
     /// be reopened, and hand the result to the view.
     /// </summary>
     private void PublishFound(RecoveryJob job, DiskSource source, string sourceName, long length,
-        List<PageRun> pages, CancellationToken token, List<long> bufferedSeconds)
+        List<PageRun> pages, CancellationToken token, List<long> fileHeaderOffsets)
     {
         job.Message = "Putting the found pages together…";
         var found = DiskScanner.Assemble(source, pages);
@@ -762,7 +762,7 @@ public sealed class Session : ObservableObject, IDisposable
         try
         {
             job.Message = "Naming the copies found…";
-            found = DiskScanner.MatchExistingFiles(sourceName, found, null, token, bufferedSeconds);
+            found = DiskScanner.MatchExistingFiles(sourceName, found, null, token, fileHeaderOffsets);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidOperationException)
         {
@@ -796,7 +796,7 @@ public sealed class Session : ObservableObject, IDisposable
         return Path.Combine(dir, "last-scan.bin");
     }
 
-    private static void SaveLastScan(string source, List<PageRun> pages, List<long> bufferedSeconds)
+    private static void SaveLastScan(string source, List<PageRun> pages, List<long> fileHeaderOffsets)
     {
         try
         {
@@ -806,7 +806,7 @@ public sealed class Session : ObservableObject, IDisposable
             using var output = new BinaryWriter(File.Create(LastScanPath()));
             // The cache layout is the marker string, the source name, the time as
             // DateTime.ToBinary, the run count, five fields per run, then the count and values of
-            // bufferedSeconds. LoadLastScanAsync and LastScanText read it back in this exact
+            // fileHeaderOffsets. LoadLastScanAsync and LastScanText read it back in this exact
             // order.
             output.Write(LastScanMagic);
             output.Write(source);
@@ -820,8 +820,8 @@ public sealed class Session : ObservableObject, IDisposable
                 output.Write(run.Count);
                 output.Write(run.Verified);
             }
-            output.Write(bufferedSeconds.Count);
-            foreach (var t in bufferedSeconds) output.Write(t);
+            output.Write(fileHeaderOffsets.Count);
+            foreach (var t in fileHeaderOffsets) output.Write(t);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
@@ -861,7 +861,7 @@ public sealed class Session : ObservableObject, IDisposable
         {
             string source;
             var pages = new List<PageRun>();
-            var bufferedSeconds = new List<long>();
+            var fileHeaderOffsets = new List<long>();
             // No existence check here: if the cache is missing or unreadable, the job fails.
             using (var input = new BinaryReader(File.OpenRead(LastScanPath())))
             {
@@ -874,15 +874,15 @@ public sealed class Session : ObservableObject, IDisposable
                 for (var i = 0; i < runCount; i++)
                     pages.Add(new PageRun(input.ReadInt64(), input.ReadInt32(), input.ReadUInt32(),
                         input.ReadInt32(), input.ReadInt32()));
-                var bufferedCount = input.ReadInt32();
-                for (var i = 0; i < bufferedCount; i++) bufferedSeconds.Add(input.ReadInt64());
+                var fileHeaderCount = input.ReadInt32();
+                for (var i = 0; i < fileHeaderCount; i++) fileHeaderOffsets.Add(input.ReadInt64());
             }
             // The source is reopened by its saved name. The name PublishFound records comes from
             // OpenSource, not from the file.
             var (src, length, name) = DiskScanner.OpenSource(source);
             using (src)
             {
-                PublishFound(j, src, name, length, pages, token, bufferedSeconds);
+                PublishFound(j, src, name, length, pages, token, fileHeaderOffsets);
             }
             NotifyChanged();
             return JobStatus.Succeeded;

@@ -355,7 +355,7 @@ public sealed class CompressedBackupPageSource : IPageSource, IDisposable
 
     private bool ReadPageCore(long pageId, Span<byte> destination)
     {
-        if (!map.Lookup(pageId, out long offset, out int looseIndex))
+        if (!map.Lookup(pageId, out long offset, out int indexInChunk))
         {
             // A page that was never mapped reads as zeros and counts as a successful read.
             destination.Clear();
@@ -373,10 +373,10 @@ public sealed class CompressedBackupPageSource : IPageSource, IDisposable
                 return false;
             // A page may start near the end of a chunk. The rest of it then comes from the chunk
             // that starts at this chunk's End.
-            int copy = Math.Min(PageSize, cached.DecompressedLength - looseIndex);
+            int copy = Math.Min(PageSize, cached.DecompressedLength - indexInChunk);
             if (copy <= 0)
                 return false;
-            var source = cached.Bytes.AsSpan(looseIndex, copy);
+            var source = cached.Bytes.AsSpan(indexInChunk, copy);
             source.CopyTo(destination);
             if (copy == PageSize)
                 return true;

@@ -190,14 +190,14 @@ public sealed partial class BackupPageSource : IPageSource, IDisposable
         uint sum = 0;
         for (int sector = 0; sector < 16; sector++)
         {
-            var s = page.Slice(sector * SectorSize, SectorSize);
-            uint x = 0;
+            var sectorBytes = page.Slice(sector * SectorSize, SectorSize);
+            uint sectorXor = 0;
             for (int i = 0; i < SectorSize; i += 4)
-                x ^= BinaryPrimitives.ReadUInt32LittleEndian(s[i..]);
+                sectorXor ^= BinaryPrimitives.ReadUInt32LittleEndian(sectorBytes[i..]);
             if (sector == 0)
-                x ^= BinaryPrimitives.ReadUInt32LittleEndian(page[60..]);
+                sectorXor ^= BinaryPrimitives.ReadUInt32LittleEndian(page[60..]);
             int rot = 15 - sector;
-            sum ^= rot == 0 ? x : (x << rot) | (x >> (32 - rot));
+            sum ^= rot == 0 ? sectorXor : (sectorXor << rot) | (sectorXor >> (32 - rot));
         }
 
         return sum;

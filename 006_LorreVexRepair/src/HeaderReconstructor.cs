@@ -45,8 +45,8 @@ public static class HeaderReconstructor
                 if (!file.Source.TryReadPage(n, buffer)) continue;
                 // The page LSN is at offset 40 of the page header, the same offset where the
                 // proposed boot page gets the checkpoint LSN.
-                var l = Lsn.Read(buffer, 40);
-                if (l.CompareTo(max) > 0) max = l;
+                var pageLsn = Lsn.Read(buffer, 40);
+                if (pageLsn.CompareTo(max) > 0) max = pageLsn;
             }
         }
         return max;

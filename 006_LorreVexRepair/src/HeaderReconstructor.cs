@@ -315,17 +315,17 @@ public static class HeaderReconstructor
     /// <summary>
     /// Sustituye en el payload cada aparición de un GUID por otro.
     /// </summary>
-    private static void SwapGuids(byte[] page, Guid a, Guid b)
+    private static void SwapGuids(byte[] page, Guid oldGuid, Guid newGuid)
     {
         // An empty GUID is never replaced, which avoids rewriting every run of 16 zero bytes in
         // the payload. Equal GUIDs need no work.
-        if (a == Guid.Empty || a == b) return;
-        var ba = a.ToByteArray();
-        var bb = b.ToByteArray();
+        if (oldGuid == Guid.Empty || oldGuid == newGuid) return;
+        var oldBytes = oldGuid.ToByteArray();
+        var newBytes = newGuid.ToByteArray();
         // The scan advances one byte at a time, so matches at any alignment are replaced,
         // including overlapping ones.
         for (var i = PageHeader.Size; i + 16 <= page.Length; i++)
-            if (page.AsSpan(i, 16).SequenceEqual(ba)) bb.CopyTo(page, i);
+            if (page.AsSpan(i, 16).SequenceEqual(oldBytes)) newBytes.CopyTo(page, i);
     }
 
     /// <summary>

@@ -172,9 +172,9 @@ public static class Program
             Console.WriteLine($"{survey.Chunks.ToString(Text22())}{Text52()}{survey.Samples.Count}{Text53()}" +
                 $"{survey.Pages.ToString(Text22())}{Text54()}{survey.VerifiedPages.ToString(Text22())}{Text55()}");
             Console.WriteLine(survey.Note);
-            foreach (var (file, (chunks, lo, hi)) in survey.Files.OrderBy(kv => kv.Key)
-                                                     .Where(kv => kv.Value.Count * 200 >= survey.Pages))
-                Console.WriteLine($"{Text56()}{file}{Text30()}{chunks.ToString(Text22())}{Text57()}{lo.ToString(Text22())}{Text58()}{hi.ToString(Text22())}");
+            foreach (var (file, (pageCount, firstPage, page99)) in survey.Files.OrderBy(kv => kv.Key)
+                                                                   .Where(kv => kv.Value.Count * 200 >= survey.Pages))
+                Console.WriteLine($"{Text56()}{file}{Text30()}{pageCount.ToString(Text22())}{Text57()}{firstPage.ToString(Text22())}{Text58()}{page99.ToString(Text22())}");
             // Each sample becomes one character: '#' when its flag is set and '.' when it is not.
             Console.WriteLine(Text59() + new string(survey.Samples.Select(s => s.Yield ? '#' : '.').ToArray()));
             return 0;

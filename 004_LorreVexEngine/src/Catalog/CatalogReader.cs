@@ -408,7 +408,7 @@ public static class CatalogReader
                 $"index pages db2={db.PagesOf((2L << 48) | 0x220000L).Count()}, " +
                 $"index pages db3={db.PagesOf((3L << 48) | 0x220000L).Count()}");
             Console.Error.WriteLine("[catalog] column-only ids: " + string.Join(",", unnamed.Take(8)) +
-                "; indexed names: " + string.Join(",", catalog.IndexedNames.Take(6).Select(kv => kv.Key + "=" + kv.Value.Item1)));
+                "; indexed names: " + string.Join(",", catalog.IndexedNames.Take(6).Select(kv => kv.Key + "=" + kv.Value.Name)));
         }
 
         // tables known only from their column rows
@@ -416,13 +416,13 @@ public static class CatalogReader
         {
             if (objectId < 100 || catalog.Objects.ContainsKey(objectId) || cols.Count == 0) continue;
             bool named = catalog.IndexedNames.TryGetValue(objectId, out var indexed)
-                && !catalog.Objects.Values.Any(o => o.Name.Equals(indexed.Item1, StringComparison.OrdinalIgnoreCase) && o.SchemaId == indexed.Item2);
+                && !catalog.Objects.Values.Any(o => o.Name.Equals(indexed.Name, StringComparison.OrdinalIgnoreCase) && o.SchemaId == indexed.SchemaId);
             var inferred = named ? null : InferNameFromIndexes(indexes, objectId);
             var table = new SqlTable
             {
                 ObjectId = objectId,
-                Schema = named ? SchemaName(indexed.Item2) : "<inferred-schema>",
-                Name = named ? indexed.Item1 : inferred?.Name ?? $"table_{objectId}",
+                Schema = named ? SchemaName(indexed.SchemaId) : "<inferred-schema>",
+                Name = named ? indexed.Name : inferred?.Name ?? $"table_{objectId}",
                 Columns = cols.Values.ToList(),
                 DefinitionSource = named ? "index-key+columns"
                     : inferred.HasValue ? "index-name:" + inferred.Value.Source : "columns-only",

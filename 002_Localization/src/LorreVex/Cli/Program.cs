@@ -287,7 +287,7 @@ public static class Program
             var catalog = analysis.Catalog;
             Console.WriteLine($"{Text98()}{catalog.Tables.Count}{Text99()}{catalog.Tables.Values.Count(t => t.DataRowset?.Unit(AllocationUnitType.InRowData) != null)}" +
                 $"{Text100()}{catalog.Modules.Count}{Text101()}{catalog.ForeignKeys.Count}{Text102()}" +
-                string.Join(Text93(), catalog.SystemTableStats.Select(kv => $"{kv.Key}{Text1()}{kv.Value.Item1}{Text177()}{kv.Value.Item2}{Text178()}")));
+                string.Join(Text93(), catalog.SystemTableStats.Select(kv => $"{kv.Key}{Text1()}{kv.Value.Rows}{Text177()}{kv.Value.Pages}{Text178()}")));
         }
         Console.WriteLine();
         Console.WriteLine(analysis.Encryption.Verdict);

@@ -130,21 +130,21 @@ public sealed class LobReader
                 return null;
             case 2:  // Root: Einträge ×16 ab Byte 20, [len:8][RowId:8]
             case 5:  // Root: Einträge ×12 ab Byte 24, [len:4][RowId:8]
-                int cnt = BinaryPrimitives.ReadUInt16LittleEndian(rec[16..]);
-                int cnt2 = BinaryPrimitives.ReadUInt16LittleEndian(rec[18..]);
+                int linkCount = BinaryPrimitives.ReadUInt16LittleEndian(rec[16..]);
+                int level = BinaryPrimitives.ReadUInt16LittleEndian(rec[18..]);
                 int baseOff = fragmentType == 5 ? 24 : 20, stride = fragmentType == 5 ? 12 : 16;
-                if (cnt <= 0 || baseOff + cnt * stride > len)
+                if (linkCount <= 0 || baseOff + linkCount * stride > len)
                     return Strings.bP() + rid;
-                var sub = new List<(long, RowId)>(cnt);
-                for (int i = 0; i < cnt; i++)
+                var sub = new List<(long, RowId)>(linkCount);
+                for (int i = 0; i < linkCount; i++)
                 {
                     int o = baseOff + i * stride;
-                    long strideLen = fragmentType == 5 ? BinaryPrimitives.ReadUInt32LittleEndian(rec[o..]) : BinaryPrimitives.ReadInt64LittleEndian(rec[o..]);
-                    sub.Add((strideLen, ReadRowId(rec, o + (fragmentType == 5 ? 4 : 8))));
+                    long linkLength = fragmentType == 5 ? BinaryPrimitives.ReadUInt32LittleEndian(rec[o..]) : BinaryPrimitives.ReadInt64LittleEndian(rec[o..]);
+                    sub.Add((linkLength, ReadRowId(rec, o + (fragmentType == 5 ? 4 : 8))));
                 }
                 // A nested root resolves at the current depth; the depth grows only through the
                 // page reads inside Links.
-                var r = Links(sub, cnt2, depth);
+                var r = Links(sub, level, depth);
                 // Partial bytes from a failed sub-chain are still appended before its problem is
                 // returned.
                 if (r.Data != null) ms.Write(r.Data);

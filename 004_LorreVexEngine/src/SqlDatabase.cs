@@ -234,12 +234,12 @@ namespace LorreVex.Engine
                         {
                             // A file without an id from its header is identified by the file
                             // id its PFS pages carry in their own page address.
-                            uint hi = BitConverter.ToUInt32(buf, Pfs.HeaderBytes + 4);
+                            uint pageFileId = BitConverter.ToUInt32(buf, Pfs.HeaderBytes + 4);
                             // Accepted only when the upper 24 bits are zero, so the id is at most
                             // 255. Any other value casts no vote.
-                            if ((hi & 0xFFFFFF00) == 0)
+                            if ((pageFileId & 0xFFFFFF00) == 0)
                             {
-                                pfsWhenUnassigned.AddOrUpdate((int)(hi & 0xFF), 1, static (_, v) => v + 1);
+                                pfsWhenUnassigned.AddOrUpdate((int)(pageFileId & 0xFF), 1, static (_, v) => v + 1);
                             }
                         }
 

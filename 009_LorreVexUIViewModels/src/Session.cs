@@ -821,7 +821,7 @@ public sealed class Session : ObservableObject, IDisposable
                 output.Write(run.Verified);
             }
             output.Write(fileHeaderOffsets.Count);
-            foreach (var t in fileHeaderOffsets) output.Write(t);
+            foreach (var offset in fileHeaderOffsets) output.Write(offset);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {

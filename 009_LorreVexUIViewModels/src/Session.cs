@@ -842,9 +842,9 @@ public sealed class Session : ObservableObject, IDisposable
                 // A file written with a different marker is treated as having no previous scan.
                 if (input.ReadString() != LastScanMagic) return null;
                 var source = input.ReadString();
-                var took = DateTime.FromBinary(input.ReadInt64());
+                var savedAt = DateTime.FromBinary(input.ReadInt64());
                 // The raw-device prefix is removed for display, e.g. "\\.\D:" is shown as "D:".
-                return $"{source.Replace(@"\\.\", "")} on {took:yyyy-MM-dd HH:mm}";
+                return $"{source.Replace(@"\\.\", "")} on {savedAt:yyyy-MM-dd HH:mm}";
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
             {

@@ -130,10 +130,10 @@ public sealed class QueryViewModel : PageViewModel
                 }
                 return;
             }
-            var t = Sql.Trim();
+            var trimmed = Sql.Trim();
             // A fresh console (empty, default hint or a leftover single-line template) gives way;
             // anything the investigator typed stays put.
-            if (t.Length == 0 || Sql == Hint || (t.StartsWith("SELECT TOP 100 * FROM ", StringComparison.Ordinal) && !t.Contains('\n')))
+            if (trimmed.Length == 0 || Sql == Hint || (trimmed.StartsWith("SELECT TOP 100 * FROM ", StringComparison.Ordinal) && !trimmed.Contains('\n')))
                 Sql = "SELECT TOP 100 * FROM " + value + ";";
         }
     }
@@ -173,7 +173,7 @@ public sealed class QueryViewModel : PageViewModel
         // Labels are rebuilt because counts change with each plan, e.g. "Tables (1,234)".
         Categories.Clear();
         foreach (var cat in CategoryNames)
-            Categories.Add($"{cat} ({(cat == CategoryNames[0] ? _tablesAll.Count : (_catalog.TryGetValue(cat, out var cl) ? cl.Count : 0)):n0})");
+            Categories.Add($"{cat} ({(cat == CategoryNames[0] ? _tablesAll.Count : (_catalog.TryGetValue(cat, out var entries) ? entries.Count : 0)):n0})");
         // The backing field is written directly so the setter doesn't clear the picked item. saved
         // is always a category name, so First always finds a match.
         _category = Categories.First(c => c.StartsWith(saved, StringComparison.Ordinal));
@@ -199,8 +199,8 @@ public sealed class QueryViewModel : PageViewModel
         IEnumerable<string> items =
             _selected == CategoryNames[0]
                 ? _tablesAll
-                : _catalog.TryGetValue(_selected, out var cat)
-                    ? cat.Select(x => x.Name).OrderBy(n => n, StringComparer.OrdinalIgnoreCase)
+                : _catalog.TryGetValue(_selected, out var entries)
+                    ? entries.Select(x => x.Name).OrderBy(n => n, StringComparer.OrdinalIgnoreCase)
                     : [];
         foreach (var name in items.Where(Match))
             Tables.Add(name);

@@ -449,23 +449,23 @@ public sealed class DiskScanViewModel : PageViewModel
         // 40,960.
         var text = new System.Text.StringBuilder(buf.Length * 5);
 
-        for (var l = 0; l < buf.Length; l += 16)
+        for (var rowStart = 0; rowStart < buf.Length; rowStart += 16)
         {
             // For page 3, row 32 the offset is 3 × 8192 + 32 = 0x6020, printed "00006020". X8 is a
             // minimum width, so offsets past 4 GB print more digits.
-            text.Append((page * buf.Length + l).ToString("X8")).Append("  ");
+            text.Append((page * buf.Length + rowStart).ToString("X8")).Append("  ");
 
             for (var c = 0; c < 16; c++)
             {
                 // The extra space after the eighth byte splits each row into two halves of eight.
-                text.Append(buf[l + c].ToString("X2")).Append(c == 7 ? "  " : " ");
+                text.Append(buf[rowStart + c].ToString("X2")).Append(c == 7 ? "  " : " ");
             }
 
             text.Append(' ');
 
             for (var c = 0; c < 16; c++)
             {
-                var b = buf[l + c];
+                var b = buf[rowStart + c];
                 // Only printable ASCII, 32 to 126, is shown as itself. Every other byte shows as
                 // '.'.
                 text.Append(b is >= 32 and < 127 ? (char)b : '.');

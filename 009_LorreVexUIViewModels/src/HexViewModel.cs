@@ -45,9 +45,9 @@ public sealed class HexViewModel : PageViewModel
     /// A two-character prefix matching X00 means the rest is read as hex, and bad hex digits throw.
     /// Other text that fails to parse as decimal gives 0.
     /// </summary>
-    private static long Parse(string t) =>
-        t.Trim().StartsWith(I.TextLiterals.X00, StringComparison.OrdinalIgnoreCase) ? long.Parse(t.Trim()[2..], System.Globalization.NumberStyles.HexNumber) :
-        (long.TryParse(t.Trim(), out var v) ? v : 0);
+    private static long Parse(string text) =>
+        text.Trim().StartsWith(I.TextLiterals.X00, StringComparison.OrdinalIgnoreCase) ? long.Parse(text.Trim()[2..], System.Globalization.NumberStyles.HexNumber) :
+        (long.TryParse(text.Trim(), out var value) ? value : 0);
 
     private LorreVex.Storage.IPageSource Source()
     {

@@ -3,7 +3,7 @@ namespace LorreVex.Validation;
 /// <summary>Display text of a final validation verdict.</summary>
 public static class FinalStatusText
 {
-    public static string Text(FinalStatus s) => s switch
+    public static string Text(FinalStatus status) => status switch
     {
         FinalStatus.RecoveryCompleted => "Recovery completed",
         FinalStatus.CompletedWithWarnings => "Completed with warnings",
